@@ -244,6 +244,8 @@ void RunSc(string verb, int alsoFine) {
 // inherit (its access rules were protected), give the new one the same explicit rules.
 // Call before moving anything in.
 void CopyDirectorySecurity(string template, string target) {
+    // Access-control lists are Windows only; elsewhere the new folder keeps the ordinary permissions.
+    if (!OperatingSystem.IsWindows()) { Directory.CreateDirectory(target); return; }
     var source = new DirectoryInfo(template).GetAccessControl(AccessControlSections.Access);
     var targetDirectory = Directory.CreateDirectory(target);
     if (!source.AreAccessRulesProtected) return; // ordinary inheritance — leave the target as is
