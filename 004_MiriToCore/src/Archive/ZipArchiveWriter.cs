@@ -143,6 +143,9 @@ public sealed class ZipArchiveWriter : IAsyncDisposable
                 {
                     uncompressed = await PumpAsync(source, deflate, crc, progress, ct).ConfigureAwait(false);
                 }
+                // DeflateStream writes nothing for empty input, and unzip and 7-Zip refuse an empty
+                // deflate entry, so the empty final block is written in its place.
+                if (sink.BytesWritten == 0) await sink.WriteAsync(new byte[] { 0x03, 0x00 }, ct).ConfigureAwait(false);
             }
 
             await sink.FlushAsync(ct).ConfigureAwait(false);
