@@ -32,6 +32,11 @@ namespace MiriTo.Service
 
         private DateTime _lastMaintenanceUtc;
 
+        private readonly TaskCompletionSource _recovered = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        /// <summary>Completes once interrupted runs are recovered; the pipe serves nothing before.</summary>
+        public Task Recovered => _recovered.Task;
+
         public SchedulerService(AgentCore core)
         {
             _core = core;
@@ -44,6 +49,7 @@ namespace MiriTo.Service
             // Interrupted runs are recovered before the schedule is refreshed, so the first tick
             // sees settled run state.
             await _core.Runs.RecoverInterruptedAsync(stoppingToken).ConfigureAwait(false);
+            _recovered.TrySetResult();
             await _core.RefreshScheduleAsync(stoppingToken).ConfigureAwait(false);
             while (!stoppingToken.IsCancellationRequested)
             {

@@ -37,7 +37,7 @@ public sealed class PipeClient : IAsyncDisposable
         catch (UnauthorizedAccessException)
         {
             pipe.Dispose();
-            var user = WindowsIdentity.GetCurrent().Name;
+            var user = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName;
             throw new CliException(2,
                 $"{user} is not allowed to manage MiriTo Backup on this computer. " +
                 $"Run this from an elevated prompt, or add the account to the operators group with " +
