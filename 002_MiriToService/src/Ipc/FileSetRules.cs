@@ -88,7 +88,7 @@ public static class FileSetRules
 
         // Both sides are made full and stripped of a trailing backslash, so "C:\Data\" and
         // "C:\Data" compare equal and the "\\" suffix stops "C:\DataX" matching "C:\Data".
-        string data = Path.GetFullPath(Paths.Root).TrimEnd('\\');
+        string data = Path.GetFullPath(Paths.Root).TrimEnd('\\', Path.DirectorySeparatorChar);
         foreach (string s in files.Sources)
         {
             // Checked before GetFullPath: a relative path such as "Data" would otherwise resolve
@@ -97,9 +97,9 @@ public static class FileSetRules
                 return $"\"{s}\" is not a full path. Use a path such as D:\\Data or " +
                     @"\\server\share\folder.";
 
-            string source = Path.GetFullPath(s).TrimEnd('\\');
+            string source = Path.GetFullPath(s).TrimEnd('\\', Path.DirectorySeparatorChar);
             if (source.Equals(data, StringComparison.OrdinalIgnoreCase) ||
-                source.StartsWith(data + "\\", StringComparison.OrdinalIgnoreCase))
+                source.StartsWith(data + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return "MiriTo's own data folder cannot be a source.";
         }
 
@@ -128,12 +128,12 @@ public static class FileSetRules
             {
                 // Both the destination itself and the folder the mirror is written to are tested,
                 // since either being an ancestor of a source lets the mirror delete source files.
-                string kept = Path.GetFullPath(destination.Target).TrimEnd('\\');
+                string kept = Path.GetFullPath(destination.Target).TrimEnd('\\', Path.DirectorySeparatorChar);
                 string keep = Path.GetFullPath(FileMirror.RootFor(destination.Target, files))
-                    .TrimEnd('\\');
+                    .TrimEnd('\\', Path.DirectorySeparatorChar);
                 foreach (string s in files.Sources)
                 {
-                    string source = Path.GetFullPath(s).TrimEnd('\\');
+                    string source = Path.GetFullPath(s).TrimEnd('\\', Path.DirectorySeparatorChar);
                     // Inside counts equality too, so a source that is exactly the destination
                     // folder is refused.
                     if (Inside(source, kept) || Inside(source, keep))
@@ -151,7 +151,7 @@ public static class FileSetRules
     /// <summary>Whether a path is the folder itself or lies anywhere beneath it.</summary>
     private static bool Inside(string path, string folder) =>
         path.Equals(folder, StringComparison.OrdinalIgnoreCase) ||
-        path.StartsWith(folder + "\\", StringComparison.OrdinalIgnoreCase);
+        path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Whether an edited set may keep its stored share password without the password being typed

@@ -215,24 +215,24 @@ public sealed class FileManifest
         string b;
         try
         {
-            b = Path.GetFullPath(s.Path).TrimEnd('\\');
+            b = Path.GetFullPath(s.Path).TrimEnd('\\', Path.DirectorySeparatorChar);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
             return null;
         }
         // Skipping the entry plus its slash leaves the part below the source, with its separators
-        // turned to Windows ones.
-        var rest = entry[(s.Entry.Length + 1)..].Replace('/', '\\');
+        // turned to this system's ones.
+        var rest = entry[(s.Entry.Length + 1)..].Replace('/', Path.DirectorySeparatorChar);
 
         string combined;
-        try { combined = Path.GetFullPath(b + "\\" + rest); }
+        try { combined = Path.GetFullPath(b + Path.DirectorySeparatorChar + rest); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         { return null; }
 
         // After resolving, the result must still start with the source folder plus a separator;
         // anything that resolved outside it gives null.
-        return combined.StartsWith(b + "\\", StringComparison.OrdinalIgnoreCase) ? combined : null;
+        return combined.StartsWith(b + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? combined : null;
     }
 
     /// <summary>

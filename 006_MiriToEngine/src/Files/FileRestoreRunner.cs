@@ -495,12 +495,12 @@ public sealed class FileRestoreRunner(
         if (target.Length == 0 || !Path.IsPathFullyQualified(target))
             throw new InvalidOperationException("Choose the folder to restore into, as a full path such as D:\\Restored.");
 
-        var full = Path.GetFullPath(target).TrimEnd('\\');
-        var protectedRoot = Path.GetFullPath(Paths.Root).TrimEnd('\\');
+        var full = Path.GetFullPath(target).TrimEnd('\\', Path.DirectorySeparatorChar);
+        var protectedRoot = Path.GetFullPath(Paths.Root).TrimEnd('\\', Path.DirectorySeparatorChar);
         // The prefix includes a backslash so that a sibling folder whose name merely starts the
         // same is not refused.
         if (full.Equals(protectedRoot, StringComparison.OrdinalIgnoreCase)
-            || full.StartsWith(protectedRoot + "\\", StringComparison.OrdinalIgnoreCase))
+            || full.StartsWith(protectedRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Files cannot be restored into MiriTo's own data folder. Choose another folder.");
 
         return full;
@@ -649,12 +649,12 @@ public sealed class FileRestoreRunner(
 
         // The trailing backslash is part of the prefix test, so a path in D:\Restored2 is not
         // taken as being inside D:\Restored.
-        var build = target.TrimEnd('\\') + '\\';
+        var build = target.TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         string[] parts = [build, .. entry.Split('/')];
         var full = Path.GetFullPath(Path.Combine(parts));
         // GetFullPath has already collapsed any "..", so this check catches an entry that climbs
         // out of the chosen folder.
-        if (full.StartsWith(target.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))
+        if (full.StartsWith(target.TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return full;
         problem = "its name in the backup does not resolve to a path inside the folder chosen";
         return null;

@@ -60,12 +60,12 @@ public static class ReparsePoints
     /// </remarks>
     public static string? FirstLinkBetween(string root, string path, bool includeRoot = false)
     {
-        var rootFull = Path.GetFullPath(root).TrimEnd('\\');
-        var pathFull = Path.GetFullPath(path).TrimEnd('\\');
+        var rootFull = Path.GetFullPath(root).TrimEnd('\\', Path.DirectorySeparatorChar);
+        var pathFull = Path.GetFullPath(path).TrimEnd('\\', Path.DirectorySeparatorChar);
 
         // The trailing separator on the prefix keeps D:\data from counting as inside D:\da.
         if (!pathFull.Equals(rootFull, StringComparison.OrdinalIgnoreCase) &&
-            !pathFull.StartsWith(rootFull + "\\", StringComparison.OrdinalIgnoreCase))
+            !pathFull.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return pathFull;
 
         // The stop test is the folder's length, not a spelling comparison, because the comparison is case-insensitive while folders on a

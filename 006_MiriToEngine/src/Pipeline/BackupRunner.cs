@@ -23,7 +23,7 @@ namespace MiriTo.Engine.Pipeline;
 /// Upload failures on one destination never fail the run while another
 /// succeeded.
 /// </summary>
-public sealed class BackupRunner(
+public sealed partial class BackupRunner(
     JobStore jobs, ArtifactStore artifacts, SecretStore secrets, SettingsStore settingsStore, ShapeStore shapes, RunStore runStore, DrillStore drillStore)
 {
     private readonly JobStore _jobs = jobs;

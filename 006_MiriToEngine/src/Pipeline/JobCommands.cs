@@ -49,10 +49,12 @@ public static class JobCommands
         if (string.IsNullOrWhiteSpace(command)) return new CommandOutcome(false, 0, false, "");
 
         // the user's own text in a script, whatever it contains, with nothing left to leak
-        var script = Path.Combine(workFolder, "mirito-" + label + ".cmd");
+        // Off Windows there is no cmd.exe: the script is a plain one for /bin/sh.
+        var windows = OperatingSystem.IsWindows();
+        var script = Path.Combine(workFolder, "mirito-" + label + (windows ? ".cmd" : ".sh"));
         // Lines are rewritten to CRLF for the command shell, and the file is written without a
         // byte order mark so the first line is not misread.
-        try { await File.WriteAllTextAsync(script, "@echo off\r\n" + command.Replace("\n", "\r\n"), new System.Text.UTF8Encoding(false), ct).ConfigureAwait(false); }
+        try { await File.WriteAllTextAsync(script, windows ? "@echo off\r\n" + command.Replace("\n", "\r\n") : command, new System.Text.UTF8Encoding(false), ct).ConfigureAwait(false); }
         catch (Exception ex) { log(LogLevel.Warning, $"Could not prepare the {label}-{subject} command: {ex.Message}"); return new CommandOutcome(false, -1, false, ex.Message); }
 
         log(LogLevel.Info, $"Running the {label}-{subject} command…");
@@ -64,11 +66,11 @@ public static class JobCommands
         {
             // ComSpec picks the user's configured shell, and cmd.exe is used when it is unset.
             var result = await ProcessRunner.RunAsync(
-                Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe", new[] { "/c", script },
+                windows ? Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe" : "/bin/sh", windows ? new[] { "/c", script } : new[] { script },
                 environment: environment,
                 workingDirectory: workFolder,
-                onStdout: line => { if (line.Length > 0 && shown.Count < MaxLoggedLines) shown.Add(line); },
-                onStderr: line => { if (line.Length > 0 && shown.Count < MaxLoggedLines) shown.Add(line); },
+                onStdOut: line => { if (line.Length > 0 && shown.Count < MaxLoggedLines) shown.Add(line); },
+                onStdErr: line => { if (line.Length > 0 && shown.Count < MaxLoggedLines) shown.Add(line); },
                 timeout: timeout, ct: ct).ConfigureAwait(false);
 
             // The captured lines are logged only once the process has ended.
@@ -89,6 +91,12 @@ public static class JobCommands
             log(LogLevel.Warning, $"The {label}-{subject} command was still running after {timeout.TotalSeconds:0} seconds and was stopped.");
             // Exit code -1 and the timed-out flag separate this case from a normal exit.
             return new CommandOutcome(true, -1, true, "timed out");
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            // The shell itself could not be started; that is a failed command, not a crash of the run.
+            log(LogLevel.Warning, $"The {label}-{subject} command could not be started: {ex.Message}");
+            return new CommandOutcome(false, -1, false, ex.Message);
         }
         finally { try { if (File.Exists(script)) File.Delete(script); } catch (IOException) { } }
     }

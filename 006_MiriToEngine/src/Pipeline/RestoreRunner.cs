@@ -23,7 +23,8 @@ public sealed partial class RestoreRunner
         _settingsStore = settingsStore;
     }
 
-    public Task ExecuteAsync(JobDto job, RestoreRequestDto request, RunProgress progress, CancellationToken ct) => ExecuteAsync(job, request, progress, true, ct);
+    /// <summary>A restore as one step of a drill: the drill, not the restore, decides how the run ends.</summary>
+    public Task ExecuteAsync(JobDto job, RestoreRequestDto request, RunProgress progress, CancellationToken ct) => ExecuteAsync(job, request, progress, false, ct);
 
     /// <summary>
     /// the folder a restore works in: a folder of its own inside the job's staging path, so two

@@ -280,9 +280,9 @@ public sealed class RestoreDrillRunner
                 job,
                 new FileRestoreRequestDto { JobId = job.Id },
                 progress,
-                retryUsed: false,
-                stopAfterBytes: FileDrillBytes,
-                outputFolder: scratch,
+                finishRun: false,
+                sampleBytes: FileDrillBytes,
+                drillFolder: scratch,
                 ct).ConfigureAwait(false);
 
             // A restore that produced no files counts as a failure, even with zero failures.
