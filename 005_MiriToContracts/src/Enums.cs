@@ -124,6 +124,8 @@ public enum VerificationResult
     Passed = 1,
     Failed = 2,
     Skipped = 3,
+    /// <summary>The check could not run, so it neither passed nor failed.</summary>
+    Inconclusive = 4,
 }
 
 public enum RestoreMode

@@ -24,7 +24,7 @@ public static class OverviewCalculator
         foreach (var job in jobs)
         {
             var recent = runs.Where(r => r.JobId == job.Id && r.SizeBytes > 0
-                                         && r.Status is RunStatus.Success or RunStatus.SucceededWithWarnings)
+                                         && r.Status is RunStatus.Succeeded or RunStatus.Warning)
                 .OrderByDescending(r => r.StartedUtc).Take(14).Select(r => r.SizeBytes).OrderBy(b => b).ToList();
             // Picks the upper middle for an even count, so sizes 10, 20, 30, 40 give 30. A job
             // with no qualifying run gets no entry, not a zero.
@@ -76,10 +76,10 @@ public static class OverviewCalculator
         var from = to.AddDays(-(windowDays - 1));
 
         var window = runs.Where(r => r.StartedUtc >= from).ToList();
-        var finished = window.Where(r => r.Status is RunStatus.Success or RunStatus.SucceededWithWarnings
+        var finished = window.Where(r => r.Status is RunStatus.Succeeded or RunStatus.Warning
                                                      or RunStatus.Failed).ToList();
 
-        var succeeded = finished.Count(r => r.Status is RunStatus.Success or RunStatus.SucceededWithWarnings);
+        var succeeded = finished.Count(r => r.Status is RunStatus.Succeeded or RunStatus.Warning);
         var failed = finished.Count(r => r.Status == RunStatus.Failed);
         // Running runs are left out of the denominator. With nothing finished the rate is 0, not a
         // division by zero.
@@ -94,11 +94,11 @@ public static class OverviewCalculator
 
         // Disabled jobs never supply the next run, even when they have a scheduled time.
         var nextRun = jobs.Where(j => j.Enabled).OrderBy(j => j.NextRunUtc).FirstOrDefault();
-        var lastSuccess = runs.Where(r => r.Status is RunStatus.Success or RunStatus.SucceededWithWarnings)
+        var lastSuccess = runs.Where(r => r.Status is RunStatus.Succeeded or RunStatus.Warning)
                               .OrderByDescending(r => r.FinishedUtc ?? r.StartedUtc).FirstOrDefault();
 
         // The newest successful run of each job, summed.
-        var onFileBytes = runs.Where(r => r.Status is RunStatus.Success or RunStatus.SucceededWithWarnings)
+        var onFileBytes = runs.Where(r => r.Status is RunStatus.Succeeded or RunStatus.Warning)
                               .GroupBy(r => r.JobId)
                               .Sum(g => g.OrderByDescending(r => r.StartedUtc).First().SizeBytes);
 
@@ -142,7 +142,7 @@ public static class OverviewCalculator
             // on its first day.
             var day0 = window.Where(r => r.StartedUtc.Date == day).ToList();
             bars.Add(new DayBar(day,
-                day0.Count(r => r.Status is RunStatus.Success or RunStatus.SucceededWithWarnings),
+                day0.Count(r => r.Status is RunStatus.Succeeded or RunStatus.Warning),
                 day0.Count(r => r.Status == RunStatus.Failed)));
         }
         return bars;
@@ -238,7 +238,7 @@ public static class OverviewCalculator
                     job.Id));
 
             var lastGood = runs.Where(r => r.JobId == job.Id
-                                           && r.Status is RunStatus.Success or RunStatus.SucceededWithWarnings)
+                                           && r.Status is RunStatus.Succeeded or RunStatus.Warning)
                                .OrderByDescending(r => r.StartedUtc).FirstOrDefault();
             // A job with no successful run at all is never flagged as stale here; the never-run
             // and last-failed checks are what cover it.
@@ -278,16 +278,16 @@ public static class OverviewCalculator
             var isSqlJob = !job.IsFileJob;
             if (isSqlJob && !job.Drill.Enabled)
             {
-                // Only a past Good result counts as proof. A Bad or other result leaves the job in
+                // Only a past Passed result counts as proof. A Failed or other result leaves the job in
                 // the never-test-restored wording.
-                var hadProof = drills.Any(d => d.JobId == job.Id && d.Result == VerificationResult.Good);
+                var hadProof = drills.Any(d => d.JobId == job.Id && d.Result == VerificationResult.Passed);
                 items.Add(hadProof
                     ? new Attention(AttentionLevel.Warning, $"{job.Name} has stopped test-restoring",
                         "Its backups have been restored before, but restore drills are switched off, so nothing is renewing that proof. It goes stale from here.", job.Id)
                     : new Attention(AttentionLevel.Warning, $"{job.Name} is never test-restored",
                         "A backup nobody has restored is a hypothesis. Turn on restore drills and it becomes a fact, on a schedule, without anyone remembering to check.", job.Id));
             }
-            else if (isSqlJob && job.Drill.LastResult == VerificationResult.Bad)
+            else if (isSqlJob && job.Drill.LastResult == VerificationResult.Failed)
                 items.Add(new Attention(AttentionLevel.Critical, $"{job.Name} failed its restore drill",
                     "The backup exists but did not restore. This is the one failure that matters most.", job.Id));
             else if (isSqlJob)
@@ -366,10 +366,10 @@ public static class OverviewCalculator
             var job = names.GetValueOrDefault(run.JobId, run.JobName);
             foreach (var f in run.Findings)
             {
-                yield return new Attention(f.Level == FindingLevel.Discovery
+                yield return new Attention(f.Level == FindingLevel.Critical
                                                ? AttentionLevel.Critical : AttentionLevel.Warning,
                     $"{job}: {f.Headline}",
-                    f.Detail + (f.Level == FindingLevel.Discovery
+                    f.Detail + (f.Level == FindingLevel.Critical
                         ? " The backup taken beforehand has been held back from retention so it is still there when you need it."
                         : ""),
                     run.JobId);

@@ -138,11 +138,3 @@ public sealed record OverviewStats(
     public bool HasMeasuredRecovery => Recovery.Any(p => !p.IsUnmeasured);
 }
 
-/// <summary>One day's outcomes, for the activity bar.</summary>
-public sealed record DayBar(DateOnly Day, int Succeeded, int Failed, int Running);
-
-/// <summary>An item the operator should look at, in business terms, deep-linking to where it is shown.</summary>
-public sealed record Attention(AttentionLevel Level, string Title, string Detail, RegionName Target);
-
-/// <summary>One line of the per-job status panel.</summary>
-public sealed record JobLine(string JobId, string Name, TriggerKind Trigger, RunStatus? LastStatus, DateTime? LastEndedUtc, DateTime? NextRunUtc);

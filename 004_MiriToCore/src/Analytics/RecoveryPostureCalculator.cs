@@ -66,7 +66,7 @@ public static class RecoveryPostureCalculator
                     MeasuredRestore = proved?.Duration,
                     MeasuredRestoreBytes = proved?.ArchiveBytes ?? 0,
 
-                    LastDrillResult = records.Count > 0 ? records[0].Result : VerificationResult.Unknown,
+                    LastDrillResult = records.Count > 0 ? records[0].Result : VerificationResult.NotRun,
                     LastDrillUtc = records.Count > 0 ? records[0].WhenUtc : null,
                 });
             }

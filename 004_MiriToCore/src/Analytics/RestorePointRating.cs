@@ -19,7 +19,7 @@ namespace MiriTo.Core.Analytics;
 /// * whether a <b>restore drill</b> has ever restored a database from it, and when.
 ///
 /// Nothing here infers. If MiriTo has no evidence, the point is rated
-/// <see cref="RestorePointTrust.Unknown"/> and the text says so plainly — a human must still
+/// <see cref="RestorePointTrust.Unproven"/> and the text says so plainly — a human must still
 /// restore blind, and must be told that rather than handed a falsely safe button.
 /// </summary>
 public static class RestorePointRating
@@ -95,7 +95,7 @@ public static class RestorePointRating
             return null;
         }
 
-        // Filtering keeps Suspect and Unknown out entirely, so when nothing verified the answer is
+        // Filtering keeps Suspect and Unproven out entirely, so when nothing verified the answer is
         // null. Trust is sorted before time, so an older KnownGood always beats a newer Verified.
         // ProvenExactly only breaks ties between points with the same trust and timestamp.
         return points
@@ -133,7 +133,7 @@ public static class RestorePointRating
         // reach for the newest backup and the newest one here is the damaged one.
         var newest = report.Points[^1];
         // Reference comparison is enough because the pick is one of the same list's objects. A
-        // newer point that is merely Unknown gets no warning; only a Suspect one does.
+        // newer point that is merely Unproven gets no warning; only a Suspect one does.
         if (!ReferenceEquals(newest, pick) && newest.Trust == RestorePointTrust.Suspect)
         {
             report.Recommendation +=
@@ -186,7 +186,7 @@ public static class RestorePointRating
 
         if (result != VerificationResult.Passed)
         {
-            point.Trust = RestorePointTrust.Unknown;
+            point.Trust = RestorePointTrust.Unproven;
             point.Headline = "Unchecked";
             point.Why = result == VerificationResult.Skipped
                 ? "Verification was switched off for the run that wrote this archive, so nothing has confirmed it is readable."

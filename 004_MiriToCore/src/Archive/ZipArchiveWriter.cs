@@ -55,7 +55,7 @@ public sealed class ZipArchiveWriter : IAsyncDisposable
         _level = profile switch
         {
             CompressionProfile.Fast => CompressionLevel.Fastest,
-            CompressionProfile.Maximum => CompressionLevel.SmallestSize,
+            CompressionProfile.Max => CompressionLevel.SmallestSize,
             _ => CompressionLevel.Optimal,
         };
     }

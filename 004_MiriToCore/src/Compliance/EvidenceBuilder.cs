@@ -22,10 +22,10 @@ public static class EvidenceBuilder
 
     // The same rule the jobs screen uses, so "Files and folders" appears in a report exactly as
     // it does in the interface rather than as a raw enum name.
-    private static readonly string FilesLabel = new JobDto { Connection = new ConnectionDto { Engine = DbEngine.LocalFolders } }.EngineLabel;
+    private static readonly string FilesLabel = new JobDto { Connection = new ConnectionDto { Engine = DbEngine.Files } }.EngineLabel;
 
     // Any destination other than a local one holds the copy off this machine.
-    private static bool LeavesTheMachine(DestinationKind kind) => kind != DestinationKind.Local;
+    private static bool LeavesTheMachine(DestinationKind kind) => kind != DestinationKind.LocalFolder;
 
     /// <param name="periodDays">Window over which run history is counted, anchored at <paramref name="nowUtc"/>.</param>
     public static EvidencePack Build(
@@ -60,7 +60,7 @@ public static class EvidenceBuilder
                 r.JobId,
                 r.JobName,
                 r.PrimaryDatabase,
-                r.Verification == VerificationResult.NotVerified && r.Status == RunStatus.Failed
+                r.Verification == VerificationResult.NotRun && r.Status == RunStatus.Failed
                     ? VerificationResult.Failed
                     : r.Verification,
                 (r.FinishedUtc ?? r.StartedUtc) - r.StartedUtc))
@@ -77,7 +77,7 @@ public static class EvidenceBuilder
             return new JobActivity(
                 job.Name,
                 mine.Count(r => r.Status == RunStatus.Succeeded),
-                mine.Count(r => r.Status == RunStatus.CompletedWithWarnings),
+                mine.Count(r => r.Status == RunStatus.Warning),
                 mine.Count(r => r.Status == RunStatus.Failed),
                 mine.Sum(r => r.SizeBytes),
                 mine.Count > 0 ? mine.Min(r => r.StartedUtc) : null,
@@ -101,7 +101,7 @@ public static class EvidenceBuilder
 
         // Runs that completed with warnings count as succeeded in the totals, although each job's
         // activity lists them separately.
-        var succeeded = backups.Count(r => r.Status is RunStatus.Succeeded or RunStatus.CompletedWithWarnings);
+        var succeeded = backups.Count(r => r.Status is RunStatus.Succeeded or RunStatus.Warning);
         var failed = backups.Count(r => r.Status == RunStatus.Failed);
         var bytes = backups.Sum(r => r.SizeBytes);
 
@@ -171,11 +171,11 @@ public static class EvidenceBuilder
                 var drill = drills.FirstOrDefault(d => d.JobId == job.Id && string.Equals(d.Database, database, StringComparison.OrdinalIgnoreCase));
                 // The first drill match is the newest one, because drills are sorted newest first.
                 var lastDrill = row?.LastDrillUtc ?? drill?.WhenUtc;
-                // A NotVerified result on the posture row is treated as no result, so the newest
+                // A NotRun result on the posture row is treated as no result, so the newest
                 // drill record can supply one instead.
-                var lastResult = row != null && row.LastDrillResult != VerificationResult.NotVerified
+                var lastResult = row != null && row.LastDrillResult != VerificationResult.NotRun
                     ? row.LastDrillResult
-                    : drill?.Result ?? VerificationResult.NotVerified;
+                    : drill?.Result ?? VerificationResult.NotRun;
 
                 result.Add(new DatabaseRecovery(
                     database,

@@ -5,7 +5,7 @@ using MiriTo.Contracts;
 
 namespace MiriTo.Core.Compliance
 {
-    /// <summary>One Job, summed over its <c>Success</c> / <c>Warning</c> / <c>Failed</c> run records.</summary>
+    /// <summary>One Job, summed over its <c>Succeeded</c> / <c>Warning</c> / <c>Failed</c> run records.</summary>
     public sealed record JobActivity(
         string JobName,
         int Succeeded,
@@ -52,12 +52,12 @@ namespace MiriTo.Core.Compliance
         long TotalBytes)
     {
         /// <summary>
-        /// Only drills whose result is exactly Success count here, and only exactly Failed counts
+        /// Only drills whose result is exactly Passed count here, and only exactly Failed counts
         /// below. Any other result lands in neither, so DrillsPassed + DrillsFailed can be less
         /// than Drills.Count. Both counts are recomputed over Drills on every read, and an empty
         /// list gives 0.
         /// </summary>
-        public int DrillsPassed => Drills.Count(d => d.Result == VerificationResult.Success);
+        public int DrillsPassed => Drills.Count(d => d.Result == VerificationResult.Passed);
         /// <summary>
         /// A failed drill does not by itself make the Pack unclean, because Clean reads only Gaps.
         /// </summary>

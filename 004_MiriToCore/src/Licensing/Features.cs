@@ -94,7 +94,7 @@ public sealed class FeatureGate
     public bool FleetView => IsDatacenter;
 
     /// <summary>
-    /// Server and above allow every destination kind. Solo allows only the four listed below.
+    /// Server and above allow every destination kind. Solo allows only the three listed below.
     /// </summary>
     public bool AllowsDestination(DestinationKind kind) =>
         IsServerOrBetter || SoloDestinations.Contains(kind);
@@ -103,8 +103,7 @@ public sealed class FeatureGate
     {
         DestinationKind.LocalFolder,
         DestinationKind.NetworkShare,
-        DestinationKind.EncryptedArchive,
-        DestinationKind.CloudSpool,
+        DestinationKind.OneDrive,
     };
 
     /// <summary>
@@ -112,11 +111,10 @@ public sealed class FeatureGate
     /// </summary>
     private static readonly HashSet<DbEngine> CoreEngines = new()
     {
-        DbEngine.FilesAndFolders,
+        DbEngine.Files,
         DbEngine.MySql,
         DbEngine.PostgreSql,
-        DbEngine.LiteDb,
-        DbEngine.Sqlite,
+        DbEngine.SqlServer,
     };
 
     /// <summary>
