@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace MiriTo.Contracts;
 
 /// <summary>The headline number for one database: how exposed it is right now.</summary>
@@ -29,6 +31,12 @@ public sealed class RecoveryPostureDto
     /// </summary>
     public VerificationResult LastDrillResult { get; set; }
     public DateTime? LastDrillUtc { get; set; }
+
+    /// <summary>Whether this database has a working backup at all.</summary>
+    [JsonIgnore] public bool HasBackup => LastGoodBackupUtc is not null;
+
+    /// <summary>No proven bound yet: either no working backup (so no exposure) or no timed restore.</summary>
+    [JsonIgnore] public bool IsUnmeasured => Exposure is null || MeasuredRestore is null;
 }
 
 /// <summary>One restore drill that was run, and how it went.</summary>

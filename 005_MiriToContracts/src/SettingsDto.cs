@@ -10,7 +10,8 @@ public sealed class SettingsDto
     public DateTime? ArchivePasswordSavedUtc { get; set; }
     /// <summary>Protected-string form. Never sent to the UI.</summary>
     public string? EncryptionPassword { get; set; }
-    public string TempFolder { get; set; } = @"C:\ProgramData\MiriTo\Temp";
+    /// <summary>Empty means the Temp folder under Paths.Root (MIRITO_HOME when set).</summary>
+    public string TempFolder { get; set; } = "";
     /// <summary>
     /// A plain count; it is separate from the per-job RetentionDto.
     /// </summary>

@@ -69,7 +69,7 @@ public static class FleetStatus
             var lastResult = jobRuns.Find(r => r.Status != RunStatus.Running);
 
             var jobPostures = postures.Where(p => p.JobId == job.Id).ToList();
-            var coverage = RecoveryPostureCalculator.Coverage(job, drills, nowUtc, days: 90);
+            var coverage = RecoveryPostureCalculator.Coverage(job, drills, nowUtc, windowDays: 90);
 
             // DatabaseCount is always filled in. Names are sent only when includeDatabaseNames is
             // set, and otherwise the list is empty rather than null.

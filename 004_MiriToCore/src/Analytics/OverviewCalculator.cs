@@ -159,10 +159,10 @@ public static class OverviewCalculator
             return new JobLine(
                 JobId: job.Id,
                 Name: job.Name,
-                EngineLabel: job.EngineLabel,
+                Engine: job.EngineLabel,
                 Server: job.Connection.Server,
-                DatabaseCount: job.Databases.Count,
-                DestinationCount: job.Destinations.Count,
+                Databases: job.Databases.Count,
+                Destinations: job.Destinations.Count,
                 LastRunUtc: job.LastRunUtc,
                 LastStatus: job.LastStatus,
                 NextRunUtc: job.NextRunUtc,

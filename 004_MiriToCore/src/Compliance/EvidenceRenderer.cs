@@ -355,9 +355,9 @@ public static class EvidenceRenderer
     /// </summary>
     private static string Label(ControlStatus status) => status switch
     {
-        ControlStatus.Met        => "met",
-        ControlStatus.Partial    => "partial",
-        ControlStatus.NotMet     => "not met",
+        ControlStatus.Pass       => "met",
+        ControlStatus.Warning    => "partial",
+        ControlStatus.Fail       => "not met",
         _                        => "n/a",
     };
 
@@ -378,9 +378,9 @@ public static class EvidenceRenderer
     /// </summary>
     private static string Slug(ControlStatus status) => status switch
     {
-        ControlStatus.Met        => "met",
-        ControlStatus.Partial    => "partial",
-        ControlStatus.NotMet     => "notmet",
+        ControlStatus.Pass       => "met",
+        ControlStatus.Warning    => "partial",
+        ControlStatus.Fail       => "notmet",
         _                        => "na",
     };
 

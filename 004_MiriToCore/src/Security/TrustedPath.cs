@@ -57,6 +57,9 @@ public static class TrustedPath
                 return what + " (" + path + ") does not exist.";
             }
 
+            // Off Windows there are no ACLs to read; the mode bits say the same thing.
+            if (!OperatingSystem.IsWindows()) return UnixProblem(what, dir);
+
             // The trusted set is built once and reused for the folder, its files and every parent.
             var trusted = TrustedSids();
             string broke = UntrustedWriter(dir.GetAccessControl(), trusted, Changes, true);
@@ -116,6 +119,8 @@ public static class TrustedPath
                 return what + " (" + path + ") does not exist.";
             }
 
+            if (!OperatingSystem.IsWindows()) return UnixProblem(what, info);
+
             string broke = UntrustedWriter(info.GetAccessControl(), TrustedSids(), Changes, false);
             return broke != null ? Refuse(what, info.FullName, broke) : "";
         }
@@ -132,6 +137,33 @@ public static class TrustedPath
         + "LocalSystem — so that account could run its own code with full control of this computer. Move it to a "
         + "folder only administrators can change (under Program Files, for example), or remove that permission, "
         + "and save again.";
+
+    /// <summary>
+    /// The same check from POSIX mode bits: the object (and, for a folder, the files in it) must not
+    /// be writable by its group or by others, and no folder above it may let them replace it (a
+    /// sticky folder such as /tmp lets each account remove only its own entries).
+    /// </summary>
+    private static string UnixProblem(string what, FileSystemInfo target)
+    {
+        const UnixFileMode OthersWrite = UnixFileMode.GroupWrite | UnixFileMode.OtherWrite;
+        const string Who = "an account other than the owner";
+        if ((target.UnixFileMode & OthersWrite) != 0)
+            return Refuse(what, target.FullName, Who);
+        if (target is DirectoryInfo dir)
+        {
+            foreach (FileInfo file in dir.EnumerateFiles().Take(5_000))
+                if ((file.UnixFileMode & OthersWrite) != 0)
+                    return Refuse(what, file.FullName, Who);
+        }
+        DirectoryInfo? up = target is DirectoryInfo d ? d.Parent : ((FileInfo)target).Directory;
+        for (; up != null; up = up.Parent)
+        {
+            var mode = up.UnixFileMode;
+            if ((mode & OthersWrite) != 0 && (mode & UnixFileMode.StickyBit) == 0)
+                return Refuse(what, up.FullName, Who);
+        }
+        return "";
+    }
 
     /// <summary>Which untrusted account can change this object, or null if none can.</summary>
     internal static string UntrustedWriter(FileSystemSecurity security, IReadOnlySet<SecurityIdentifier> trusted,

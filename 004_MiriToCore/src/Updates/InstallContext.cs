@@ -48,12 +48,12 @@ public static class InstallContext
             return UpdateEligibility.DevelopmentBuild;
         // An unwritable folder still permits an installer launch, which prompts for elevation.
         if (!CanWriteTo(folder)) return UpdateEligibility.NotWritable;
-        return UpdateEligibility.Eligible;
+        return UpdateEligibility.WritablePackage;
     }
 
     /// <summary>True when a new package may be launched now.</summary>
     public static bool CanRunInstaller(UpdateEligibility eligibility) =>
-        eligibility is UpdateEligibility.Eligible or UpdateEligibility.NotWritable;
+        eligibility is UpdateEligibility.WritablePackage or UpdateEligibility.NotWritable;
 
     /// <summary>True when an installer's uninstaller (unins???.exe) sits in the install folder.</summary>
     public static bool InstallerManaged

@@ -20,8 +20,9 @@ public static class Paths
         // An unset, empty or whitespace-only value falls through to the default folder.
         if (!string.IsNullOrWhiteSpace(home))
             return home;
-        // Packaged installs go per-user because they may not write machine-wide state.
-        return Path.Combine(Environment.GetFolderPath(PackageContext.IsPackaged
+        // Packaged installs go per-user because they may not write machine-wide state; so does
+        // any install off Windows, where the machine-wide folder (/usr/share) is not for app data.
+        return Path.Combine(Environment.GetFolderPath(PackageContext.IsPackaged || !OperatingSystem.IsWindows()
             ? Environment.SpecialFolder.LocalApplicationData
             : Environment.SpecialFolder.CommonApplicationData), "MiriTo");
     }
@@ -33,6 +34,25 @@ public static class Paths
     public static string TempFolder => Path.Combine(Root, "Temp");
 
     public static string RunLogFolder => Path.Combine(Root, "RunLogs");
+
+    // The characters Windows refuses in a file name, used on every OS so that a name made here is
+    // the same name on any machine (Linux itself refuses only '/' and NUL).
+    private static readonly char[] Invalid =
+        Enumerable.Range(0, 32).Select(c => (char)c).Concat("<>:\"/\\|?*").ToArray();
+
+    /// <summary>
+    /// A name safe to use as one file or folder name on any OS: every character Windows refuses
+    /// becomes '_', so a value holding a slash cannot add a path segment. A name that would be
+    /// empty, "." or ".." (which would walk out of the folder) becomes "_".
+    /// </summary>
+    public static string SafeFileName(string name)
+    {
+        var chars = (name ?? "").ToCharArray();
+        for (int i = 0; i < chars.Length; i++)
+            if (Array.IndexOf(Invalid, chars[i]) >= 0) chars[i] = '_';
+        var safe = new string(chars);
+        return safe.All(c => c == '.') ? "_" : safe;
+    }
 
     /// <summary>
     /// CreateDirectory does nothing for existing folders, so this can be called repeatedly.

@@ -314,8 +314,9 @@ public static class ProcessRunner
     /// <summary>The tool's full path: from the bin folder when it holds it, otherwise the first match on PATH.</summary>
     public static string ResolveTool(string? binFolder, string toolName)
     {
-        // "tool" becomes "tool.exe"; a name already ending in .exe, in any case, is kept as is.
-        var exe = toolName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? toolName : toolName + ".exe";
+        // On Windows "tool" becomes "tool.exe"; a name already ending in .exe, in any case, is kept
+        // as is. Elsewhere tools carry no extension.
+        var exe = !OperatingSystem.IsWindows() || toolName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? toolName : toolName + ".exe";
         // The bin folder wins over PATH, even when PATH holds another copy.
         if (!string.IsNullOrWhiteSpace(binFolder))
         {

@@ -25,6 +25,8 @@ public static class StartupEntry
     {
         // Packaged builds always report enabled, whatever the Run key holds.
         if (ManagedByPackage) return true;
+        // The Run key is a Windows registry entry; elsewhere there is no such entry to read.
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(RunKey);
@@ -43,6 +45,8 @@ public static class StartupEntry
             AppLog.Debug("Packaged build: start-up is governed by the MSIX StartupTask.");
             return true;
         }
+        // Off Windows there is no Run key to write, which is not worth a warning on every save.
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             using RegistryKey? key = Registry.CurrentUser.CreateSubKey(RunKey, writable: true);

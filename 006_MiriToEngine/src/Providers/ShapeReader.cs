@@ -59,8 +59,8 @@ public static class ShapeReader
         await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
-            // SQL Server tables are always recorded as non-InnoDB.
-            tables.Add(new TableShape(reader.GetString(0), reader.GetInt64(1), InnoDb: false));
+            // SQL Server row counts are exact, unlike the estimates InnoDB reports.
+            tables.Add(new TableShape(reader.GetString(0), reader.GetInt64(1), Approximate: false));
         }
 
         return new DatabaseShape(database, DateTime.UtcNow, 0, 0, tables);
