@@ -42,7 +42,14 @@ public sealed class AzureBlobDestination : IBackupDestination, IAsyncDisposable,
     public async Task ConnectAsync(CancellationToken ct)
     {
         BuildClient();
-        await _container!.CreateIfNotExistsAsync(cancellationToken: ct).ConfigureAwait(false);
+        try
+        {
+            await _container!.CreateIfNotExistsAsync(cancellationToken: ct).ConfigureAwait(false);
+        }
+        catch (RequestFailedException e) when (e.Status == 403)
+        {
+            // A container SAS may not create containers; the container it names is there already.
+        }
     }
 
     internal BlobContainerClient BuildClient()
@@ -61,7 +68,8 @@ public sealed class AzureBlobDestination : IBackupDestination, IAsyncDisposable,
         // Connection strings are checked first, because they can also contain ':' and '=' and
         // would otherwise match the later forms.
         if (credential.Contains("AccountKey=", StringComparison.OrdinalIgnoreCase) ||
-            credential.StartsWith("DefaultEndpointsProtocol", StringComparison.OrdinalIgnoreCase))
+            credential.StartsWith("DefaultEndpointsProtocol", StringComparison.OrdinalIgnoreCase) ||
+            credential.StartsWith("UseDevelopmentStorage=", StringComparison.OrdinalIgnoreCase))
         {
             _container = new BlobServiceClient(credential).GetBlobContainerClient(container);
             return _container;

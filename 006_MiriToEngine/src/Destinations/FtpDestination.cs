@@ -59,9 +59,10 @@ public sealed class FtpDestination : IBackupDestination, IAsyncDisposable, IList
     }
 
     var sftp = uri.Scheme.Equals("sftp", StringComparison.OrdinalIgnoreCase);
+    var ftps = uri.Scheme.Equals("ftps", StringComparison.OrdinalIgnoreCase);
     // These default ports must match the ones ConnectAsync uses, or a stored identity would be
     // filed under an endpoint that is never checked.
-    return KnownHosts.Endpoint(uri.Host, uri.IsDefaultPort ? (sftp ? 22 : 21) : uri.Port);
+    return KnownHosts.Endpoint(uri.Host, uri.IsDefaultPort ? (sftp ? 22 : ftps ? 990 : 21) : uri.Port);
   }
 
   private static string Normalise(string target)
@@ -86,7 +87,7 @@ public sealed class FtpDestination : IBackupDestination, IAsyncDisposable, IList
     }
 
     var credentials = SplitCredentials();
-    var hosts = new KnownHosts();
+    var hosts = KnownHosts.Current;
 
     if (IsSftp)
     {
@@ -113,26 +114,69 @@ public sealed class FtpDestination : IBackupDestination, IAsyncDisposable, IList
 
       // SSH.NET's Connect blocks, so it runs on the thread pool; the token only prevents it from
       // starting.
-      await Task.Run(() => _sftp!.Connect(), ct).ConfigureAwait(false);
+      try
+      {
+        await Task.Run(() => _sftp!.Connect(), ct).ConfigureAwait(false);
+      }
+      catch (Exception ex) when (_decision is { Accepted: false } refused)
+      {
+        throw new ServerIdentityChangedException(refused.Problem!, ex);
+      }
+
+      // Trust on first use: the key accepted the first time is what later connections must present.
+      if (_decision?.PinToRecord is { } hostKey)
+      {
+        await hosts.RememberHostKeyAsync(endpoint, hostKey, ct).ConfigureAwait(false);
+      }
+
       return;
     }
 
     {
-      var port = _uri.IsDefaultPort ? 21 : _uri.Port;
       var implicitTls = _uri.Scheme.Equals("ftps", StringComparison.OrdinalIgnoreCase);
+      var port = _uri.IsDefaultPort ? (implicitTls ? 990 : 21) : _uri.Port;
       var endpoint = KnownHosts.Endpoint(_uri.Host, port);
+      // Plain ftp:// takes TLS when the server offers it; once TLS has been seen at an endpoint,
+      // it is required there from then on.
+      var requireTls = hosts.RequiresTls(endpoint);
 
       // FluentFTP validates the control connection's certificate before it returns, so the remote
       // certificate has to be checked inside the callback - trusting it once the client is
       // assigned is checking it afterwards, when the data has already flowed to an untested host.
       _ftp = new AsyncFtpClient(_uri.Host, credentials.User, credentials.Password, port);
-      _ftp.Config.EncryptionMode = implicitTls ? FtpEncryptionMode.Implicit : FtpEncryptionMode.Explicit;
+      _ftp.Config.EncryptionMode = implicitTls ? FtpEncryptionMode.Implicit
+        : requireTls ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
       // With this off, the ValidateCertificate handler below is what accepts or rejects each
       // certificate.
       _ftp.Config.ValidateAnyCertificate = false;
       _ftp.ValidateCertificate += (_, e) => ValidateCertificate(hosts, endpoint, e);
 
-      await _ftp.Connect(ct).ConfigureAwait(false);
+      try
+      {
+        await _ftp.Connect(ct).ConfigureAwait(false);
+      }
+      catch (Exception ex) when (_decision is { Accepted: false } refused)
+      {
+        throw new ServerIdentityChangedException(refused.Problem!, ex);
+      }
+      catch (FluentFTP.Exceptions.FtpSecurityNotAvailableException ex) when (requireTls && !implicitTls)
+      {
+        throw new ServerIdentityChangedException(KnownHosts.DowngradeMessage(endpoint), ex);
+      }
+
+      if (_ftp.IsEncrypted)
+      {
+        ConnectionWarning = null;
+        if (_decision?.PinToRecord is { } pin)
+        {
+          await hosts.RememberCertificateAsync(endpoint, pin, ct).ConfigureAwait(false);
+        }
+
+        if (!requireTls)
+        {
+          await hosts.RememberTlsAsync(endpoint, ct).ConfigureAwait(false);
+        }
+      }
     }
   }
 

@@ -290,9 +290,9 @@ public sealed class GoogleDriveDestination : CloudRestDestination
         return total;
     }
 
-    /// <summary>Serialises a value for a header without HTML escaping.</summary>
+    /// <summary>Serialises a value for a header, every non-ASCII character escaped as \uXXXX.</summary>
     internal static string JsonHeader(object value) => JsonSerializer.Serialize(value,
-        new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+        new JsonSerializerOptions { Encoder = JavaScriptEncoder.Default });
 
     /// <summary>Builds a JSON request body.</summary>
     internal static StringContent JsonBody(object value) =>
