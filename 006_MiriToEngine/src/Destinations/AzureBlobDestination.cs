@@ -171,7 +171,7 @@ public sealed class AzureBlobDestination : IBackupDestination, IAsyncDisposable,
                 await blob.SetImmutabilityPolicyAsync(new BlobImmutabilityPolicy
                 {
                     ExpiresOn = retainUntil,
-                    PolicyMode = options.Immutability == ImmutabilityMode.Locked
+                    PolicyMode = options.Immutability == ImmutabilityMode.Compliance
                         ? BlobImmutabilityPolicyMode.Locked
                         : BlobImmutabilityPolicyMode.Unlocked,
                 }, cancellationToken: ct).ConfigureAwait(false);

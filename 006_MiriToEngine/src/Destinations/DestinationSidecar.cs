@@ -149,7 +149,7 @@ public static class DestinationSidecar
         {
             await File.WriteAllTextAsync(temp, content, ct).ConfigureAwait(false);
             await destination.UploadAsync(temp, remoteRelativePath, new UploadOptions { Immutability = ImmutabilityMode.None, Log = log }, ct).ConfigureAwait(false);
-            log(LogLevel.Debug, $"Wrote {remoteRelativePath} to {destination.Describe()}.");
+            log(LogLevel.Trace, $"Wrote {remoteRelativePath} to {destination.Describe()}.");
             return true;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }

@@ -62,7 +62,7 @@ public static class FileMirror
     private const int LoggedProblems = 25;
 
     public static bool Supports(DestinationKind kind) =>
-        kind is DestinationKind.DiskFolder or DestinationKind.Usb;
+        kind is DestinationKind.LocalFolder or DestinationKind.NetworkShare;
 
     /// <summary>Where one destination's mirror of a file set is kept: its own folder under the target, named for the set.</summary>
     public static string RootFor(string target, FileSetDto set) =>
@@ -129,10 +129,10 @@ public static class FileMirror
         var result = new Result();
         using var shares = FileSetScanner.ConnectShares(set, sharePassword, log);
 
-        log(LogLevel.Information, $"Scanning {set.Sources.Count} source{(set.Sources.Count == 1 ? "" : "s")}");
+        log(LogLevel.Info, $"Scanning {set.Sources.Count} source{(set.Sources.Count == 1 ? "" : "s")}");
         var scan = FileSetScanner.Scan(set, new FileSelection(set.Excludes, excludedRoots), ct);
         result.Files = scan.Files.Count;
-        log(LogLevel.Information,
+        log(LogLevel.Info,
             $"Found {scan.Files.Count:N0} files in {scan.Folders:N0} folders — {ByteSize.Format(scan.Bytes)}"
             + (scan.Skipped.Count > 0 ? $"; {scan.Skipped.Count:N0} items skipped" : ""));
 
@@ -200,10 +200,10 @@ public static class FileMirror
             result.Changes.AddRange(FileSetChanges.Compare(baseline!, current));
             // Only alarm-level changes hold a run; lesser changes are reported in Changes and
             // mirrored as usual.
-            result.Held = result.Changes.Any(c => c.Level == ChangeLevel.Alarm);
+            result.Held = result.Changes.Any(c => c.Level == ChangeLevel.Critical);
         }
         if (accepted)
-            log(LogLevel.Information, "The change found by the last run was accepted, so this run mirrors it.");
+            log(LogLevel.Info, "The change found by the last run was accepted, so this run mirrors it.");
         if (result.Held)
             log(LogLevel.Error,
                 "This run is held: new files are copied, but nothing on the mirror is overwritten or "
@@ -223,7 +223,7 @@ public static class FileMirror
                 // reports 5 to 50 and the second 50 to 95.
                 var from = 5 + 90 * i / targets.Count;
                 var to = 5 + 90 * (i + 1) / targets.Count;
-                log(LogLevel.Information, "Mirroring to " + label + " — "
+                log(LogLevel.Info, "Mirroring to " + label + " — "
                     + RootFor(target, set));
                 // MirrorOneAsync reports 0 to 90, which this scales into the target's share. With
                 // from 50, to 95 and p 40, the result is 50 + 45 * 40 / 100 = 68.
@@ -428,7 +428,7 @@ public static class FileMirror
         // system resources" is the kind of line worth seeing without opening the job.
         foreach (var problem in result.Problems.Skip(problemsBefore).Take(LoggedProblems))
             log(LogLevel.Warning, problem);
-        log(LogLevel.Information,
+        log(LogLevel.Info,
             $"{copied:N0} copied, {unchanged:N0} unchanged, {removed:N0} removed"
             + (keep && (removed > 0 || result.Recycled > 0)
                 ? $" (replaced and removed files kept in {RecycleFolder}\\{stamp} for {set.MirrorKeepDays} days)"
@@ -492,7 +492,7 @@ public static class FileMirror
                 Directory.CreateDirectory(Path.GetDirectoryName(@new)!);
                 if (source.IsFile) File.Move(old, @new);
                 else Directory.Move(old, @new);
-                log(LogLevel.Information,
+                log(LogLevel.Info,
                     $"Moved {old} to {@new}: from 4.12.2 a source's folder is named after the source alone, "
                     + $"without the drive and the folders above it.");
                 // The folders above the old name are tidied only as far as the mirror root.
@@ -760,7 +760,7 @@ public static class FileMirror
                 // file.
                 foreach (var file in RealFiles(folder)) ClearReadOnly(file);
                 folder.Delete(recursive: true);
-                log(LogLevel.Debug, $"Recycle folder {folder.Name} removed (older than {keepDays} days).");
+                log(LogLevel.Trace, $"Recycle folder {folder.Name} removed (older than {keepDays} days).");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

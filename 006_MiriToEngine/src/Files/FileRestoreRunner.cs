@@ -161,7 +161,7 @@ public sealed class FileRestoreRunner(
                 if (destination == null)
                 {
                     failed++;
-                    progress.Log(LogLevel.Warn, $"{file.Entry}: not restored — {problem ?? "it has nowhere safe to go"}.");
+                    progress.Log(LogLevel.Warning, $"{file.Entry}: not restored — {problem ?? "it has nowhere safe to go"}.");
                     continue;
                 }
 
@@ -172,7 +172,7 @@ public sealed class FileRestoreRunner(
                 if (link == null || map == null || !map.TryGetValue(file.Entry, out var entry))
                 {
                     failed++;
-                    progress.Log(LogLevel.Warn, $"{file.Entry}: not restored — it is not in the backup it is listed in.");
+                    progress.Log(LogLevel.Warning, $"{file.Entry}: not restored — it is not in the backup it is listed in.");
                     continue;
                 }
 
@@ -191,7 +191,7 @@ public sealed class FileRestoreRunner(
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
                 {
                     failed++;
-                    progress.Log(LogLevel.Warn, $"{destination}: not restored — {ex.Message.Trim()}");
+                    progress.Log(LogLevel.Warning, $"{destination}: not restored — {ex.Message.Trim()}");
                 }
 
                 // Kept and failed files count too, so the bar reaches 95% and Bytes covers
@@ -216,14 +216,14 @@ public sealed class FileRestoreRunner(
                     if (link != null)
                     {
                         failed++;
-                        progress.Log(LogLevel.Warn, $"{destination}: not restored — {link}.");
+                        progress.Log(LogLevel.Warning, $"{destination}: not restored — {link}.");
                         continue;
                     }
                     try { Directory.CreateDirectory(destination); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
                         failed++;
-                        progress.Log(LogLevel.Warn, $"{destination}: not restored — {ex.Message.Trim()}");
+                        progress.Log(LogLevel.Warning, $"{destination}: not restored — {ex.Message.Trim()}");
                     }
                 }
 
@@ -236,7 +236,7 @@ public sealed class FileRestoreRunner(
                 var applier = ApplyPermissions(manifest!, written, request, target, configuredSources, ct);
                 var summary = applier.Summary();
                 if (summary != null)
-                    progress.Log(applier.Failed > 0 ? LogLevel.Warn : LogLevel.Info, summary);
+                    progress.Log(applier.Failed > 0 ? LogLevel.Warning : LogLevel.Info, summary);
             }
             else if (request.RestorePermissions && drillFolder == null)
                 progress.Log(LogLevel.Info,
@@ -250,8 +250,8 @@ public sealed class FileRestoreRunner(
             if (finishRun)
             {
                 progress.SetPercent(100);
-                progress.Complete(failed > 0 ? RunStatus.CompletedWithWarnings : RunStatus.Succeeded);
-                progress.Log(failed > 0 ? LogLevel.Warn : LogLevel.Success, message);
+                progress.Complete(failed > 0 ? RunStatus.Warning : RunStatus.Succeeded);
+                progress.Log(failed > 0 ? LogLevel.Warning : LogLevel.Success, message);
             }
             else
                 progress.Log(LogLevel.Info, message);
@@ -265,7 +265,7 @@ public sealed class FileRestoreRunner(
                 progress.Complete(RunStatus.Cancelled);
                 // Partial files are removed by RestoreOneAsync, so cancelling leaves only whole
                 // files behind.
-                progress.Log(LogLevel.Warn, "Restore cancelled. Files already restored stay; none is left half-written.");
+                progress.Log(LogLevel.Warning, "Restore cancelled. Files already restored stay; none is left half-written.");
             }
             throw;
         }
@@ -273,7 +273,7 @@ public sealed class FileRestoreRunner(
         {
             if (finishRun)
             {
-                progress.Complete(RunStatus.Error);
+                progress.Complete(RunStatus.Failed);
                 progress.Log(LogLevel.Error, $"FAILED: {ex.Message}");
             }
             throw;
@@ -751,9 +751,9 @@ public sealed class FileRestoreRunner(
                 // If the existing file is older, this guard fails and the switch falls to default,
                 // so the backup's copy overwrites it. An existing file with the same or a newer
                 // time is kept.
-                case FileConflictMode.Newer when File.GetLastWriteTimeUtc(destination) >= file.ModifiedUtc:
+                case FileConflictMode.OverwriteIfOlder when File.GetLastWriteTimeUtc(destination) >= file.ModifiedUtc:
                     return null;
-                case FileConflictMode.Rename:
+                case FileConflictMode.KeepBoth:
                     finalPath = FreeName(destination);
                     // The free name is checked again, since it is a different path from the one
                     // checked above.

@@ -196,7 +196,7 @@ public static class FileSetChanges
         if (alerts.Count == 0 && gone >= previous.Files.Count / 4 && gone >= MinimumFiles)
         {
             alerts.Add(new ShapeChange(
-                ChangeLevel.Notice,
+                ChangeLevel.Warning,
                 $"{gone:N0} files were deleted since the previous backup",
                 "A quarter or more of the set is gone. If that was intended, nothing needs doing."));
         }

@@ -61,7 +61,7 @@ public sealed class EmailNotifier
         if (!email.Enabled || string.IsNullOrWhiteSpace(email.Recipients)) return false;
         // Cancelled counts as a failure, so it follows the failure toggle.
         var failed = status is RunStatus.Failed or RunStatus.Cancelled;
-        var warned = status == RunStatus.SuccessWithWarnings;
+        var warned = status == RunStatus.Warning;
         if (failed) return email.OnFailure;
         // A run with warnings is sent if either toggle is on.
         if (warned) return email.OnFailure || email.OnSuccess;

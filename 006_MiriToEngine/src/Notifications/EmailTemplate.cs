@@ -108,7 +108,7 @@ public static class EmailTemplate
         }
         // A data change outranks the run's own result: the backup can have
         // succeeded, be perfectly valid, and still be the email that matters most.
-        if (run.Findings.Any(f => f.Level == FindingLevel.Attention))
+        if (run.Findings.Any(f => f.Level == FindingLevel.Critical))
         {
             return $"[MiriTo] {job.Name} — the data changed dramatically on {Environment.MachineName}";
         }
@@ -117,7 +117,7 @@ public static class EmailTemplate
         return run.Status switch
         {
             RunStatus.Succeeded => $"[MiriTo] {job.Name} — backup succeeded on {Environment.MachineName}",
-            RunStatus.SucceededWithWarnings => $"[MiriTo] {job.Name} — backup completed with warnings on {Environment.MachineName}",
+            RunStatus.Warning => $"[MiriTo] {job.Name} — backup completed with warnings on {Environment.MachineName}",
             RunStatus.Cancelled => $"[MiriTo] {job.Name} — backup cancelled on {Environment.MachineName}",
             _ => $"[MiriTo] {job.Name} — BACKUP FAILED on {Environment.MachineName}"
         };
@@ -138,7 +138,7 @@ public static class EmailTemplate
         var failed = run.Databases.Count - succeeded;
 
         // The partial headline is chosen only in the default arm of the non-drill switch. A run
-        // whose overall status is Succeeded or SucceededWithWarnings keeps its own headline even
+        // whose overall status is Succeeded or Warning keeps its own headline even
         // if a database inside it failed. For example, a Failed run with 1 of 4 failed reads "1 of
         // 4 databases were not backed up" and "The other 3 were backed up".
         var (accent, soft, headline, lede) = run.IsDrill
@@ -155,7 +155,7 @@ public static class EmailTemplate
             {
                 RunStatus.Succeeded => (GoodInk, GoodSoft, "Backup succeeded",
                     "The backup completed and every destination was written."),
-                RunStatus.SucceededWithWarnings => (WarnInk, WarnSoft, "Completed with warnings",
+                RunStatus.Warning => (WarnInk, WarnSoft, "Completed with warnings",
                     "The backup finished, but something needs your attention below."),
                 RunStatus.Cancelled => (WarnInk, WarnSoft, "Backup cancelled",
                     "The run was stopped before it finished, so no new archive was produced."),
@@ -230,7 +230,7 @@ public static class EmailTemplate
         // One red finding turns the whole panel red. They are about the same
         // event, and a yellow border under a yellow icon would make the worst
         // finding look less serious than the others.
-        var attention = findings.Any(f => f.Level == FindingLevel.Attention);
+        var attention = findings.Any(f => f.Level == FindingLevel.Critical);
         var accent = attention ? BadInk : WarnInk;
         var soft = attention ? BadSoft : WarnSoft;
 

@@ -145,7 +145,7 @@ public sealed class SmtpMailClient
         // Never downgrade silently: StartTls raises if the server does not offer TLS rather
         // than continuing in cleartext with a password attached.
         SmtpSecurity.StartTls => SecureSocketOptions.StartTls,
-        SmtpSecurity.ImplicitTls => SecureSocketOptions.SslOnConnect,
+        SmtpSecurity.SslOnConnect => SecureSocketOptions.SslOnConnect,
 
         _ => settings.SmtpPort == 465 ? SecureSocketOptions.SslOnConnect
            : IsLoopback(settings.SmtpHost) ? SecureSocketOptions.StartTlsWhenAvailable

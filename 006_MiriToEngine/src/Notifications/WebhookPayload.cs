@@ -23,7 +23,7 @@ public static class WebhookPayload
         string outcome = run.Status switch
         {
             RunStatus.Succeeded => "succeeded",
-            RunStatus.SucceededWithWarnings => "finished with warnings",
+            RunStatus.Warning => "finished with warnings",
             RunStatus.Failed => "FAILED",
             RunStatus.Cancelled => "was cancelled",
             _ => "is still running",
@@ -78,7 +78,7 @@ public static class WebhookPayload
     /// included as well as errors.
     /// </summary>
     public static IReadOnlyList<string> Problems(RunDto run, int limit = 5)
-        => run.Log.Where(l => l.Level is LogLevel.Warn or LogLevel.Error)
+        => run.Log.Where(l => l.Level is LogLevel.Warning or LogLevel.Error)
                   .TakeLast(limit)
                   .Select(l => l.Text)
                   .ToList();
@@ -88,8 +88,8 @@ public static class WebhookPayload
     /// </summary>
     public static string Build(WebhookFormat format, JobDto job, RunDto run) => format switch
     {
-        WebhookFormat.SlackBlocks => Slack(job, run),
-        WebhookFormat.TeamsMessageCard => Teams(job, run),
+        WebhookFormat.Slack => Slack(job, run),
+        WebhookFormat.Teams => Teams(job, run),
         _ => Json(job, run),
     };
 
@@ -198,7 +198,7 @@ public static class WebhookPayload
     private static string Emoji(RunStatus status) => status switch
     {
         RunStatus.Succeeded => ":white_check_mark:",
-        RunStatus.SucceededWithWarnings => ":warning:",
+        RunStatus.Warning => ":warning:",
         RunStatus.Cancelled => ":black_square_for_stop:",
         _ => ":rotating_light:",
     };
@@ -206,7 +206,7 @@ public static class WebhookPayload
     private static string Colour(RunStatus status) => status switch
     {
         RunStatus.Succeeded => "Good",
-        RunStatus.SucceededWithWarnings => "Warning",
+        RunStatus.Warning => "Warning",
         RunStatus.Cancelled => "Default",
         _ => "Attention",
     };

@@ -56,7 +56,7 @@ public sealed partial class BackupRunner(
             fileBase = await FileBaseForAsync(job, database, ct).ConfigureAwait(false);
             if (fileBase is null)
             {
-                progress.Log(LogLevel.Warn, database + ": there is no full backup this machine holds a file list for, so this run takes a full backup instead.");
+                progress.Log(LogLevel.Warning, database + ": there is no full backup this machine holds a file list for, so this run takes a full backup instead.");
                 kind = BackupKind.Full;
             }
         }
@@ -111,7 +111,7 @@ public sealed partial class BackupRunner(
                         var problems = await output.WriteEntries(writer, progress.Slice(Math.Max(1L, rawBytes), sliceStart, archiveStart + 2), ct).ConfigureAwait(false);
                         foreach (var problem in problems)
                         {
-                            progress.Log(LogLevel.Warn, database + ": " + problem);
+                            progress.Log(LogLevel.Warning, database + ": " + problem);
                             warned = true;
                         }
                     }
@@ -135,7 +135,7 @@ public sealed partial class BackupRunner(
 
                 // Server-level objects are captured only for SQL Server engines. A capture that
                 // fails or finds nothing adds no entry and does not fail the backup.
-                if (job.BackupServerObjects && job.Connection.Engine is DbEngine.MsSql or DbEngine.AzureSql)
+                if (job.BackupServerObjects && job.Connection.Engine is DbEngine.SqlServer or DbEngine.AzureSql)
                 {
                     var script = await CaptureServerObjectsAsync(job, connectionPassword, progress, ct).ConfigureAwait(false);
                     if (script is not null)
@@ -157,7 +157,7 @@ public sealed partial class BackupRunner(
             progress.Log(LogLevel.Info,
                 $"Archive built: {archiveName} — {ByteSize.Format(archiveBytes)} " +
                 $"(from {ByteSize.Format(rawBytes)}, {ratio:0}% of original{(settings.EncryptArchives ? ", AES-256 encrypted" : "")})");
-            progress.Log(LogLevel.Debug, "Staged at " + archivePath);
+            progress.Log(LogLevel.Trace, "Staged at " + archivePath);
 
             if (job.VerifyAfterBackup)
             {
@@ -244,7 +244,7 @@ public sealed partial class BackupRunner(
                         $"Backup stored: {client.Describe().TrimEnd('/')}/{upload.RemotePath} " +
                         $"({ByteSize.Format(upload.Bytes)})" +
                         (upload.ImmutableUntilUtc is { } until ? $", immutable until {until.ToLocalTime():g}" : ""));
-                    progress.Log(LogLevel.Debug, "SHA-256 " + sha256);
+                    progress.Log(LogLevel.Trace, "SHA-256 " + sha256);
                     storedOn++;
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
@@ -264,7 +264,7 @@ public sealed partial class BackupRunner(
                     $"{database} was backed up and verified, but the archive could not be stored on any " +
                     $"of the {destinations.Count} destination{(destinations.Count == 1 ? "" : "s")} listed above. Nothing was kept.");
             if (storedOn < destinations.Count)
-                progress.Log(LogLevel.Warn,
+                progress.Log(LogLevel.Warning,
                     $"{database}: stored on {storedOn} of {destinations.Count} destinations. The copies that did succeed are complete and restorable.");
 
             // The file list is kept only after at least one copy was stored. A later differential
@@ -326,7 +326,7 @@ public sealed partial class BackupRunner(
                     "The previous backup is being held back from retention until you release it.",
                     "Nothing on the mirror was overwritten or removed; new files were still copied.")
                 : change.Detail;
-            progress.Log(critical ? LogLevel.Error : LogLevel.Warn, $"{job.Files.Name}: {change.Headline}. {detail}");
+            progress.Log(critical ? LogLevel.Error : LogLevel.Warning, $"{job.Files.Name}: {change.Headline}. {detail}");
             progress.Run.Findings.Add(new RunFindingDto
             {
                 DatabaseName = job.Files.Name,
@@ -339,7 +339,7 @@ public sealed partial class BackupRunner(
         if (result.Changes.Count > 0)
             await _shapes.SaveFindingsAsync(progress.Run.Id, job.Id, job.Files.Name, result.Changes, ct).ConfigureAwait(false);
         if (result.Held)
-            progress.Log(LogLevel.Warn, $"{result.HeldBack:N0} overwrites and removals were held back.");
+            progress.Log(LogLevel.Warning, $"{result.HeldBack:N0} overwrites and removals were held back.");
 
         progress.Log(LogLevel.Info, result.CopiedBytes > 0 ? ByteSize.Format(result.CopiedBytes) + " copied" : "Nothing copied");
         // A mirror counts as stored on every supported target. The reported byte count is what was
@@ -388,13 +388,13 @@ public sealed partial class BackupRunner(
             var changes = FileSetChanges.Compare(previous, current);
             if (changes.Count == 0)
             {
-                progress.Log(LogLevel.Debug, $"{database}: consistent with the previous backup ({current.Files.Count:N0} files).");
+                progress.Log(LogLevel.Trace, $"{database}: consistent with the previous backup ({current.Files.Count:N0} files).");
                 return false;
             }
 
             foreach (var change in changes)
             {
-                progress.Log(change.Level == ChangeLevel.Critical ? LogLevel.Error : LogLevel.Warn, $"{database}: {change.Headline}. {change.Detail}");
+                progress.Log(change.Level == ChangeLevel.Critical ? LogLevel.Error : LogLevel.Warning, $"{database}: {change.Headline}. {change.Detail}");
                 progress.Run.Findings.Add(new RunFindingDto
                 {
                     DatabaseName = database,
@@ -415,7 +415,7 @@ public sealed partial class BackupRunner(
         }
         catch (Exception ex)
         {
-            progress.Log(LogLevel.Warn, database + ": the file-change check could not run — " + Describe(ex) + ". The backup itself is unaffected.");
+            progress.Log(LogLevel.Warning, database + ": the file-change check could not run — " + Describe(ex) + ". The backup itself is unaffected.");
             return false;
         }
     }
@@ -432,7 +432,7 @@ public sealed partial class BackupRunner(
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            progress.Log(LogLevel.Warn,
+            progress.Log(LogLevel.Warning,
                 database + ": the file list could not be kept on this machine (" + ex.Message + "). The backup is complete; the next differential will be a full backup instead.");
         }
     }
@@ -467,7 +467,7 @@ public sealed partial class BackupRunner(
 
             if (changes.Count == 0)
             {
-                progress.Log(LogLevel.Debug, previous is null
+                progress.Log(LogLevel.Trace, previous is null
                     ? $"{database}: first recorded shape — {current.Tables.Count} tables, {current.TotalRows:N0} rows. Nothing to compare against yet."
                     : $"{database}: {current.Tables.Count} tables, {current.TotalRows:N0} rows — consistent with the previous backup.");
                 return false;
@@ -475,7 +475,7 @@ public sealed partial class BackupRunner(
 
             foreach (var change in changes)
             {
-                progress.Log(change.Level == ChangeLevel.Critical ? LogLevel.Error : LogLevel.Warn, $"{database}: {change.Headline}. {change.Detail}");
+                progress.Log(change.Level == ChangeLevel.Critical ? LogLevel.Error : LogLevel.Warning, $"{database}: {change.Headline}. {change.Detail}");
                 progress.Run.Findings.Add(new RunFindingDto
                 {
                     DatabaseName = database,
@@ -496,7 +496,7 @@ public sealed partial class BackupRunner(
         }
         catch (Exception ex)
         {
-            progress.Log(LogLevel.Warn, database + ": the data-change check could not run — " + Describe(ex) + ". The backup itself is unaffected.");
+            progress.Log(LogLevel.Warning, database + ": the data-change check could not run — " + Describe(ex) + ". The backup itself is unaffected.");
             return false;
         }
     }
@@ -518,7 +518,7 @@ public sealed partial class BackupRunner(
 
         if (previous.Count == 0)
         {
-            progress.Log(LogLevel.Warn,
+            progress.Log(LogLevel.Warning,
                 database + ": there is no earlier backup to hold back — this is the only copy, and it is a copy of the data as it is now.");
             return;
         }
@@ -544,7 +544,7 @@ public sealed partial class BackupRunner(
             // not as inconclusive.
             using var reader = ZipArchiveReader.OpenFile(archivePath);
             await reader.VerifyAsync(archivePassword, ct).ConfigureAwait(false);
-            progress.Log(LogLevel.Debug, "Archive re-read successfully; all entry checksums match.");
+            progress.Log(LogLevel.Trace, "Archive re-read successfully; all entry checksums match.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -558,12 +558,12 @@ public sealed partial class BackupRunner(
             var (result, detail) = output.VerifyArchive is not null
                 ? await output.VerifyArchive(archivePath, archivePassword, ct).ConfigureAwait(false)
                 : await provider.VerifyBackupFileAsync(job.Connection, connectionPassword, output.StagedFile, progress.Log, ct).ConfigureAwait(false);
-            progress.Log(result == VerificationResult.Passed ? LogLevel.Success : LogLevel.Warn, detail);
+            progress.Log(result == VerificationResult.Passed ? LogLevel.Success : LogLevel.Warning, detail);
             return (result, detail);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            progress.Log(LogLevel.Warn, "Engine-level verification could not run: " + ex.Message);
+            progress.Log(LogLevel.Warning, "Engine-level verification could not run: " + ex.Message);
             // If the engine-level check cannot run, the result is inconclusive. The run then warns
             // instead of failing.
             return (VerificationResult.Inconclusive, ex.Message);
@@ -645,7 +645,7 @@ public sealed partial class BackupRunner(
         }
         catch (Exception ex)
         {
-            progress.Log(LogLevel.Warn, "The recovery kit could not be produced (" + Describe(ex) + "). The backup itself is unaffected.");
+            progress.Log(LogLevel.Warning, "The recovery kit could not be produced (" + Describe(ex) + "). The backup itself is unaffected.");
         }
     }
 
@@ -693,7 +693,7 @@ public sealed partial class BackupRunner(
         }
         catch (Exception ex)
         {
-            progress.Log(LogLevel.Warn, "This machine's fleet status could not be published (" + Describe(ex) + "). The backup itself is unaffected.");
+            progress.Log(LogLevel.Warning, "This machine's fleet status could not be published (" + Describe(ex) + "). The backup itself is unaffected.");
         }
     }
 
@@ -710,7 +710,7 @@ public sealed partial class BackupRunner(
             var doomed = decisions.Where(d => !d.Keep).ToList();
             if (doomed.Count == 0)
             {
-                progress.Log(LogLevel.Debug, $"{config.DisplayName}: {decisions.Count} archives kept, none expired.");
+                progress.Log(LogLevel.Trace, $"{config.DisplayName}: {decisions.Count} archives kept, none expired.");
             }
             else
             {
@@ -721,16 +721,16 @@ public sealed partial class BackupRunner(
                     {
                         await client.DeleteAsync(decision.Artifact.RemotePath, ct).ConfigureAwait(false);
                         await _artifacts.MarkDeletedAsync(decision.Artifact.Id, ct).ConfigureAwait(false);
-                        progress.Log(LogLevel.Debug, $"{config.DisplayName}: removed {Path.GetFileName(decision.Artifact.RemotePath)} ({decision.Reason})");
+                        progress.Log(LogLevel.Trace, $"{config.DisplayName}: removed {Path.GetFileName(decision.Artifact.RemotePath)} ({decision.Reason})");
                     }
                     catch (ImmutableObjectException ex)
                     {
-                        progress.Log(LogLevel.Debug, ex.Message);
+                        progress.Log(LogLevel.Trace, ex.Message);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
                         warned = true;
-                        progress.Log(LogLevel.Warn, $"{config.DisplayName}: could not remove {Path.GetFileName(decision.Artifact.RemotePath)} — {ex.Message}");
+                        progress.Log(LogLevel.Warning, $"{config.DisplayName}: could not remove {Path.GetFileName(decision.Artifact.RemotePath)} — {ex.Message}");
                     }
                 }
 
@@ -769,7 +769,7 @@ public sealed partial class BackupRunner(
             if (captured.Captured.Count > 0)
                 progress.Log(LogLevel.Info, "Captured " + string.Join(", ", captured.Captured) + " to server-objects.sql");
             foreach (var skipped in captured.Skipped)
-                progress.Log(LogLevel.Warn, "Not captured: " + skipped);
+                progress.Log(LogLevel.Warning, "Not captured: " + skipped);
             return captured.Script;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -778,7 +778,7 @@ public sealed partial class BackupRunner(
         }
         catch (Exception ex)
         {
-            progress.Log(LogLevel.Warn, "Server-level objects could not be captured: " + ex.Message);
+            progress.Log(LogLevel.Warning, "Server-level objects could not be captured: " + ex.Message);
             return null;
         }
     }
@@ -797,7 +797,7 @@ public sealed partial class BackupRunner(
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            progress.Log(LogLevel.Debug, "Could not remove " + Path.GetFileName(path) + ": " + ex.Message);
+            progress.Log(LogLevel.Trace, "Could not remove " + Path.GetFileName(path) + ": " + ex.Message);
         }
     }
 
@@ -810,7 +810,7 @@ public sealed partial class BackupRunner(
         }
         catch (IOException ex)
         {
-            progress.Log(LogLevel.Debug, "Temp folder left behind: " + ex.Message);
+            progress.Log(LogLevel.Trace, "Temp folder left behind: " + ex.Message);
         }
     }
 
@@ -840,14 +840,14 @@ public sealed partial class BackupRunner(
     internal static string Describe(BackupKind kind) => kind switch
     {
         BackupKind.Differential => "differential",
-        BackupKind.Log => "transaction log",
+        BackupKind.TransactionLog => "transaction log",
         _ => "full",
     };
 
     internal static string Suffix(BackupKind kind) => kind switch
     {
         BackupKind.Differential => "diff",
-        BackupKind.Log => "log",
+        BackupKind.TransactionLog => "log",
         _ => "full",
     };
 

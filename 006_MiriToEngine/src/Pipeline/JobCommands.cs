@@ -74,7 +74,7 @@ public static class JobCommands
                 timeout: timeout, ct: ct).ConfigureAwait(false);
 
             // The captured lines are logged only once the process has ended.
-            foreach (var line in shown) log(LogLevel.Detail, "  " + line);
+            foreach (var line in shown) log(LogLevel.Trace, "  " + line);
 
             if (result.Success) { log(LogLevel.Info, $"The {label}-{subject} command finished."); return new CommandOutcome(true, result.ExitCode, false, ""); }
 

@@ -52,7 +52,7 @@ public sealed class TableRestoreRunner
     public TableListDto List(JobDto job, string database, DateTime? pointUtc, IReadOnlyList<string> liveTables)
     {
         if (!Supports(job.Connection.Engine))
-            return new TableListDto { EngineSupported = false, Source = TableListSource.Unavailable, Problem = WhyNotSupported(job.Connection.Engine) };
+            return new TableListDto { EngineSupported = false, Source = TableListSource.None, Problem = WhyNotSupported(job.Connection.Engine) };
 
         // The shape recorded for the backup at the point in time is used first; the live table
         // list is only a fallback.
@@ -63,7 +63,7 @@ public sealed class TableRestoreRunner
         {
             return new TableListDto
             {
-                Source = TableListSource.Recorded,
+                Source = TableListSource.Backup,
                 TakenUtc = shape.TakenUtc,
                 Tables = shape.Tables.OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
                               .Select(t => new TableChoiceDto
@@ -81,7 +81,7 @@ public sealed class TableRestoreRunner
         {
             return new TableListDto
             {
-                Source = TableListSource.Live,
+                Source = TableListSource.LiveServer,
                 Problem = "This backup did not record which tables it contained — that started in 4.7.0. The list below is what is on the server NOW, " +
                           "so a table that has been dropped will not be in it. Type the name instead if the one you need is missing.",
                 Tables = liveTables.OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
@@ -92,7 +92,7 @@ public sealed class TableRestoreRunner
 
         return new TableListDto
         {
-            Source = TableListSource.Unavailable,
+            Source = TableListSource.None,
             Problem = "MiriTo cannot list this database's tables — the backup predates 4.7.0 and the server could not be read either. " +
                       "Type the table name, schema included, for example dbo.Invoices.",
         };
@@ -139,7 +139,7 @@ public sealed class TableRestoreRunner
         {
             JobId = job.Id,
             DatabaseName = request.DatabaseName,
-            Mode = RestoreMode.NewDatabase,
+            Mode = RestoreMode.AsNewDatabase,
             NewDatabaseName = scratch,
             PointInTimeUtc = request.PointInTimeUtc,
             ArtifactId = request.ArtifactId,
@@ -154,7 +154,7 @@ public sealed class TableRestoreRunner
             // live; the tables are copied only after this returns.
             await _restoreRunner.ExecuteAsync(jobView, restoreRequest, progress, startIfReady: false, ct: ct, leaveLive: false).ConfigureAwait(false);
 
-            progress.Log(LogLevel.Info, request.Mode == TableRestoreMode.Recover
+            progress.Log(LogLevel.Info, request.Mode == TableRestoreMode.SideBySide
                 ? "Copying the tables into " + request.DatabaseName + ", beside the originals"
                 : "Putting the rows back into " + request.DatabaseName);
 
@@ -185,7 +185,7 @@ public sealed class TableRestoreRunner
         if (missed.Count == 0)
         {
             progress.SetPercent(100);
-            progress.Complete(RunStatus.Success);
+            progress.Complete(RunStatus.Succeeded);
             progress.Log(LogLevel.Success, $"Recovered {recovered.Count} table(s): " + string.Join(", ", recovered.Select(r => $"{r.Target} ({r.Rows:N0} rows)")));
             return;
         }
@@ -196,8 +196,8 @@ public sealed class TableRestoreRunner
             return;
         }
         progress.SetPercent(100);
-        progress.Complete(RunStatus.SuccessWithWarnings);
-        progress.Log(LogLevel.Warn, $"Recovered {recovered.Count} of {results.Count} table(s). " +
+        progress.Complete(RunStatus.Warning);
+        progress.Log(LogLevel.Warning, $"Recovered {recovered.Count} of {results.Count} table(s). " +
                                     $"Recovered: {string.Join(", ", recovered.Select(r => r.Target))}. " +
                                     $"Not recovered: {string.Join(", ", missed.Select(r => r.Table))}.");
     }
@@ -215,7 +215,7 @@ public sealed class TableRestoreRunner
         {
             // Better to admit this than to pretend it worked: the scratch database is a full copy of
             // the backup and keeps the space it used.
-            progress.Log(LogLevel.Warn, $"The scratch database {scratch} could not be dropped ({ex.Message}). " +
+            progress.Log(LogLevel.Warning, $"The scratch database {scratch} could not be dropped ({ex.Message}). " +
                                         $"It is a full copy of {scratch} and should be removed by hand.");
         }
     }

@@ -44,8 +44,8 @@ public sealed class AzureSqlProvider : SqlServerProvider
             var dac = new Microsoft.SqlServer.Dac.DacServices(connectionString);
             // The export call blocks until done, so these handlers are the only progress the
             // caller sees while the Task.Run body runs.
-            dac.Message += (_, e) => ctx.Log(Contracts.LogLevel.Detail, e.Message.Message);
-            dac.ProgressChanged += (_, e) => ctx.Log(Contracts.LogLevel.Detail, $"{e.Status}: {e.Message}");
+            dac.Message += (_, e) => ctx.Log(Contracts.LogLevel.Trace, e.Message.Message);
+            dac.ProgressChanged += (_, e) => ctx.Log(Contracts.LogLevel.Trace, $"{e.Status}: {e.Message}");
 
             ctx.Log(Contracts.LogLevel.Info, $"Exporting BACPAC for {ctx.DatabaseName} → {fileName}");
             // The export writes straight into the work folder; the file's size is read back
@@ -76,19 +76,19 @@ public sealed class AzureSqlProvider : SqlServerProvider
         return Task.Run(async () =>
         {
             // BACPAC has no NORECOVERY / MOVE machinery, and importing over a live database is impossible —
-            // "Replace" therefore means "drop and re-import the logical model".
-            if (ctx.Mode == RestoreMode.Replace)
+            // "OverOriginal" therefore means "drop and re-import the logical model".
+            if (ctx.Mode == RestoreMode.OverOriginal)
             {
                 ctx.Log(Contracts.LogLevel.Warning, $"Dropping {ctx.TargetDatabaseName} before re-importing the BACPAC.");
                 // The drop must finish before the import starts, since the import targets a
-                // database name that must not already exist. Without Replace, an existing target
+                // database name that must not already exist. Without OverOriginal, an existing target
                 // is left for the import to meet as it is.
                 await DropDatabaseAsync(ctx.Connection, ctx.Password, ctx.TargetDatabaseName, ct).ConfigureAwait(false);
             }
 
             var dac = new Microsoft.SqlServer.Dac.DacServices(connectionString);
-            dac.Message += (_, e) => ctx.Log(Contracts.LogLevel.Detail, e.Message.Message);
-            dac.ProgressChanged += (_, e) => ctx.Log(Contracts.LogLevel.Detail, $"{e.Status}: {e.Message}");
+            dac.Message += (_, e) => ctx.Log(Contracts.LogLevel.Trace, e.Message.Message);
+            dac.ProgressChanged += (_, e) => ctx.Log(Contracts.LogLevel.Trace, $"{e.Status}: {e.Message}");
 
             ctx.Log(Contracts.LogLevel.Info, $"Importing BACPAC into {ctx.TargetDatabaseName}");
             // The package is loaded from the last step's file only; earlier steps, if any, are
@@ -116,7 +116,7 @@ public sealed class AzureSqlProvider : SqlServerProvider
                 using var package = Microsoft.SqlServer.Dac.BacPackage.Load(
                     localFile,
                     Microsoft.SqlServer.Dac.DacSchemaModelStorageType.Memory);
-                log(Contracts.LogLevel.Detail, $"BACPAC '{Path.GetFileName(localFile)}' loaded and validated.");
+                log(Contracts.LogLevel.Trace, $"BACPAC '{Path.GetFileName(localFile)}' loaded and validated.");
                 return (VerificationResult.Passed, "BACPAC package structure and model validated.");
             }
             catch (Exception ex)

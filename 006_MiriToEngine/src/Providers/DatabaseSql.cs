@@ -28,8 +28,8 @@ public static partial class DatabaseSql
     {
         switch (connection.Engine)
         {
-            case DbEngine.mssql:
-            case DbEngine.mssqlOdbc:
+            case DbEngine.SqlServer:
+            case DbEngine.AzureSql:
                 // SQL Server connects directly. Only the other engines go through the optional SSH
                 // tunnel.
                 await using (SqlConnection sql = new(SqlServerProvider.BuildConnectionString(connection, password, database)))
@@ -41,7 +41,7 @@ public static partial class DatabaseSql
                     // and the remaining rows are not read.
                     return await reader.ReadAsync(ct).ConfigureAwait(false);
                 }
-            case DbEngine.mysql:
+            case DbEngine.MySql:
             {
                 // The connection string targets the tunnel's host and port. The tunnel is disposed
                 // in finally, after the await using objects inside try have been disposed, so the
@@ -60,7 +60,7 @@ public static partial class DatabaseSql
                     tunnel.Dispose();
                 }
             }
-            case DbEngine.firebird:
+            case DbEngine.Firebird:
             {
                 SshTunnel tunnel = SshTunnel.OpenIfConfigured(connection, connection.SshPassword, log);
                 try
@@ -106,13 +106,13 @@ public static partial class DatabaseSql
             return 0;
         switch (connection.Engine)
         {
-        case DbEngine.mssql:
-            case DbEngine.mssqlOdbc:
+        case DbEngine.SqlServer:
+            case DbEngine.AzureSql:
             await using (SqlConnection sql = new(SqlServerProvider.BuildConnectionString(connection, password, database)))
                 {
                     // The handler is attached before opening so server messages such as PRINT
                     // output reach the log. MySQL and Firebird get no such hook.
-                    sql.InfoMessage += (_, e) => log(LogLevel.ok, "  " + e.Message);
+                    sql.InfoMessage += (_, e) => log(LogLevel.Success, "  " + e.Message);
                     await sql.OpenAsync(ct).ConfigureAwait(false);
                     // Batches run in order on one connection. If one throws, the rest are not run
                     // and the exception propagates.
@@ -124,7 +124,7 @@ public static partial class DatabaseSql
                 }
 
                 break;
-            case DbEngine.mysql:
+            case DbEngine.MySql:
                 {
                     SshTunnel tunnel = SshTunnel.OpenIfConfigured(connection, connection.SshPassword, log);
                     try
@@ -144,7 +144,7 @@ public static partial class DatabaseSql
                 }
 
                 break;
-            case DbEngine.firebird:
+            case DbEngine.Firebird:
                 {
                     SshTunnel tunnel = SshTunnel.OpenIfConfigured(connection, connection.SshPassword, log);
                     try
@@ -172,7 +172,7 @@ public static partial class DatabaseSql
                         await using NpgsqlConnection pg = new(PostgreSqlProvider.BuildConnectionString(connection, password, tunnel.Host, tunnel.Port, database));
                         // The handler is attached before opening so that NOTICE messages reach the
                         // log.
-                        pg.Notice += (_, e) => log(LogLevel.ok, "  " + e.Notice.MessageText);
+                        pg.Notice += (_, e) => log(LogLevel.Success, "  " + e.Notice.MessageText);
                         await pg.OpenAsync(ct).ConfigureAwait(false);
                         foreach (string batch in batches)
                         {
@@ -208,11 +208,11 @@ public static partial class DatabaseSql
         IEnumerable<string> parts;
         switch (engine)
         {
-            case DbEngine.mssql:
-            case DbEngine.mssqlOdbc:
+            case DbEngine.SqlServer:
+            case DbEngine.AzureSql:
                 parts = GoLine().Split(text);
                 break;
-            case DbEngine.firebird:
+            case DbEngine.Firebird:
                 parts = FirebirdStatementEnd().Split(text);
                 break;
             // All other engines send the whole normalized script as a single batch.

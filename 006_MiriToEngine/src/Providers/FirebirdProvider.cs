@@ -211,7 +211,7 @@ public sealed class FirebirdProvider : IBackupProvider
         var carried = new BackupOutput();
         if (ctx.Kind != BackupKind.Full)
         {
-            string note = ctx.Kind == BackupKind.Diff
+            string note = ctx.Kind == BackupKind.Differential
                 ? "Firebird has no differential backup that can be applied on top of a gbak dump — taking a full backup instead."
                 : "Firebird has no transaction-log backup — taking a full backup instead.";
             ctx.Log(LogLevel.Warning, note);
@@ -276,7 +276,7 @@ public sealed class FirebirdProvider : IBackupProvider
         };
         backup.ServiceOutput += (_, e) =>
         {
-            if (!string.IsNullOrWhiteSpace(e.Message)) ctx.Log(LogLevel.Detail, e.Message.Trim());
+            if (!string.IsNullOrWhiteSpace(e.Message)) ctx.Log(LogLevel.Trace, e.Message.Trim());
         };
         await backup.ExecuteAsync(ct).ConfigureAwait(false);
         // The counter is flushed after the service finishes so buffered bytes reach the
@@ -300,11 +300,11 @@ public sealed class FirebirdProvider : IBackupProvider
             ?? throw new InvalidOperationException("No backup file was supplied to restore.");
 
         // Overwrite restores onto the source path itself; any other mode uses the target path.
-        var target = ctx.Mode == RestoreMode.Overwrite ? ctx.SourceDatabaseName : ctx.TargetDatabaseName;
+        var target = ctx.Mode == RestoreMode.OverOriginal ? ctx.SourceDatabaseName : ctx.TargetDatabaseName;
         if (string.IsNullOrWhiteSpace(target))
             throw new InvalidOperationException("No target database path was supplied.");
         var connectionString = BuildConnectionString(ctx.Connection, ctx.Password, tunnel.Host, tunnel.Port, target);
-        ctx.Log(LogLevel.Info, ctx.Mode == RestoreMode.Overwrite
+        ctx.Log(LogLevel.Info, ctx.Mode == RestoreMode.OverOriginal
                         ? $"Restoring over {target} — the existing database will be replaced."
                         : $"Restoring to a new database at {target}.");
 
@@ -318,12 +318,12 @@ public sealed class FirebirdProvider : IBackupProvider
         {
             ConnectionString = connectionString,
             InputStream = input,
-            Options = ctx.Mode == RestoreMode.Overwrite ? FbRestoreFlags.Replace : FbRestoreFlags.Create,
+            Options = ctx.Mode == RestoreMode.OverOriginal ? FbRestoreFlags.Replace : FbRestoreFlags.Create,
             Verbose = true,
         };
         restore.ServiceOutput += (_, e) =>
         {
-            if (!string.IsNullOrWhiteSpace(e.Message)) ctx.Log(LogLevel.Detail, e.Message.Trim());
+            if (!string.IsNullOrWhiteSpace(e.Message)) ctx.Log(LogLevel.Trace, e.Message.Trim());
         };
         try
         {
@@ -348,7 +348,7 @@ public sealed class FirebirdProvider : IBackupProvider
     /// <summary>
     /// Reads the start of the file: a gbak image begins with a known marker. When the
     /// header names the source database file, its path is reported as well. The verdict
-    /// is <see cref="VerificationResult.HeaderOnly"/>: nothing here proves a restore
+    /// is <see cref="VerificationResult.Passed"/>: nothing here proves a restore
     /// would succeed.
     /// </summary>
     public Task<(VerificationResult Result, string Report)> VerifyBackupFileAsync(
@@ -370,8 +370,8 @@ public sealed class FirebirdProvider : IBackupProvider
 
             // The path is only informative; its absence does not change the verdict.
             string? source = ReadSourcePath(header, read);
-            log(LogLevel.Detail, source == null ? "gbak header verified." : $"gbak header verified; backup of {source}.");
-            return Task.FromResult((VerificationResult.HeaderOnly, source == null
+            log(LogLevel.Trace, source == null ? "gbak header verified." : $"gbak header verified; backup of {source}.");
+            return Task.FromResult((VerificationResult.Passed, source == null
                 ? "The gbak backup header is valid, and the archive checksum matched."
                 : $"The gbak backup header is valid ({source}), and the archive checksum matched."));
         }

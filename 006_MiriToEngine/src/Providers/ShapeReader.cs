@@ -16,7 +16,7 @@ public static class ShapeReader
         {
             return connection.Engine switch
             {
-                DbEngine.SqlServer or DbEngine.Azure or DbEngine.PostgreSql => await SqlServerAsync(
+                DbEngine.SqlServer or DbEngine.AzureSql or DbEngine.PostgreSql => await SqlServerAsync(
                     connection, password, database, ct).ConfigureAwait(false),
                 DbEngine.MySql => await MySqlAsync(connection, password, database, ct).ConfigureAwait(false),
                 _ => null

@@ -49,7 +49,7 @@ public class SqlServerProvider : IBackupProvider
         switch (c.Auth)
         {
             // The agent's own Windows identity signs in, so no user name or password is set.
-            case AuthMode.WindowsCurrentUser:
+            case AuthMode.WindowsAuthentication:
                 builder.IntegratedSecurity = true;
                 break;
             case AuthMode.EntraId:
@@ -205,12 +205,12 @@ public class SqlServerProvider : IBackupProvider
         }
 
         var options = BuildWithClause(kind, compression);
-        var verb = kind == BackupKind.Log ? "BACKUP LOG" : "BACKUP DATABASE";
+        var verb = kind == BackupKind.TransactionLog ? "BACKUP LOG" : "BACKUP DATABASE";
         // The database name is bracket-quoted into the text, while the path goes in as a
         // parameter, which BACKUP TO DISK accepts.
         var sql = $"{verb} {Quote(ctx.DatabaseName)} TO DISK = @path WITH {options}";
 
-        ctx.Log(LogLevel.Stage, $"{verb} {ctx.DatabaseName} → {remotePath}");
+        ctx.Log(LogLevel.Info, $"{verb} {ctx.DatabaseName} → {remotePath}");
 
         // Attached before the BACKUP runs, so the STATS = 10 progress messages reach the log as
         // they arrive. Messages of severity 10 or lower that are not in the list are dropped.
@@ -232,7 +232,7 @@ public class SqlServerProvider : IBackupProvider
                     // not ordinary introductory prose. Surface it — the command
                     // still either succeeds or throws, but these are the lines an
                     // operator needs when diagnosing a slow or stalled backup.
-                    ctx.Log(LogLevel.Warn, error.Message.Trim());
+                    ctx.Log(LogLevel.Warning, error.Message.Trim());
                 }
             }
         };
@@ -335,19 +335,19 @@ public class SqlServerProvider : IBackupProvider
         {
             var note = $"No full backup exists for {ctx.DatabaseName} yet — running a FULL " +
                        $"backup instead of {Describe(ctx.Kind)}.";
-            ctx.Log(LogLevel.Warn, note);
+            ctx.Log(LogLevel.Warning, note);
             output.Warnings.Add(note);
             return BackupKind.Full;
         }
 
         // By this point a full exists, so a differential has a base to build on.
-        if (ctx.Kind == BackupKind.Log && recovery.Equals("SIMPLE", StringComparison.OrdinalIgnoreCase))
+        if (ctx.Kind == BackupKind.TransactionLog && recovery.Equals("SIMPLE", StringComparison.OrdinalIgnoreCase))
         {
             var note = $"{ctx.DatabaseName} is in SIMPLE recovery — transaction log backups are " +
                        $"not possible. Running a DIFFERENTIAL instead.";
-            ctx.Log(LogLevel.Warn, note);
+            ctx.Log(LogLevel.Warning, note);
             output.Warnings.Add(note);
-            return BackupKind.Diff;
+            return BackupKind.Differential;
         }
 
         return ctx.Kind;
@@ -364,7 +364,7 @@ public class SqlServerProvider : IBackupProvider
         {
             options.Add("COMPRESSION");
         }
-        if (kind == BackupKind.Diff)
+        if (kind == BackupKind.Differential)
         {
             options.Insert(0, "DIFFERENTIAL");
         }
@@ -542,13 +542,13 @@ public class SqlServerProvider : IBackupProvider
 
         // Undoes the SINGLE_USER set in RestoreStepsAsync, so other connections can use the
         // restored database.
-        if (ctx.Mode == RestoreMode.Overwrite)
+        if (ctx.Mode == RestoreMode.OverOriginal)
         {
             await ExecAsync(connection, $"ALTER DATABASE {Quote(target)} SET MULTI_USER", ct)
                 .ConfigureAwait(false);
         }
 
-        ctx.Log(LogLevel.Done, $"{target} is online and ready.");
+        ctx.Log(LogLevel.Success, $"{target} is online and ready.");
     }
 
     /// <summary>
@@ -560,7 +560,7 @@ public class SqlServerProvider : IBackupProvider
         // Refuse rather than silently overwrite. Overwriting is a deliberate,
         // visible choice — it is a restore mode of its own — and an unasked-for
         // overwrite of a live database is not one to be making, ever.
-        if (ctx.Mode == RestoreMode.Alongside)
+        if (ctx.Mode == RestoreMode.AsNewDatabase)
         {
             await using var check = new SqlCommand($"SELECT DB_ID({Literal(target)})", connection);
             var existing = await check.ExecuteScalarAsync(ct).ConfigureAwait(false);
@@ -575,9 +575,9 @@ public class SqlServerProvider : IBackupProvider
 
         // ROLLBACK IMMEDIATE rolls back and disconnects every other session. The IF keeps this
         // from erroring when the target does not exist yet.
-        if (ctx.Mode == RestoreMode.Overwrite)
+        if (ctx.Mode == RestoreMode.OverOriginal)
         {
-            ctx.Log(LogLevel.Warn, $"Switching {target} to SINGLE_USER to take exclusive access.");
+            ctx.Log(LogLevel.Warning, $"Switching {target} to SINGLE_USER to take exclusive access.");
             await ExecAsync(connection,
                 $"IF DB_ID({Literal(target)}) IS NOT NULL ALTER DATABASE {Quote(target)} " +
                 $"SET SINGLE_USER WITH ROLLBACK IMMEDIATE",
@@ -603,7 +603,7 @@ public class SqlServerProvider : IBackupProvider
             if (i == 0)
             {
                 options.Add("REPLACE");
-                if (ctx.Mode == RestoreMode.Alongside)
+                if (ctx.Mode == RestoreMode.AsNewDatabase)
                 {
                     // Without explicit MOVE clauses, a restore onto a second
                     // database tries to put its files over the first database's
@@ -619,7 +619,7 @@ public class SqlServerProvider : IBackupProvider
             // stop time, the options run NORECOVERY, NORECOVERY, then RECOVERY with STOPAT. If the
             // final step is not a log, it stays NORECOVERY and the closing statement below brings
             // the database online.
-            if (lastStep && ctx.StopAtUtc is not null && step.Kind == BackupKind.Log)
+            if (lastStep && ctx.StopAtUtc is not null && step.Kind == BackupKind.TransactionLog)
             {
                 options[0] = "RECOVERY"; // STOPAT is only meaningful with recovery
                 // The stop time is turned into the agent's local time and sent with no offset, so
@@ -627,8 +627,8 @@ public class SqlServerProvider : IBackupProvider
                 options.Add($"STOPAT = {Literal(ctx.StopAtUtc.Value.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss"))}");
             }
 
-            var verb = step.Kind == BackupKind.Log ? "RESTORE LOG" : "RESTORE DATABASE";
-            ctx.Log(LogLevel.Stage, $"{verb} {target} FROM {Path.GetFileName(step.LocalFile)} ({string.Join(", ", options)})");
+            var verb = step.Kind == BackupKind.TransactionLog ? "RESTORE LOG" : "RESTORE DATABASE";
+            ctx.Log(LogLevel.Info, $"{verb} {target} FROM {Path.GetFileName(step.LocalFile)} ({string.Join(", ", options)})");
 
             await ExecAsync(connection,
                 $"{verb} {Quote(target)} FROM DISK = {Literal(step.LocalFile)} WITH {string.Join(", ", options)}",
@@ -742,7 +742,7 @@ public class SqlServerProvider : IBackupProvider
             // wrote with its own CHECKSUM option.
             await ExecAsync(sql, $"RESTORE VERIFYONLY FROM DISK = {Literal(localFile)} WITH CHECKSUM", ct)
                 .ConfigureAwait(false);
-            return (VerificationResult.Readable, "RESTORE VERIFYONLY passed with CHECKSUM.");
+            return (VerificationResult.Passed, "RESTORE VERIFYONLY passed with CHECKSUM.");
         }
         catch (SqlException ex)
         {
@@ -799,15 +799,15 @@ public class SqlServerProvider : IBackupProvider
 
     private static string Suffix(BackupKind kind) => kind switch
     {
-        BackupKind.Diff => "diff",
-        BackupKind.Log => "log",
+        BackupKind.Differential => "diff",
+        BackupKind.TransactionLog => "log",
         _ => "full",
     };
 
     private static string Describe(BackupKind kind) => kind switch
     {
-        BackupKind.Diff => "a differential",
-        BackupKind.Log => "a transaction log backup",
+        BackupKind.Differential => "a differential",
+        BackupKind.TransactionLog => "a transaction log backup",
         _ => "a full backup",
     };
 

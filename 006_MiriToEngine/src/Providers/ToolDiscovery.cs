@@ -20,13 +20,13 @@ public static class ToolDiscovery
     public static string RequiredTool(DbEngine engine) => engine switch
     {
         DbEngine.MySql => "mysqldump.exe",
-        DbEngine.Postgres or DbEngine.PostgresCloud => "pg_dump.exe",
+        DbEngine.PostgreSql or DbEngine.AmazonRds => "pg_dump.exe",
         _ => "",
     };
 
     /// <summary>Whether the engine's jobs need a folder of the engine's command-line tools.</summary>
     public static bool NeedsBinFolder(DbEngine engine) =>
-        engine is DbEngine.MySql or DbEngine.Postgres or DbEngine.PostgresCloud;
+        engine is DbEngine.MySql or DbEngine.PostgreSql or DbEngine.AmazonRds;
 
     /// <summary>The server's install folder as Firebird's installer recorded it - HKLM Firebird Project
     /// Firebird Server\Instances\DefaultInstance. Null where it is not installed.</summary>
@@ -88,7 +88,7 @@ public static class ToolDiscovery
     public static ToolLocation? Locate(DbEngine engine) => engine switch
     {
         DbEngine.MySql => LocateMySql(),
-        DbEngine.Postgres or DbEngine.PostgresCloud => LocatePostgres(),
+        DbEngine.PostgreSql or DbEngine.AmazonRds => LocatePostgres(),
         _ => null,
     };
 

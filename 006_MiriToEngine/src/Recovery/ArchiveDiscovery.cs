@@ -112,8 +112,8 @@ public static class ArchiveDiscovery
    /// </summary>
    private static BackupKind KindOf( string kind ) => kind switch
    {
-      "diff" => BackupKind.Diff,
-      "log"  => BackupKind.Log,
+      "diff" => BackupKind.Differential,
+      "log"  => BackupKind.TransactionLog,
       _      => BackupKind.Full
    };
 

@@ -159,7 +159,7 @@ public static class RecoveryKitBuilder
         // page still shows a block under the restore heading.
         if (steps.Count == 0)
         {
-            return new[] { engine == DbEngine.FileSet
+            return new[] { engine == DbEngine.Files
                 ? "There is no full backup of this file set, so there is nothing to restore."
                 : "There is no complete chain for this database, so there is nothing to restore." };
         }
@@ -168,7 +168,7 @@ public static class RecoveryKitBuilder
         // per file.
         return engine switch
         {
-            DbEngine.FileSet       => new[]
+            DbEngine.Files         => new[]
             {
                 "mirito-rescue open \"" + steps[0].FileName + "\" -o \"D:\\Restored\"",
                 "7z x \"" + steps[0].FileName + "\" -o\"D:\\Restored\"" + (encrypted ? " -p<password>" : ""),
@@ -182,8 +182,8 @@ public static class RecoveryKitBuilder
                 $"mysql --user=root --password --host=localhost {name} < \"{Inner(steps[0].FileName, ".sql")}\"",
             },
 
-            DbEngine.Postgres
-            or DbEngine.Supabase   => new[]
+            DbEngine.PostgreSql
+            or DbEngine.AmazonRds  => new[]
             {
                 $"createdb --username=postgres \"{name}\"",
                 $"pg_restore --username=postgres --dbname=\"{name}\" --no-owner \"{Inner(steps[0].FileName, ".dump")}\"",
@@ -213,7 +213,7 @@ public static class RecoveryKitBuilder
             // Only the last file brings the database online. A chain of one full backup gets
             // REPLACE and RECOVERY on the same line.
             bool last = i == steps.Count - 1;
-            string verb = steps[i].Kind == BackupKind.Log ? "RESTORE LOG" : "RESTORE DATABASE";
+            string verb = steps[i].Kind == BackupKind.TransactionLog ? "RESTORE LOG" : "RESTORE DATABASE";
             // REPLACE goes on the first restore only, so it can overwrite an existing database of
             // the same name; the later files continue that restore.
             string replace = i == 0 ? "REPLACE, " : "";

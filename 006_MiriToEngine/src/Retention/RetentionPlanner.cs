@@ -200,10 +200,10 @@ public static class RetentionPlanner
       ArtifactDto? full = sameDb.LastOrDefault( a => a.Kind == BackupKind.Full && a.CreatedUtc <= artifact.CreatedUtc );
       if( full is not null ) yield return full;
 
-      if( artifact.Kind != BackupKind.Log ) yield break;
+      if( artifact.Kind != BackupKind.TransactionLog ) yield break;
 
       ArtifactDto? log = sameDb.LastOrDefault
-         ( a => a.Kind == BackupKind.Diff && a.CreatedUtc <= artifact.CreatedUtc
+         ( a => a.Kind == BackupKind.Differential && a.CreatedUtc <= artifact.CreatedUtc
              && ( full is null || a.CreatedUtc >= full.CreatedUtc ) );
       // The variable named log holds the differential base, not a log backup.
       if( log is not null ) yield return log;
@@ -212,21 +212,21 @@ public static class RetentionPlanner
       // log of the database is kept.
       DateTime floor = log?.CreatedUtc ?? full?.CreatedUtc ?? DateTime.MinValue;
       foreach( ArtifactDto dependency in sameDb.Where
-           ( a => a.Kind == BackupKind.Log && a.CreatedUtc > floor && a.CreatedUtc < artifact.CreatedUtc ) )
+           ( a => a.Kind == BackupKind.TransactionLog && a.CreatedUtc > floor && a.CreatedUtc < artifact.CreatedUtc ) )
          yield return dependency;
    }
 
    private static string Plural( BackupKind kind ) => kind switch
    {
-      BackupKind.Diff => "differentials",
-      BackupKind.Log  => "log backups",
+      BackupKind.Differential => "differentials",
+      BackupKind.TransactionLog => "log backups",
       _               => "full backups"
    };
 
    private static string Describe( BackupKind kind ) => kind switch
    {
-      BackupKind.Diff => "differential",
-      BackupKind.Log  => "log backup",
+      BackupKind.Differential => "differential",
+      BackupKind.TransactionLog => "log backup",
       _               => "full backup"
    };
 }

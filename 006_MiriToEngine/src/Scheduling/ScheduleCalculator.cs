@@ -114,7 +114,7 @@ public static class ScheduleCalculator
     static BackupKind? StepKind(long ticks, int fullStep, int diffStep, int logStep) =>
         ticks % fullStep == 0   ? BackupKind.Full
       : diffStep > 0 && ticks % diffStep == 0 ? BackupKind.Differential
-      : logStep > 0  && ticks % logStep == 0  ? BackupKind.Log
+      : logStep > 0  && ticks % logStep == 0  ? BackupKind.TransactionLog
       : null;
 
     /// <summary>

@@ -49,7 +49,7 @@ public sealed class RestoreDrillRunner
     {
         if (job.Databases.Count == 0)
         {
-            return (VerificationResult.Indeterminate, "The job has no databases selected.");
+            return (VerificationResult.Inconclusive, "The job has no databases selected.");
         }
 
         // A mirror is not an archive: every file is checked against its recorded SHA-256 AS IT IS WRITTEN and
@@ -57,7 +57,7 @@ public sealed class RestoreDrillRunner
         // way an archive is.
         if (job.IsFileJob && job.Files.IsMirror)
         {
-            return (VerificationResult.Indeterminate,
+            return (VerificationResult.Inconclusive,
                 "This job keeps a mirror: every file is checked against its SHA-256 as it is copied, and the " +
                 "copy is an ordinary file you can open. Restore drills prove zip archives.");
         }
@@ -65,7 +65,7 @@ public sealed class RestoreDrillRunner
         var artifacts = _artifacts.ForJob(job.Id);
         if (artifacts.Count == 0)
         {
-            return (VerificationResult.Indeterminate, "No archives have been catalogued for this job yet — run a backup first.");
+            return (VerificationResult.Inconclusive, "No archives have been catalogued for this job yet — run a backup first.");
         }
 
         if (job.IsFileJob)
@@ -105,7 +105,7 @@ public sealed class RestoreDrillRunner
         {
             JobId = job.Id,
             DatabaseName = source,
-            Mode = RestoreMode.AsDatabase,
+            Mode = RestoreMode.AsNewDatabase,
             NewDatabaseName = scratch,
             Verify = true,
         };
@@ -114,12 +114,12 @@ public sealed class RestoreDrillRunner
         var chain = _restoreRunner.ResolveChain(artifacts, request);
         // Binary logs can only be replayed into the ORIGINAL database, not into a scratch name. A drill proves
         // the newest backup, so fall back to the newest dump rather than reporting a broken drill.
-        if (job.Connection.Engine == DbEngine.MariaDb && chain.Steps.Any(s => s.Kind == BackupKind.Binlog))
+        if (job.Connection.Engine == DbEngine.MySql && chain.Steps.Any(s => s.Kind == BackupKind.TransactionLog))
         {
             // The newest non-binlog step in the chain. Pinning request.ArtifactId to it makes the
             // second resolve end at that dump, so no binlog steps follow it. When every step is a
             // binlog, the chain is left as it is.
-            var newestDump = chain.Steps.LastOrDefault(s => s.Kind != BackupKind.Binlog);
+            var newestDump = chain.Steps.LastOrDefault(s => s.Kind != BackupKind.TransactionLog);
             if (newestDump != null)
             {
                 request.ArtifactId = newestDump.Id;
@@ -244,7 +244,7 @@ public sealed class RestoreDrillRunner
             // replaces the drill's real result. The next drill's existence check will refuse that
             // name until it is removed.
             await provider.DropDatabaseAsync(connection, password, scratch, ct).ConfigureAwait(false);
-            progress.Log(LogLevel.Debug, "Scratch database " + scratch + " dropped.");
+            progress.Log(LogLevel.Trace, "Scratch database " + scratch + " dropped.");
         }
         catch (Exception ex)
         {
@@ -262,7 +262,7 @@ public sealed class RestoreDrillRunner
         progress.Run.PrimaryDatabase = set;
         if (FileRestores is null)
         {
-            return (VerificationResult.Indeterminate, "File restore drills are not available in this host.");
+            return (VerificationResult.Inconclusive, "File restore drills are not available in this host.");
         }
 
         // The folder is named by run id, so concurrent runs never share it, and a retry of the
