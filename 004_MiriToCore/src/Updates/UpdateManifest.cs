@@ -15,10 +15,10 @@ namespace MiriTo.Core.Updates;
 /// </summary>
 public sealed class UpdateManifest
 {
-    private const string Magic = "LEOU1";
+    internal const string Magic = "LEOU1";
 
     /// <summary>SubjectPublicKeyInfo of the release manifest-signing key, publishable by design.</summary>
-    private const string PublicKeySpki =
+    internal const string PublicKeySpki =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE+n4bUWjUaGEWJQNuFtJLWV+gfK1jmzduw/r7WlJMw9fW1lqzniPdM4aNJG7lTwob399dmDmY9byIUFXYOaVzhA==";
 
     [JsonPropertyName("typ")] public string? Type { get; set; }
@@ -107,7 +107,7 @@ public sealed class UpdateManifest
             && package.Sha256.Length == 64
             ? package : null;
 
-    private static byte[] Base64Url(string value)
+    internal static byte[] Base64Url(string value)
     {
         string base64 = value.Replace('-', '+').Replace('_', '/');
         // Pads to a multiple of 4. Example: length 10 gets 2 '=' characters, while length 12 gets
