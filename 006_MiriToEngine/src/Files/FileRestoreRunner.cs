@@ -87,7 +87,7 @@ public sealed class FileRestoreRunner(
                 (drillFolder != null ? "" : request.ToOriginalLocation ? " to the original locations" : $" into {target}"));
 
             var settings = _settingsStore.Get();
-            workFolder = Path.Combine(string.IsNullOrWhiteSpace(settings.TempFolder) ? Paths.TempFolder : settings.TempFolder,
+            workFolder = Path.Combine(Path.IsPathFullyQualified(settings.TempFolder) ? settings.TempFolder : Paths.TempFolder,
                 $"restore-{progress.Run.Id}");
             Directory.CreateDirectory(workFolder);
 
@@ -306,7 +306,7 @@ public sealed class FileRestoreRunner(
             return cached;
 
         var settings = _settingsStore.Get();
-        var workFolder = Path.Combine(string.IsNullOrWhiteSpace(settings.TempFolder) ? Paths.TempFolder : settings.TempFolder,
+        var workFolder = Path.Combine(Path.IsPathFullyQualified(settings.TempFolder) ? settings.TempFolder : Paths.TempFolder,
             $"browse-{Guid.NewGuid():N}");
         Directory.CreateDirectory(workFolder);
         try

@@ -233,7 +233,8 @@ public sealed partial class BackupRunner(
                         ImmutableUntilUtc = upload.ImmutableUntilUtc,
                         FirstLsn = output.FirstLsn,
                         LastLsn = output.LastLsn,
-                        DifferentialBaseLsn = output.DifferentialBaseLsn,
+                        // A file-set differential names the full it was taken against, so its chain cannot pick another.
+                        DifferentialBaseLsn = output.DifferentialBaseLsn ?? fileBase?.CheckpointLsn,
                         CheckpointLsn = output.CheckpointLsn,
                         BackupStartUtc = output.BackupStartUtc,
                         BackupFinishUtc = output.BackupFinishUtc,
