@@ -668,7 +668,7 @@ public sealed class AgentCore
     {
         try
         {
-            await Email.SendRunReportAsync(job, progress.Run);
+            await Email.SendRunReportAsync(job, progress.Run, CancellationToken.None);
             if (job.Email.Enabled) progress.Log(LogLevel.Debug, "Run report emailed.");
         }
         catch (Exception ex)

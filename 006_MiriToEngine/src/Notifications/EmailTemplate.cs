@@ -210,7 +210,7 @@ public static class EmailTemplate
         }
         // The button label depends only on a Failed status. A cancelled run links to the general
         // documentation.
-        sb.Append(Button(SiteUrl + "/docs/",
+        sb.Append(Button(SiteUrl + "docs/",
             run.Status == RunStatus.Failed ? "Read the troubleshooting guide" : "Open the documentation"));
 
         return Shell(sb.ToString(), headline, footerNote);
@@ -391,7 +391,7 @@ public static class EmailTemplate
         // for a real run report.
         sb.Append(Callout(Indigo, "#ededf8", "This is a test message",
             "It was sent from the Email notifications screen to confirm that run reports reach you. No backup ran, and the details above are illustrative."));
-        sb.Append(Button(SiteUrl + "/docs/", "Open the documentation"));
+        sb.Append(Button(SiteUrl + "docs/", "Open the documentation"));
 
         return Shell(sb.ToString(), headline, footerNote);
     }

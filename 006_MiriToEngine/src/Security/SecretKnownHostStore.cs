@@ -25,5 +25,5 @@ public sealed class SecretKnownHostStore : IKnownHostStore
     /// Writes under the same "known-host" section that Get reads from, so a stored value is what
     /// later lookups compare against.
     /// </summary>
-    public Task SetAsync(string endpoint, string key, string value, CancellationToken ct = default) => sq.SetAsync("known-host", endpoint, key, value, ct);
+    public Task SetAsync(string endpoint, string key, string? value, CancellationToken ct = default) => sq.SetAsync("known-host", endpoint, key, value, ct);
 }

@@ -22,7 +22,10 @@ namespace MiriTo.Engine.Updates;
 /// </summary>
 public sealed class UpdateService
 {
-    private const string FeedUrl = "https://license.mirito.app/v1/backup/updates";
+    // MIRITO_UPDATE_FEED points the check at another feed, such as a file server on this machine;
+    // its manifests must still verify against the embedded key.
+    private static string FeedUrl => Environment.GetEnvironmentVariable("MIRITO_UPDATE_FEED") is { Length: > 0 } feed
+        ? feed : "https://license.mirito.app/v1/backup/updates";
 
     private readonly HttpClient _http;
 
