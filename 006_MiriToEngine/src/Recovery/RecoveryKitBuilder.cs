@@ -112,7 +112,7 @@ public static class RecoveryKitBuilder
         var byFolder = new List<(string Source, string Folder)>();
         byFolder.AddRange(sources.Select(s =>
         {
-            string key = FileSelection.SourceKey(s);
+            string? key = FileSelection.SourceKey(s);
 
             // A source with no key, or whose key has no folder, gets an empty string; the renderer
             // shows that as a dash and skips it when picking a robocopy example.
