@@ -23,7 +23,7 @@ namespace MiriTo.Engine.Pipeline;
 /// Upload failures on one destination never fail the run while another
 /// succeeded.
 /// </summary>
-public sealed class BackupRunner(
+public sealed partial class BackupRunner(
     JobStore jobs, ArtifactStore artifacts, SecretStore secrets, SettingsStore settingsStore, ShapeStore shapes, RunStore runStore, DrillStore drillStore)
 {
     private readonly JobStore _jobs = jobs;
@@ -233,7 +233,8 @@ public sealed class BackupRunner(
                         ImmutableUntilUtc = upload.ImmutableUntilUtc,
                         FirstLsn = output.FirstLsn,
                         LastLsn = output.LastLsn,
-                        DifferentialBaseLsn = output.DifferentialBaseLsn,
+                        // A file-set differential names the full it was taken against, so its chain cannot pick another.
+                        DifferentialBaseLsn = output.DifferentialBaseLsn ?? fileBase?.CheckpointLsn,
                         CheckpointLsn = output.CheckpointLsn,
                         BackupStartUtc = output.BackupStartUtc,
                         BackupFinishUtc = output.BackupFinishUtc,
