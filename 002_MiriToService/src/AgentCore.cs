@@ -348,7 +348,7 @@ public sealed class AgentCore
                 // declining. Only a run still marked Running is completed from the verdict, so an
                 // outcome it recorded is not overwritten.
                 if (progress.Run.Status == RunStatus.Running)   // the drill may decline without a verdict
-                    progress.Complete(verdict == VerificationResult.Passed ? RunStatus.Success : RunStatus.Failed);
+                    progress.Complete(verdict == VerificationResult.Passed ? RunStatus.Succeeded : RunStatus.Failed);
             }
             catch (OperationCanceledException) { /* already recorded */ }
             catch (Exception ex)
@@ -669,7 +669,7 @@ public sealed class AgentCore
         try
         {
             await Email.SendRunReportAsync(job, progress.Run, CancellationToken.None);
-            if (job.Email.Enabled) progress.Log(LogLevel.Debug, "Run report emailed.");
+            if (job.Email.Enabled) progress.Log(LogLevel.Trace, "Run report emailed.");
         }
         catch (Exception ex)
         {
@@ -683,7 +683,7 @@ public sealed class AgentCore
         {
             await Webhooks.SendRunReportAsync(job, progress.Run);
             if (job.Webhook.Enabled)
-                progress.Log(LogLevel.Debug, "Run outcome posted to the webhook.");
+                progress.Log(LogLevel.Trace, "Run outcome posted to the webhook.");
         }
         catch (Exception ex)
         {

@@ -37,7 +37,7 @@ public static class CliRunner
         }
         catch (OperationCanceledException)
         {
-            // A cancelled wait exits 7, the same code as a run that ended Interrupted.
+            // A cancelled wait exits 7, the same code as a run that ended Cancelled.
             return 7;
         }
         catch (Exception ex)

@@ -59,9 +59,9 @@ public static class RunWaiter
     public static int ExitOf(RunStatus status) => status switch
     {
         RunStatus.Succeeded => 0,
-        RunStatus.SucceededWithWarnings => 6,
+        RunStatus.Warning => 6,
         RunStatus.Failed => 5,
-        RunStatus.Interrupted => 7,
+        RunStatus.Cancelled => 7,
         _ => 8,
     };
 

@@ -12,7 +12,11 @@ public sealed record StatusReport(
     IReadOnlyList<StatusJob> Jobs,
     IReadOnlyList<StatusExposure> Exposure,
     IReadOnlyList<StatusUnprotected> Unprotected,
-    IReadOnlyList<string> Problems);
+    IReadOnlyList<string> Problems)
+{
+    /// <summary>True only when exit 0 is the right answer: no problems of any kind.</summary>
+    public bool Healthy => Problems.Count == 0;
+}
 
 public sealed record StatusService(bool ServiceRunning, DateTime? StartedUtc, int ActiveRuns, string? LastError);
 

@@ -213,12 +213,12 @@ public static class LicenceEnforcement
     {
         // Here the exemption comes from the stored job's schedule, not from a previous version. A
         // run of a kind the schedule already enables passes even on a lower edition.
-        if (kind == BackupKind.Diff && !gate.DifferentialBackups && job.Schedule?.DiffEnabled != true)
+        if (kind == BackupKind.Differential && !gate.DifferentialBackups && job.Schedule?.DiffEnabled != true)
         {
             throw new InvalidOperationException(FeatureGate.Explain("Differential backup", true));
         }
 
-        if (kind == BackupKind.Log && !gate.LogBackups && job.Schedule?.LogEnabled != true)
+        if (kind == BackupKind.TransactionLog && !gate.LogBackups && job.Schedule?.LogEnabled != true)
         {
             throw new InvalidOperationException(FeatureGate.Explain("Transaction-log backup", false));
         }

@@ -353,7 +353,7 @@ public sealed class RequestDispatcher
                     ?? throw new InvalidOperationException("No file set was supplied.");
                 // The draft is forced to the file-directory engine so the file-set rules apply
                 // whatever engine the console sent.
-                draft.Connection.Engine = DbEngine.FileDirectory;
+                draft.Connection.Engine = DbEngine.Files;
                 FileSetRules.Normalise(draft);
                 Refuse(FileSetRules.Problem(draft));
 
