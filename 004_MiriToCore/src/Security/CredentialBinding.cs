@@ -33,9 +33,9 @@ public static class CredentialBinding
 
             // A restore drill signs in to its own server with the job's login. Moving the drill to
             // a new server is the same as pointing the job at one.
-            var target = incoming.Drill.TargetServer?.Trim() ?? "";
+            var target = incoming.Drill?.TargetServer?.Trim() ?? "";
             if (target.Length > 0
-                && !Same(target, existing.Drill.TargetServer)
+                && !Same(target, existing.Drill?.TargetServer)
                 && !Same(target, connection.Server))
                 return $"Restore drills now go to {target}, so the saved password is not sent there. " +
                        "Enter the password for that server.";
