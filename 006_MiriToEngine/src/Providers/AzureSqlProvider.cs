@@ -57,6 +57,7 @@ public sealed class AzureSqlProvider : SqlServerProvider
             var size = new FileInfo(localPath).Length;
             return new BackupOutput
             {
+                Kind = BackupKind.Full,
                 StagedFile = localPath,
                 UncompressedBytes = size,
                 SuggestedEntryName = fileName,
@@ -104,7 +105,7 @@ public sealed class AzureSqlProvider : SqlServerProvider
     /// <see cref="Microsoft.SqlServer.Dac.BacPackage"/> proves this *file shape* — it does not prove the
     /// data inside would import cleanly.
     /// </summary>
-    public override Task<(VerificationResult Result, string Details)> VerifyBackupFileAsync(
+    public override Task<(VerificationResult, string)> VerifyBackupFileAsync(
         ConnectionDto connection, string? password, string localFile, Action<Contracts.LogLevel, string> log, CancellationToken ct)
     {
         return Task.Run(() =>

@@ -250,6 +250,7 @@ public sealed class FirebirdProvider : IBackupProvider
 
         return new BackupOutput
         {
+            Kind = BackupKind.Full,
             StagedFile = staged,
             UncompressedBytes = bytes,
             SuggestedEntryName = fileName,
@@ -351,7 +352,7 @@ public sealed class FirebirdProvider : IBackupProvider
     /// is <see cref="VerificationResult.Passed"/>: nothing here proves a restore
     /// would succeed.
     /// </summary>
-    public Task<(VerificationResult Result, string Report)> VerifyBackupFileAsync(
+    public Task<(VerificationResult, string)> VerifyBackupFileAsync(
         ConnectionDto connection, string password, string localFile,
         Action<LogLevel, string> log, CancellationToken ct)
     {

@@ -16,9 +16,10 @@ public static class ShapeReader
         {
             return connection.Engine switch
             {
-                DbEngine.SqlServer or DbEngine.AzureSql or DbEngine.PostgreSql => await SqlServerAsync(
+                DbEngine.SqlServer or DbEngine.AzureSql => await SqlServerAsync(
                     connection, password, database, ct).ConfigureAwait(false),
                 DbEngine.MySql => await MySqlAsync(connection, password, database, ct).ConfigureAwait(false),
+                DbEngine.PostgreSql or DbEngine.AmazonRds => await PostgreSqlAsync(connection, password, database, ct).ConfigureAwait(false),
                 _ => null
             };
         }
@@ -69,7 +70,9 @@ public static class ShapeReader
     private static async Task<DatabaseShape?> MySqlAsync(
         ConnectionDto connection, string password, string database, CancellationToken ct)
     {
-        var cs = MySqlProvider.BuildConnectionString(connection, password, connection.Server, connection.Port, database);
+        // The connection closes before the tunnel, which is disposed last.
+        using var tunnel = SshTunnel.OpenIfConfigured(connection, connection.SshPassword, (_, _) => { });
+        var cs = MySqlProvider.BuildConnectionString(connection, password, tunnel.Host, tunnel.Port, database);
         await using var conn = new MySqlConnector.MySqlConnection(cs);
         await conn.OpenAsync(ct).ConfigureAwait(false);
 
@@ -94,6 +97,29 @@ public static class ShapeReader
             var innoDb = !engine.Equals("MyISAM", StringComparison.OrdinalIgnoreCase);
             tables.Add(new TableShape(name, rows, innoDb));
         }
+
+        return new DatabaseShape(database, DateTime.UtcNow, 0, 0, tables);
+    }
+
+    private static async Task<DatabaseShape?> PostgreSqlAsync(
+        ConnectionDto connection, string password, string database, CancellationToken ct)
+    {
+        using var tunnel = SshTunnel.OpenIfConfigured(connection, connection.SshPassword, (_, _) => { });
+        var cs = PostgreSqlProvider.BuildConnectionString(connection, password, tunnel.Host, tunnel.Port, database);
+        await using var conn = new Npgsql.NpgsqlConnection(cs);
+        await conn.OpenAsync(ct).ConfigureAwait(false);
+
+        // The statistics' live-row estimate: one cheap read, no table scans.
+        const string sql =
+            @"SELECT schemaname || '.' || relname, COALESCE(n_live_tup, 0)
+  FROM pg_stat_user_tables
+ ORDER BY schemaname, relname";
+
+        var tables = new List<TableShape>();
+        await using var cmd = new Npgsql.NpgsqlCommand(sql, conn) { CommandTimeout = 60 };
+        await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        while (await reader.ReadAsync(ct).ConfigureAwait(false))
+            tables.Add(new TableShape(reader.GetString(0), reader.GetInt64(1), Approximate: true));
 
         return new DatabaseShape(database, DateTime.UtcNow, 0, 0, tables);
     }

@@ -152,15 +152,17 @@ public class SqlServerProvider : IBackupProvider
             // tempdb cannot be backed up — SQL Server refuses it as a system
             // database. That is not the account's fault, so it is not dressed up
             // as a permissions problem.
-            var systemButNotMaster = name != "tempdb";
+            var isTempDb = name == "tempdb";
             list.Add(new DatabaseInfoDto
             {
                 Name = name,
                 SizeBytes = size,
                 SizeLabel = ByteSize.Format(size),
                 RecoveryModel = recovery,
-                CanBackUp = canBackup || !systemButNotMaster,
-                BackupBlockedReason = canBackup || !systemButNotMaster
+                CanBackUp = canBackup && !isTempDb,
+                BackupBlockedReason = isTempDb
+                    ? "tempdb is rebuilt every time SQL Server starts, so SQL Server does not back it up."
+                    : canBackup
                     ? ""
                     : "The account the backup service runs as cannot back this database " +
                       "up. Grant it the db_backupoperator role on this database, or run " +
@@ -180,11 +182,6 @@ public class SqlServerProvider : IBackupProvider
     {
         var output = new BackupOutput();
 
-        var stagingFolder = ResolveStagingFolder(ctx);
-        var fileName = $"{Paths.SafeFileName(ctx.DatabaseName)}_{DateTime.Now:yyyyMMdd_HHmmss}_{Suffix(ctx.Kind)}.bak";
-        // Built with a backslash because the server resolves this path on its own machine.
-        var remotePath = CombineServerPath(stagingFolder, fileName);
-
         // Kept only as a fallback for when the backup header yields no start time.
         var started = DateTime.UtcNow;
 
@@ -195,6 +192,12 @@ public class SqlServerProvider : IBackupProvider
         // rather than let the server refuse — and say why, because silently
         // running something else would be far more confusing than a warning.
         var kind = await DowngradeIfNeededAsync(connection, ctx, output, ct).ConfigureAwait(false);
+
+        // Named for the kind actually taken, which the downgrade above may have changed.
+        var stagingFolder = ResolveStagingFolder(ctx);
+        var fileName = $"{Paths.SafeFileName(ctx.DatabaseName)}_{DateTime.Now:yyyyMMdd_HHmmss}_{Suffix(kind)}.bak";
+        // Built with a backslash because the server resolves this path on its own machine.
+        var remotePath = CombineServerPath(stagingFolder, fileName);
 
         var compression = await SupportsCompressionAsync(connection, ct).ConfigureAwait(false);
         if (!compression)
@@ -272,6 +275,7 @@ public class SqlServerProvider : IBackupProvider
         // header could not be read.
         return new BackupOutput
         {
+            Kind = kind,
             StagedFile = localPath,
             UncompressedBytes = info.Length,
             SuggestedEntryName = fileName,

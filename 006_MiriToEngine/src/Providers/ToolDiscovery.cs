@@ -19,10 +19,13 @@ public static class ToolDiscovery
     /// none.</summary>
     public static string RequiredTool(DbEngine engine) => engine switch
     {
-        DbEngine.MySql => "mysqldump.exe",
-        DbEngine.PostgreSql or DbEngine.AmazonRds => "pg_dump.exe",
+        DbEngine.MySql => Exe("mysqldump"),
+        DbEngine.PostgreSql or DbEngine.AmazonRds => Exe("pg_dump"),
         _ => "",
     };
+
+    /// <summary>The tool's file name on this system: with ".exe" on Windows only.</summary>
+    private static string Exe(string tool) => OperatingSystem.IsWindows() ? tool + ".exe" : tool;
 
     /// <summary>Whether the engine's jobs need a folder of the engine's command-line tools.</summary>
     public static bool NeedsBinFolder(DbEngine engine) =>
@@ -71,10 +74,10 @@ public static class ToolDiscovery
             var found = Locate(engine);
             if (found is not null)
             {
-                // Adds ".exe" unless the name already ends with it in any case, so "pg_dump" and
-                // "pg_dump.EXE" both resolve.
+                // On Windows adds ".exe" unless the name already ends with it in any case, so
+                // "pg_dump" and "pg_dump.EXE" both resolve.
                 var candidate = Path.Combine(found.BinFolder,
-                    toolName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? toolName : toolName + ".exe");
+                    toolName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? toolName : Exe(toolName));
                 if (File.Exists(candidate)) return candidate;
             }
             // Rethrows the original exception from the job-folder lookup, not a new one about the
@@ -144,7 +147,7 @@ public static class ToolDiscovery
         foreach (var hit in PathFolders())
             roots.Add((hit, "PATH"));
 
-        return BestMatch(roots, "mysqldump.exe");
+        return BestMatch(roots, Exe("mysqldump"));
     }
 
     // ---------------------------------------------------------------------------------------------- Postgres
@@ -180,7 +183,7 @@ public static class ToolDiscovery
         foreach (var hit in PathFolders())
             roots.Add((hit, "PATH"));
 
-        return BestMatch(roots, "pg_dump.exe");
+        return BestMatch(roots, Exe("pg_dump"));
     }
 
     // ------------------------------------------------------------------------------------------- SQL Server
@@ -190,6 +193,8 @@ public static class ToolDiscovery
     public static List<SqlInstance> LocalSqlInstances()
     {
         var results = new List<SqlInstance>();
+        // The registry is Windows only; elsewhere no instance is recorded.
+        if (!OperatingSystem.IsWindows()) return results;
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
             try
@@ -298,6 +303,8 @@ public static class ToolDiscovery
     private static IEnumerable<string> ReadSubKeyValues(string root, RegistryView view, params string[] valueNames)
     {
         var found = new List<string>();
+        // The registry is Windows only; elsewhere it holds nothing to find.
+        if (!OperatingSystem.IsWindows()) return found;
         try
         {
             using var lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
@@ -325,6 +332,8 @@ public static class ToolDiscovery
     private static IEnumerable<string> ServiceExecutables(params string[] nameFragments)
     {
         var found = new List<string>();
+        // The registry is Windows only; elsewhere it holds nothing to find.
+        if (!OperatingSystem.IsWindows()) return found;
         try
         {
             // Only the 64-bit registry view is read for services.
