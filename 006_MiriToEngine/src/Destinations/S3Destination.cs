@@ -3,7 +3,6 @@ using Amazon;
 using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
-using Amazon.S3.Transfer;
 using MiriTo.Contracts;
 using MiriTo.Core.Security;
 
@@ -27,6 +26,8 @@ public sealed class S3Destination : IBackupDestination, IListableDestination, IR
     private AmazonS3Client? _client;
     private string _bucket = "";
     private string _prefix = "";
+    /// <summary>AWS takes streamed signing; other services are sent each request signed whole.</summary>
+    private bool _chunkEncoding = true;
 
     public S3Destination(DestinationDto config, string? secret)
     {
@@ -88,6 +89,7 @@ public sealed class S3Destination : IBackupDestination, IListableDestination, IR
             settings.ServiceURL = serviceUrl;
             settings.AuthenticationRegion = Region;
             settings.ForcePathStyle = true;
+            _chunkEncoding = false;
             // Other services do not all know the newer integrity headers; they are sent only
             // where an operation needs them.
             settings.RequestChecksumCalculation = RequestChecksumCalculation.WHEN_REQUIRED;
@@ -130,27 +132,67 @@ public sealed class S3Destination : IBackupDestination, IListableDestination, IR
         return new UploadResult(remoteRelativePath, size, retainUntil);
     }
 
+    private const int PartSize = 16 * 1024 * 1024;
+
+    /// <summary>
+    /// One request for a file up to one part, a multipart upload for anything larger. Parts are
+    /// read into memory whole, so every request has a known length and is signed as it is sent.
+    /// </summary>
     private async Task PutAsync(string localFile, string remoteRelativePath, UploadOptions options, DateTime? retainUntil, CancellationToken ct)
     {
+        var key = Key(remoteRelativePath);
+        var size = new FileInfo(localFile).Length;
+        ObjectLockMode? lockMode = retainUntil is null ? null
+            : options.Immutability == ImmutabilityMode.Compliance ? ObjectLockMode.Compliance : ObjectLockMode.Governance;
         await using var source = new FileStream(localFile, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, FileOptions.SequentialScan);
         await using var body = ThrottledStream.Wrap(source, options.ThrottleMbps, leaveOpen: true);
-        var request = new TransferUtilityUploadRequest
+        var buffer = new byte[(int)Math.Min(PartSize, Math.Max(size, 1))];
+
+        if (size <= PartSize)
         {
-            BucketName = _bucket,
-            Key = Key(remoteRelativePath),
-            InputStream = body,
-            AutoCloseStream = false,
-            ContentType = "application/zip",
-            PartSize = 16 * 1024 * 1024,
-        };
-        if (retainUntil is not null)
-        {
-            request.ObjectLockMode = options.Immutability == ImmutabilityMode.Compliance ? ObjectLockMode.Compliance : ObjectLockMode.Governance;
-            request.ObjectLockRetainUntilDate = retainUntil;
+            var read = await GoogleDriveDestination.ReadChunkAsync(body, buffer, ct).ConfigureAwait(false);
+            var put = new PutObjectRequest
+            {
+                BucketName = _bucket, Key = key, ContentType = "application/zip",
+                InputStream = new MemoryStream(buffer, 0, read), UseChunkEncoding = _chunkEncoding,
+            };
+            if (lockMode is not null) { put.ObjectLockMode = lockMode; put.ObjectLockRetainUntilDate = retainUntil; }
+            await _client!.PutObjectAsync(put, ct).ConfigureAwait(false);
+            options.Progress?.Report(read);
+            return;
         }
-        request.UploadProgressEvent += (_, e) => options.Progress?.Report(e.TransferredBytes);
-        using var transfer = new TransferUtility(_client!);
-        await transfer.UploadAsync(request, ct).ConfigureAwait(false);
+
+        var start = new InitiateMultipartUploadRequest { BucketName = _bucket, Key = key, ContentType = "application/zip" };
+        if (lockMode is not null) { start.ObjectLockMode = lockMode; start.ObjectLockRetainUntilDate = retainUntil; }
+        var uploadId = (await _client!.InitiateMultipartUploadAsync(start, ct).ConfigureAwait(false)).UploadId;
+        try
+        {
+            var parts = new List<PartETag>();
+            long sent = 0;
+            int length;
+            while ((length = await GoogleDriveDestination.ReadChunkAsync(body, buffer, ct).ConfigureAwait(false)) > 0)
+            {
+                var part = await _client.UploadPartAsync(new UploadPartRequest
+                {
+                    BucketName = _bucket, Key = key, UploadId = uploadId, PartNumber = parts.Count + 1,
+                    InputStream = new MemoryStream(buffer, 0, length), PartSize = length, UseChunkEncoding = _chunkEncoding,
+                }, ct).ConfigureAwait(false);
+                parts.Add(new PartETag(parts.Count + 1, part.ETag));
+                sent += length;
+                options.Progress?.Report(sent);
+            }
+            await _client.CompleteMultipartUploadAsync(new CompleteMultipartUploadRequest
+            {
+                BucketName = _bucket, Key = key, UploadId = uploadId, PartETags = parts,
+            }, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // An abandoned multipart upload is billed until it is aborted.
+            try { await _client.AbortMultipartUploadAsync(_bucket, key, uploadId, CancellationToken.None).ConfigureAwait(false); }
+            catch (AmazonS3Exception) { /* the failure that brought us here is the one to report */ }
+            throw;
+        }
     }
 
     public async Task DownloadAsync(string remotePath, string localFile, IProgress<long>? progress, CancellationToken ct)
