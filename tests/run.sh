@@ -24,5 +24,27 @@ pids+=($!)
 wait_port 5080
 export MIRITO_CLOUD_API=http://127.0.0.1:5080
 
+# FTP and FTPS (stubs/ftp_server.py on Debian python3-pyftpdlib), SFTP (Debian openssh-server,
+# a local user with a password).
+if ! /usr/bin/python3 -c "import pyftpdlib, OpenSSL" 2>/dev/null || [ ! -x /usr/sbin/sshd ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-pyftpdlib python3-openssl openssh-server >/dev/null
+fi
+mkdir -p "$standins/ftp" "$standins/ftps"
+openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 2 \
+  -keyout "$standins/ftps.key" -out "$standins/ftps.crt" 2>/dev/null
+/usr/bin/python3 stubs/ftp_server.py "$standins/ftp" 2121 mirito-ftp >/dev/null 2>&1 &
+pids+=($!)
+/usr/bin/python3 stubs/ftp_server.py "$standins/ftps" 2990 mirito-ftp "$standins/ftps.crt" "$standins/ftps.key" >/dev/null 2>&1 &
+pids+=($!)
+id mirito-sftp >/dev/null 2>&1 || useradd -m mirito-sftp
+echo "mirito-sftp:mirito-sftp" | chpasswd
+ssh-keygen -q -t ed25519 -N '' -f "$standins/ssh_host_key"
+mkdir -p /run/sshd
+/usr/sbin/sshd -D -f /dev/null -o Port=2222 -o ListenAddress=127.0.0.1 -o HostKey="$standins/ssh_host_key" \
+  -o PasswordAuthentication=yes -o UsePAM=no -o PidFile=none -o "Subsystem=sftp internal-sftp" &
+pids+=($!)
+wait_port 2121 && wait_port 2990 && wait_port 2222
+export MIRITO_TEST_FTP=ftp://127.0.0.1:2121 MIRITO_TEST_FTPS=ftp://127.0.0.1:2990 MIRITO_TEST_SFTP=sftp://127.0.0.1:2222
+
 dotnet build MiriTo.sln
 dotnet test MiriTo.sln --no-build
