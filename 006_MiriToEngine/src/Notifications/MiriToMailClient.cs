@@ -55,7 +55,8 @@ public sealed class MiriToMailClient
 
         using var request = new HttpRequestMessage(HttpMethod.Post, uri)
         {
-            Content = JsonContent.Create(body, options: Options),
+            // Serialised up front, so the request carries a Content-Length rather than a chunked body.
+            Content = new StringContent(JsonSerializer.Serialize(body, Options), System.Text.Encoding.UTF8, "application/json"),
         };
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token.Trim());
         request.Headers.UserAgent.ParseAdd(InstallContext.UserAgent);
