@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
+using MiriTo.App.Interop;
 using MiriTo.App.Services;
 using MiriTo.App.ViewModels;
 using MiriTo.Core.Diagnostics;

@@ -5,8 +5,8 @@ using MiriTo.Contracts;
 
 namespace MiriTo.App.Dialogs;
 
-// Laat de backup eerst een opdracht uitvoeren en, als dat nodig is, nadien nog een. Mislukt het
-// opslaan, dan blijven de vorige opdrachten van de taak staan.
+// Lets the backup run a command first and, where needed, another one afterwards. If the save
+// fails, the job's previous commands stay as they were.
 public partial class CommandsDialog : ModalWindow
 {
     private readonly MainViewModel _model;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 
 using MiriTo.App.ViewModels;
@@ -41,7 +42,7 @@ public static class DialogHost
     /// destination is on - the folder to open, which holds the files
     /// whole and needs no extraction at all.
     /// </summary>
-    public static void ShowRestore(Window owner, MainViewModel model, JobDto job, RunDto sourceRun)
+    public static void ShowRestore(Window owner, MainViewModel model, JobDto job, RunDto? sourceRun)
     {
         // Mirror is checked before the plain file case because a mirrored file job is also a file
         // job and would otherwise get the archive dialog.
@@ -62,7 +63,7 @@ public static class DialogHost
         Show(new RestoreDialog(model, job, sourceRun), owner);
     }
 
-    private static async Task ShowMirrorAsync(Window owner, MainViewModel model, JobDto job, RunDto sourceRun)
+    private static async Task ShowMirrorAsync(Window owner, MainViewModel model, JobDto job, RunDto? sourceRun)
     {
         try
         {
@@ -91,10 +92,10 @@ public static class DialogHost
             // were, so opening it to look first is what this button is for.
             var held = (await model.Client.CallAsync<List<RunDto>>(
                     "history.list", new HistoryQuery { JobId = job.Id, Limit = 20 })
-                ?? []).Where(r => r.WhatIf == false)
+                ?? []).Where(r => r.IsBackupRun)
                 .OrderByDescending(r => r.FinishedUtc)
                 .FirstOrDefault();
-            // Only the newest real run (WhatIf runs are dropped) is checked, and only among the
+            // Only the newest backup run (drills and restores are dropped) is checked, and only among the
             // last 20 returned, so an older hold is not raised here.
             var finding = held?.Findings.FirstOrDefault(f => f.Level == FindingLevel.Hold);
             if (finding is not null)

@@ -156,6 +156,23 @@ public class ModalWindow : Window
 
     protected virtual void OnCancelRequested() => CloseWith(false);
 
+    /// <summary>
+    /// The window itself is transparent, so whatever a dialog's markup puts in it is laid on the
+    /// card; markup that already draws its own card (the Card style) is left as it is.
+    /// </summary>
+    protected override void OnContentChanged(object oldContent, object newContent)
+    {
+        base.OnContentChanged(oldContent, newContent);
+        if (newContent is not UIElement element || newContent is Border { Effect: DropShadowEffect }
+            || (newContent is Border border && border.Style is { } style && ReferenceEquals(style, TryFindResource("Card"))))
+        {
+            return;
+        }
+        // The content leaves the window before the card takes it, as an element has one parent.
+        Content = null;
+        Content = Card(element, double.NaN);
+    }
+
     /// <summary>Wraps <paramref name="content"/> in the standard white card with a drop shadow.</summary>
     protected static Border Card(UIElement content, double width)
     {

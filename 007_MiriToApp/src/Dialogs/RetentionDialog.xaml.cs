@@ -66,7 +66,7 @@ public partial class RetentionDialog
         ShowScope(JobScope);
         // Not awaited. The preview keeps its placeholder until the archives arrive, and LoadAsync
         // catches its own errors.
-        LoadAsync();
+        _ = LoadAsync();
     }
 
     /// <summary>

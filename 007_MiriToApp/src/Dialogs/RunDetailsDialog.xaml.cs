@@ -11,6 +11,8 @@ namespace MiriTo.App.Dialogs;
 public partial class RunDetailsDialog
 {
     private readonly MainViewModel _model;
+    /// <summary>The job whose run is on screen, which Run again starts.</summary>
+    private readonly string? _jobId;
 
     /// <summary>Shows the run now on screen, following it as it streams.</summary>
     public RunDetailsDialog(MainViewModel model)
@@ -19,10 +21,13 @@ public partial class RunDetailsDialog
         InitializeComponent();
         DataContext = model;
         TitleText.Text = "Backup run — " + model.SelectedJob?.Name;
+        _jobId = model.ActiveRun?.JobId ?? model.SelectedJob?.Id;
         // Queued on the dispatcher, so the scroll runs on the UI thread after the change is
-        // handled.
-        model.RunLog.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(
+        // handled. The handler goes when the window does, so the model holds no closed window.
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler scroll = (_, _) => Dispatcher.BeginInvoke(
             new Action(() => ConsoleScroll.ScrollToEnd()));
+        model.RunLog.CollectionChanged += scroll;
+        Closed += (_, _) => model.RunLog.CollectionChanged -= scroll;
     }
 
     /// <summary>Shows a run the history list selected, read in full.</summary>
@@ -31,6 +36,7 @@ public partial class RunDetailsDialog
         _model = model;
         InitializeComponent();
         TitleText.Text = "Backup run — " + run.JobName;
+        _jobId = run.JobId;
         // Loads once the window is shown. A null reply falls back to the summary row passed in.
         Loaded += async (_, _) => await LoadAsync(run);
     }
@@ -55,7 +61,14 @@ public partial class RunDetailsDialog
 
     private void OnRunAgain(object sender, RoutedEventArgs e)
     {
-        // Runs with no parameter, so the model decides which job starts.
+        // The run's own job starts, which from History need not be the job selected in the window.
+        var job = _model.Jobs.FirstOrDefault(j => j.Id == _jobId);
+        if (job is null)
+        {
+            Toast.Text = "The job of this run no longer exists.";
+            return;
+        }
+        _model.SelectedJob = job;
         _model.RunNowCommand.Execute(null);
         Toast.Text = "";
     }

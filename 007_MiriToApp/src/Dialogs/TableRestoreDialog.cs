@@ -301,7 +301,7 @@ public partial class TableRestoreDialog : ModalWindow
 
       try
       {
-         // A table recovery is restore.* too; run.get would not find its run at all.
+         // A table recovery is restore.* too, so it is read through restore.get (which answers as run.get does).
          var run = await _model.Client.CallAsync<RunDto>("restore.get", new IdRequest { Id = _runId });
          if (run is null) return;
 

@@ -22,7 +22,7 @@ public partial class TextPromptDialog : ModalWindow
     }
 
     /// <summary>Shows the prompt; returns the entered string, or null on cancel.</summary>
-    public static string? Ask(Window owner, string title, string label, string initial)
+    public static string? Ask(Window owner, string title, string label, string initial = "")
     {
         // Owner must be set before ShowDialog for CenterOwner placement to work.
         var dialog = new TextPromptDialog { Owner = owner };
@@ -38,7 +38,7 @@ public partial class TextPromptDialog : ModalWindow
     /// <summary>
     /// Cancel is not marked IsCancel in the markup, so Escape does not reach this handler.
     /// </summary>
-    private void OnCancel(object sender, RoutedEventArgs e) => CloseWith(save: false);
+    private void OnCancel(object sender, RoutedEventArgs e) => CloseWith(false);
 
-    private void OnSave(object sender, RoutedEventArgs e) => CloseWith(save: true);
+    private void OnSave(object sender, RoutedEventArgs e) => CloseWith(true);
 }

@@ -128,7 +128,7 @@ public partial class WebhookDialog : ModalWindow
         }
     }
 
-    private void OnCancel(object sender, RoutedEventArgs e) => CloseWith(save: false);
+    private void OnCancel(object sender, RoutedEventArgs e) => CloseWith(false);
 
     /// <summary>
     /// async void: every failure must be caught here, or it would escape to the dispatcher.

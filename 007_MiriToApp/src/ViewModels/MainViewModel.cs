@@ -1305,7 +1305,7 @@ public sealed partial class MainViewModel : Observable
                     // The poll loop runs off the UI thread (ConfigureAwait(false)). The refresh
                     // touches bound collections and properties, so it is marshalled to the
                     // dispatcher and awaited, which keeps two refreshes from overlapping.
-                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(RefreshLightweightAsync).Task;
+                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(RefreshLightweightAsync).Task.Unwrap();
                 }
             }
             catch (OperationCanceledException)

@@ -93,7 +93,7 @@ public partial class SettingsView : UserControl
         SmtpHost.Text = s.SmtpHost;
         SmtpPort.Text = s.SmtpPort.ToString();
         // The index relies on the ComboBox items being in the same order as the SmtpSecurity
-        // values: Automatic, STARTTLS, SSL/TLS, None.
+        // values: Automatic, None, STARTTLS, SSL/TLS.
         SmtpSecurityBox.SelectedIndex = (int)s.SmtpSecurity;
         SmtpUser.Text = s.SmtpUser;
         // A stored password is never put back into the field. SmtpPasswordHint says whether one
@@ -201,11 +201,11 @@ public partial class SettingsView : UserControl
             // Any answer other than OK, including closing the box, leaves the licence in place.
             if (confirm != MessageBoxResult.OK) return;
 
-            var message = await Model.DeactivateLicenceAsync();
+            var removed = await Model.DeactivateLicenceAsync();
             // The card is redrawn from the model before the message box opens, so the new state is
             // already visible behind the message.
             ShowLicence();
-            MessageBox.Show(message, "Licence", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(removed, "Licence", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
