@@ -101,17 +101,17 @@ public partial class AddDestinationDialog : ModalWindow
 			DestinationKind.LocalFolder => ("Folder path (local disk or mapped drive)",
 				"For example D:\\Backups\\CRM. The service account must be able to write there.",
 				"Subfolder per job (optional)", "Not used"),
-			DestinationKind.Unc => ("UNC path", "For example \\\\NAS01\\backups\\CRM. The agent runs as LocalSystem, so supply credentials below.",
+			DestinationKind.NetworkShare => ("UNC path", "For example \\\\NAS01\\backups\\CRM. The agent runs as LocalSystem, so supply credentials below.",
 				"User (DOMAIN\\user)", "Password"),
-			DestinationKind.Sftp => ("Host URL", "sftp://host/path, ftps://host/path or ftp://host/path — the scheme picks the transport.",
+			DestinationKind.Ftp => ("Host URL", "sftp://host/path, ftps://host/path or ftp://host/path — the scheme picks the transport.",
 				"User", "Password"),
-			DestinationKind.S3 => ("Bucket / prefix", "s3://bucket/prefix. Leave the key blank to use the EC2 instance role instead of a static key.",
+			DestinationKind.AmazonS3 => ("Bucket / prefix", "s3://bucket/prefix. Leave the key blank to use the EC2 instance role instead of a static key.",
 				"Access key ID", "Secret access key"),
 			DestinationKind.S3Compatible => ("Endpoint URL / bucket", "https://s3.wasabisys.com/bucket/prefix — works with Wasabi, MinIO, Ceph, R2 and Storj.",
 				"Access key ID", "Secret access key"),
-			DestinationKind.B2 => ("Bucket / prefix", "b2://bucket/prefix, using the Backblaze S3-compatible endpoint.",
+			DestinationKind.BackblazeB2 => ("Bucket / prefix", "b2://bucket/prefix, using the Backblaze S3-compatible endpoint.",
 				"Key ID", "Application key"),
-			DestinationKind.Azure => ("Container / path", "container/path. Credentials may be a connection string, a container SAS URL, or account:key.",
+			DestinationKind.AzureBlob => ("Container / path", "container/path. Credentials may be a connection string, a container SAS URL, or account:key.",
 				"Account name (optional)", "Connection string / SAS / key"),
 			_ => ("Folder", "Path inside the account, for example /MiriTo/CRM.", "Not used", "Not used")
 		};
@@ -127,12 +127,12 @@ public partial class AddDestinationDialog : ModalWindow
 		SecretPanel.Visibility = oauth || _kind == DestinationKind.LocalFolder ? Visibility.Collapsed : Visibility.Visible;
 		// A local folder has no share to point at - everything needed is in the one path.
 		Field2.IsEnabled = _kind != DestinationKind.LocalFolder;
-		RegionPanel.Visibility = _kind is DestinationKind.S3 or DestinationKind.S3Compatible or DestinationKind.B2
+		RegionPanel.Visibility = _kind is DestinationKind.AmazonS3 or DestinationKind.S3Compatible or DestinationKind.BackblazeB2
 			? Visibility.Visible : Visibility.Collapsed;
 		// The region is filled only when empty, so a value the user typed survives switching
 		// between S3-style kinds.
 		if (RegionPanel.Visibility == Visibility.Visible && RegionBox.Text.Length == 0)
-			RegionBox.Text = _kind == DestinationKind.B2 ? "us-west-004" : "eu-west-1";
+			RegionBox.Text = _kind == DestinationKind.BackblazeB2 ? "us-west-004" : "eu-west-1";
 		ImmutabilityPanel.Visibility = DestinationFactory.SupportsImmutability(_kind) ? Visibility.Visible : Visibility.Collapsed;
 
 		if (oauth)
@@ -395,7 +395,7 @@ public partial class AddDestinationDialog : ModalWindow
 	{
 		// Local media is reachable by whoever can reach the server, which is also who
 		// could read the key from the same place. Encrypting there would be theatre.
-		if (destination.Kind is DestinationKind.LocalFolder or DestinationKind.Unc) return;
+		if (destination.Kind is DestinationKind.LocalFolder or DestinationKind.NetworkShare) return;
 		// Already on, or a password is already set.
 		if (_model.Settings.EncryptArchives || _model.Settings.HasEncryptionPassword) return;
 		if (MessageBox.Show("Archives sent to " + destination.DisplayName + " are not encrypted.\n\n" +

@@ -196,7 +196,7 @@ public partial class ConnectDialog : ModalWindow
     {
         DbEngine.SqlServer => "SQL Server",
         DbEngine.MySql => "MySQL",
-        DbEngine.Postgres => "PostgreSQL",
+        DbEngine.PostgreSql => "PostgreSQL",
         DbEngine.AzureSql => "Azure SQL",
         DbEngine.AmazonRds => "Amazon RDS",
         DbEngine.Firebird => "Firebird",
@@ -209,7 +209,7 @@ public partial class ConnectDialog : ModalWindow
     private TextBox BinBoxFor(DbEngine engine) => engine switch
     {
         DbEngine.MySql => MysqlBinBox,
-        DbEngine.Postgres or DbEngine.AmazonRds => PgBinBox,
+        DbEngine.PostgreSql or DbEngine.AmazonRds => PgBinBox,
         _ => null,
     };
 
@@ -411,7 +411,7 @@ public partial class ConnectDialog : ModalWindow
     {
         bool sqlServer = _engine is DbEngine.SqlServer or DbEngine.AzureSql;
         bool mysql = _engine == DbEngine.MySql;
-        bool postgres = _engine is DbEngine.Postgres or DbEngine.AmazonRds;
+        bool postgres = _engine is DbEngine.PostgreSql or DbEngine.AmazonRds;
         bool firebird = _engine == DbEngine.Firebird;
 
         ServerLabel.Text = _engine switch
@@ -440,7 +440,7 @@ public partial class ConnectDialog : ModalWindow
             : new object[] { "Windows Authentication", "Server login & password" };
         // The saved auth mode maps onto whichever list is shown: Windows or Entra ID goes to index
         // 0, anything else to index 1.
-        AuthBox.SelectedIndex = _job.Connection.Auth is AuthMode.Windows or AuthMode.EntraIntegrated ? 0 : 1;
+        AuthBox.SelectedIndex = _job.Connection.Auth is AuthMode.WindowsAuthentication or AuthMode.EntraId ? 0 : 1;
         ApplyCredentialVisibility();
         RefreshDetection();
     }
@@ -672,9 +672,9 @@ public partial class ConnectDialog : ModalWindow
         bool sql = _engine is DbEngine.SqlServer or DbEngine.AzureSql;
         c.Auth = sql
             ? (AuthBox.SelectedIndex == 0
-                ? (_engine == DbEngine.AzureSql ? AuthMode.EntraIntegrated : AuthMode.Windows)
-                : AuthMode.SqlLogin)
-            : AuthMode.SqlLogin;
+                ? (_engine == DbEngine.AzureSql ? AuthMode.EntraId : AuthMode.WindowsAuthentication)
+                : AuthMode.ServerLogin)
+            : AuthMode.ServerLogin;
         c.EncryptConnection = EncryptConnection.IsChecked == true;
         c.TrustServerCertificate = TrustCertificate.IsChecked == true;
         c.StagingPath = StagingBox.Text.Trim();
@@ -684,7 +684,7 @@ public partial class ConnectDialog : ModalWindow
         c.BinPath = _engine switch
         {
             DbEngine.MySql => MysqlBinBox.Text.Trim(),
-            DbEngine.Postgres or DbEngine.AmazonRds => PgBinBox.Text.Trim(),
+            DbEngine.PostgreSql or DbEngine.AmazonRds => PgBinBox.Text.Trim(),
             _ => "",
         };
         // For example, "0" becomes 1, "900" becomes 600, and text that does not parse becomes 30.

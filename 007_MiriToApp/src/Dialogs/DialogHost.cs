@@ -96,7 +96,7 @@ public static class DialogHost
                 .FirstOrDefault();
             // Only the newest real run (WhatIf runs are dropped) is checked, and only among the
             // last 20 returned, so an older hold is not raised here.
-            var finding = held?.Findings.FirstOrDefault(f => f.Level == FindingLevel.Hold);
+            var finding = held?.Findings.FirstOrDefault(f => f.Level == FindingLevel.Critical);
             if (finding is not null)
             {
                 // Default button is No, so pressing Enter opens the folder to look rather than

@@ -26,7 +26,7 @@ public partial class DrillDialog : ModalWindow
         BackupServerObjects.IsChecked = job.BackupServerObjects;
         // Only SQL Server captures logins, jobs and links; showing the tick for
         // a MySQL job would promise a backup the engine never makes.
-        bool server = job.Connection.Engine is DbEngine.SqlServer or DbEngine.Azure;
+        bool server = job.Connection.Engine is DbEngine.SqlServer or DbEngine.AzureSql;
         ServerObjectsRow.Visibility = server ? Visibility.Visible : Visibility.Collapsed;
         ServerObjectsDivider.Visibility = server ? Visibility.Visible : Visibility.Collapsed;
         DrillEnabled.IsChecked = job.Drill.Enabled;

@@ -814,10 +814,10 @@ public partial class FileRestoreDialog : ModalWindow
     /// Any state without one of the three named boxes checked counts as skipping existing files.
     /// </summary>
     private FileConflictMode Conflicts =>
-        ConflictIfOlder.IsChecked == true ? FileConflictMode.KeepNewer :
+        ConflictIfOlder.IsChecked == true ? FileConflictMode.OverwriteIfOlder :
         ConflictOverwrite.IsChecked == true ? FileConflictMode.Overwrite :
-        ConflictKeepBoth.IsChecked == true ? FileConflictMode.RenameRestored :
-        FileConflictMode.SkipExisting;
+        ConflictKeepBoth.IsChecked == true ? FileConflictMode.KeepBoth :
+        FileConflictMode.Skip;
 
     private void UpdateConflictHint()
     {
@@ -834,9 +834,9 @@ public partial class FileRestoreDialog : ModalWindow
 
     private static string Describe(FileConflictMode mode) => mode switch
     {
-        FileConflictMode.KeepNewer => "A file is replaced only when the copy in the backup is newer than it.",
+        FileConflictMode.OverwriteIfOlder => "A file is replaced only when the copy in the backup is newer than it.",
         FileConflictMode.Overwrite => "Every file in the backup replaces the one there now, even if that one is newer.",
-        FileConflictMode.RenameRestored => "The backed-up copy is written beside it, as \"name (restored).ext\".",
+        FileConflictMode.KeepBoth => "The backed-up copy is written beside it, as \"name (restored).ext\".",
         _ => "Files that exist are not touched; only missing files are put back."
     };
 

@@ -300,7 +300,7 @@ public partial class FileSetDialog : ModalWindow
             {
                 Id = _job.Id,
                 Name = _job.Name,
-                Connection = new ConnectionDto { Engine = DbEngine.BrarevelFiles, Server = _job.Connection.Server },
+                Connection = new ConnectionDto { Engine = DbEngine.Files, Server = _job.Connection.Server },
                 Destinations = _job.Destinations,
                 Files = files,
             };

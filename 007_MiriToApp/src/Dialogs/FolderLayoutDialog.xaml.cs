@@ -62,7 +62,7 @@ public partial class FolderLayoutDialog : ModalWindow
         var folder = RemoteLayout.RemotePath(Layout.Text, values, file);
         // Local and network folders are shown with backslashes; every other kind keeps forward
         // slashes.
-        var separator = _destination.Kind is DestinationKind.LocalFolder or DestinationKind.NetworkFolder ? "\\" : "/";
+        var separator = _destination.Kind is DestinationKind.LocalFolder or DestinationKind.NetworkShare ? "\\" : "/";
         // The target is redacted before display so credentials never appear in the preview;
         // trimming avoids a doubled separator.
         var root = CredentialRedaction.Redact(_destination.Target).TrimEnd('/', '\\');

@@ -31,9 +31,7 @@ public partial class RestoreCommandsDialog : ModalWindow
         // wording.
         SqlHint.Text = (job.Connection.Engine switch
         {
-            DbEngine.SqlServer or DbEngine.Azure => "GO lines split the script into batches, as in SSMS. For example:  ALTER USER app_user WITH LOGIN = app_user;",
-            DbEngine.Oracle => "Several statements may be separated by semicolons. For example:  UPDATE settings SET env = 'test';",
-            DbEngine.Access => "One statement per line, each ending with a semicolon. For example:  UPDATE SETTINGS SET ENV = 'test';",
+            DbEngine.SqlServer or DbEngine.AzureSql => "GO lines split the script into batches, as in SSMS. For example:  ALTER USER app_user WITH LOGIN = app_user;",
             _ => "Several statements may be separated by semicolons. For example:  UPDATE settings SET env = 'test';",
         }) + "\nIt runs as the job's own login, in the database that was just restored.";
         StopIfBeforeFails.IsChecked = commands.StopIfBeforeFails;

@@ -357,9 +357,9 @@ public partial class RestoreDialog
     /// <summary>What MiriTo thinks of an archive, as a colour.</summary>
     private static Brush TrustBrush(RestorePointTrust? trust) => trust switch
     {
-        RestorePointTrust.VerifiedRestorable => Format.Freeze("#0F7B0F"),
-        RestorePointTrust.Unverified => Format.Freeze("#0067C0"),
-        RestorePointTrust.SuspectedCorrupt => Format.Freeze("#C42B1C"),
+        RestorePointTrust.KnownGood => Format.Freeze("#0F7B0F"),
+        RestorePointTrust.Verified => Format.Freeze("#0067C0"),
+        RestorePointTrust.Suspect => Format.Freeze("#C42B1C"),
         _ => Format.Freeze("#B4BBC6"),
     };
 
@@ -396,7 +396,7 @@ public partial class RestoreDialog
         var hasRecommendation = _points.RecommendedArtifactId.Length > 0;
         UseRecommended.Visibility = hasRecommendation ? Visibility.Visible : Visibility.Collapsed;
         var recommended = _points.Points.Find(p => p.Artifact.Id == _points.RecommendedArtifactId);
-        UseRecommended.Content = recommended?.Trust == RestorePointTrust.VerifiedRestorable
+        UseRecommended.Content = recommended?.Trust == RestorePointTrust.KnownGood
             ? "Use last known-good point"
             : "Use this point";
 
@@ -502,7 +502,7 @@ public partial class RestoreDialog
             {
                 JobId = _job.Id,
                 DatabaseName = database,
-                Mode = ModeOriginal.IsChecked == true ? RestoreMode.Original : RestoreMode.NewDatabaseName,
+                Mode = ModeOriginal.IsChecked == true ? RestoreMode.OverOriginal : RestoreMode.AsNewDatabase,
                 NewDatabaseName = NewName.Text.Trim(),
                 PointInTimeUtc = point?.When,
                 ArtifactId = point?.ArtifactId is { Length: > 0 } ? point.ArtifactId : null,

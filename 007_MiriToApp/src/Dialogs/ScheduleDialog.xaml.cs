@@ -128,7 +128,7 @@ public partial class ScheduleDialog : ModalWindow
                 gaps.Add("differential");
             }
 
-            if (!provider.Supports(BackupKind.Log))
+            if (!provider.Supports(BackupKind.TransactionLog))
             {
                 gaps.Add("transaction log");
             }

@@ -136,10 +136,10 @@ public partial class TableRestoreDialog : ModalWindow
 
          TableCount.Text = list.Source switch
          {
-            TableListSource.Manifest => list.TakenUtc is { } taken
+            TableListSource.Backup => list.TakenUtc is { } taken
                ? $"{_all.Count} table(s), as recorded on {taken.ToLocalTime():g}"
                : $"{_all.Count} table(s) recorded in the backup",
-            TableListSource.Server => $"{_all.Count} table(s) on the server now",
+            TableListSource.LiveServer => $"{_all.Count} table(s) on the server now",
             _ => "no list available",
          };
 
@@ -269,7 +269,7 @@ public partial class TableRestoreDialog : ModalWindow
             JobId = _job.Id,
             DatabaseName = database,
             Tables = tables,
-            Mode = ModeReplace.IsChecked == true ? TableRestoreMode.Replace : TableRestoreMode.Beside,
+            Mode = ModeReplace.IsChecked == true ? TableRestoreMode.ReplaceRows : TableRestoreMode.SideBySide,
             RecoveredSuffix = SuffixBox.Text.Trim() is { Length: > 0 } tail ? tail : "_recovered",
             PointInTimeUtc = (PointBox.SelectedItem as PointChoice)?.When,
          };
@@ -326,7 +326,7 @@ public partial class TableRestoreDialog : ModalWindow
          (ProgressHead.Text, ProgressHead.Foreground) = run.Status switch
          {
             RunStatus.Succeeded => ("Tables recovered", Format.Ok),
-            RunStatus.PartialSuccess => ("Some tables were not recovered", Format.Warn),
+            RunStatus.Warning => ("Some tables were not recovered", Format.Warn),
             RunStatus.Cancelled => ("Recovery cancelled", Format.Warn),
             _ => ("Recovery failed", Format.Bad),
          };

@@ -65,7 +65,7 @@ public sealed class JobStatusTextConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is RunStatus status
         ? status switch
         {
-            RunStatus.Healthy => "Healthy",
+            RunStatus.Succeeded => "Healthy",
             RunStatus.Warning => "Warning",
             RunStatus.Running => "Running",
             RunStatus.Failed => "Failed",

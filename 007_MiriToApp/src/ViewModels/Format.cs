@@ -37,7 +37,7 @@ public static class Format
     /// </summary>
     public static SolidColorBrush StatusDot(RunStatus status) => status switch
     {
-        RunStatus.Healthy => Ok,
+        RunStatus.Succeeded => Ok,
         RunStatus.Warning => Warn,
         RunStatus.Running => Freeze("#0067C0"),
         _ => Bad,
@@ -45,10 +45,10 @@ public static class Format
 
     public static SolidColorBrush ConsoleBrush(LogLevel level) => level switch
     {
-        LogLevel.Ok => ConsoleOk,
-        LogLevel.Warn => ConsoleWarn,
+        LogLevel.Success => ConsoleOk,
+        LogLevel.Warning => ConsoleWarn,
         LogLevel.Error => ConsoleBad,
-        LogLevel.Debug => ConsoleMuted,
+        LogLevel.Trace => ConsoleMuted,
         _ => ConsoleText,
     };
 
@@ -57,7 +57,7 @@ public static class Format
     /// </summary>
     public static string StatusPill(RunStatus status) => status switch
     {
-        RunStatus.Healthy => "Healthy",
+        RunStatus.Succeeded => "Healthy",
         RunStatus.Warning => "Warning",
         RunStatus.Running => "Running",
         RunStatus.Cancelled => "Last run cancelled",
@@ -98,7 +98,7 @@ public static class Format
     public static string Kind(BackupKind kind) => kind switch
     {
         BackupKind.Differential => "Differential",
-        BackupKind.Log => "Trans. log",
+        BackupKind.TransactionLog => "Trans. log",
         _ => "Full",
     };
 

@@ -580,7 +580,7 @@ public sealed partial class MainViewModel : Observable
         : SelectedJob.LastStatus switch
         {
             RunStatus.Succeeded => Format.Freeze("#E5F3E8"),
-            RunStatus.SucceededWithWarnings => Format.Freeze("#FDF3E2"),
+            RunStatus.Warning => Format.Freeze("#FDF3E2"),
             _ => Format.Freeze("#FBEAE8"),
         };
     public string LastRunLabel => Format.When(SelectedJob?.LastRunUtc);
@@ -788,7 +788,7 @@ public sealed partial class MainViewModel : Observable
             var format = SelectedJob.Webhook.Format switch
             {
                 WebhookFormat.Slack => "Slack",
-                WebhookFormat.MicrosoftTeams => "Microsoft Teams",
+                WebhookFormat.Teams => "Microsoft Teams",
                 _ => "JSON endpoint",
             };
             return SelectedJob.Webhook.UrlHint.Length > 0 ? $"{format} — {SelectedJob.Webhook.UrlHint}" : format;
@@ -880,21 +880,21 @@ public sealed partial class MainViewModel : Observable
         null => "",
         RunStatus.Running => "Backup in progress…",
         RunStatus.Succeeded => "Backup completed successfully",
-        RunStatus.SucceededWithWarnings => "Backup completed with warnings",
+        RunStatus.Warning => "Backup completed with warnings",
         RunStatus.Cancelled => "Backup cancelled",
         _ => "Backup failed"
     };
     public System.Windows.Media.Brush RunHeadlineBrush => ActiveRun?.Status switch
     {
         RunStatus.Succeeded => Format.Ok,
-        RunStatus.SucceededWithWarnings or RunStatus.Cancelled => Format.Warn,
+        RunStatus.Warning or RunStatus.Cancelled => Format.Warn,
         RunStatus.Failed => Format.Bad,
         _ => Format.Freeze("#16191F")
     };
     public System.Windows.Media.Brush RunBarBrush => ActiveRun?.Status switch
     {
         RunStatus.Failed => Format.Bad,
-        RunStatus.SucceededWithWarnings or RunStatus.Cancelled => Format.Warn,
+        RunStatus.Warning or RunStatus.Cancelled => Format.Warn,
         _ => Format.Freeze("#0067C0")
     };
 

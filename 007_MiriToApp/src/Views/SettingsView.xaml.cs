@@ -71,9 +71,9 @@ public partial class SettingsView : UserControl
 
         var s = vm.Settings;
         StartupToggle.IsChecked = s.LaunchOnStartup;
-        CompFast.IsChecked = s.Compression == CompressionProfile.Fastest;
+        CompFast.IsChecked = s.Compression == CompressionProfile.Fast;
         CompBalanced.IsChecked = s.Compression == CompressionProfile.Balanced;
-        CompMax.IsChecked = s.Compression == CompressionProfile.Maximum;
+        CompMax.IsChecked = s.Compression == CompressionProfile.Max;
         EncryptToggle.IsChecked = s.EncryptArchives;
         // A blank stored folder shows the default path. Collect sends back whatever is displayed,
         // so the next save stores that default path explicitly.
@@ -786,8 +786,8 @@ public partial class SettingsView : UserControl
         return new SettingsDto
         {
             LaunchOnStartup = StartupToggle.IsChecked == true,
-            Compression = CompFast.IsChecked == true ? CompressionProfile.Fastest
-                        : CompMax.IsChecked == true ? CompressionProfile.Maximum : CompressionProfile.Balanced,
+            Compression = CompFast.IsChecked == true ? CompressionProfile.Fast
+                        : CompMax.IsChecked == true ? CompressionProfile.Max : CompressionProfile.Balanced,
             EncryptArchives = EncryptToggle.IsChecked == true,
 
             // Only sent when there is something to say. Empty in the box for a machine that
