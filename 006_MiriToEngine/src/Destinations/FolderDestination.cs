@@ -45,6 +45,12 @@ public sealed class FolderDestination : IBackupDestination, IListableDestination
     {
         if (Root.Length == 0)
             throw new InvalidOperationException("The destination has no folder path.");
+        // A relative path would land wherever the service happens to run; off Windows a UNC path is
+        // one of those, since a share is reached there where it is mounted.
+        if (!Path.IsPathRooted(Root))
+            throw new InvalidOperationException(
+                $"'{Root}' is not a full path. Enter one such as D:\\Backups or \\\\server\\share" +
+                (OperatingSystem.IsWindows() ? "." : ", or on this system the folder where the share is mounted."));
 
         // A share is connected with its own user only when one is given; otherwise the service's
         // account reaches it as it is.
