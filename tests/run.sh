@@ -11,12 +11,18 @@ trap 'kill "${pids[@]}" 2>/dev/null || true; rm -rf "$standins"' EXIT
 wait_port() { for _ in $(seq 1 50); do (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0; sleep 0.2; done; echo "port $1 did not open" >&2; return 1; }
 
 # Amazon S3, S3-compatible and Backblaze B2: npm s3rver, bucket "mirito", key S3RVER / S3RVER.
-npm install --silent --no-save --no-audit --no-fund --prefix "$standins/npm" s3rver@3.7.1 >/dev/null
+# Azure Blob: npm azurite, its well-known development account, reached by a connection string.
+npm install --silent --no-save --no-audit --no-fund --prefix "$standins/npm" s3rver@3.7.1 azurite@3.35.0 >/dev/null
 node "$standins/npm/node_modules/s3rver/bin/s3rver.js" -d "$standins/s3" -a 127.0.0.1 -p 4568 \
   --configure-bucket mirito --no-vhost-buckets --silent &
 pids+=($!)
 wait_port 4568
 export MIRITO_TEST_S3=http://127.0.0.1:4568/mirito
+node "$standins/npm/node_modules/azurite/dist/src/blob/main.js" --blobHost 127.0.0.1 --blobPort 10000 \
+  --skipApiVersionCheck --loose --inMemoryPersistence --disableTelemetry --silent >/dev/null &
+pids+=($!)
+wait_port 10000
+export MIRITO_TEST_AZURE="DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1;"
 
 # Google Drive, Dropbox, OneDrive (Business), Box, Yandex.Disk and their token endpoints.
 python3 stubs/cloud_api.py "$standins/cloud" 5080 >/dev/null &
