@@ -10,7 +10,7 @@ namespace MiriTo.App.Views
     public partial class OverviewView : System.Windows.Controls.UserControl
     {
         /// <summary>
-        /// Has no behaviour beyond loading its markup, which is currently an empty grid.
+        /// Has no behaviour beyond loading its markup, which binds what MainViewModel computes.
         /// </summary>
         public OverviewView() { InitializeComponent(); }
     }
