@@ -336,7 +336,7 @@ public partial class SettingsView : UserControl
         // this button.
         var route = _updates.PlannedRoute;
         var confirm = MessageBox.Show(
-            (route == UpdateService.UpdateRoute.Msix
+            (route == UpdateService.UpdateRoute.Installer
                 ? "MiriTo Backup will download the new version, verify it, then open the installer. " +
                   "Windows will ask you to approve it, and MiriTo will close while it runs.\n\n"
                 : "MiriTo Backup will download the new version, verify it, then restart to install. " +
