@@ -50,7 +50,7 @@ mkdir -p /run/sshd
   -o PasswordAuthentication=yes -o UsePAM=no -o PidFile=none -o "Subsystem=sftp internal-sftp" &
 pids+=($!)
 wait_port 2121 && wait_port 2990 && wait_port 2222
-export MIRITO_TEST_FTP=ftp://127.0.0.1:2121 MIRITO_TEST_FTPS=ftp://127.0.0.1:2990 MIRITO_TEST_SFTP=sftp://127.0.0.1:2222
+export MIRITO_TEST_FTP=ftp://127.0.0.1:2121 MIRITO_TEST_FTPS=ftp://127.0.0.1:2990 MIRITO_TEST_SFTP=sftp://127.0.0.1:2222/home/mirito-sftp
 
 dotnet build MiriTo.sln
 dotnet test MiriTo.sln --no-build
