@@ -84,6 +84,13 @@ public sealed partial class BackupRunner(
         var output = await provider.BackupAsync(context, ct).ConfigureAwait(false);
         try
         {
+            // The kind the engine actually took is what the archive is named and catalogued as.
+            if (output.Kind != kind)
+            {
+                warned = true;
+                progress.Log(LogLevel.Warning, $"{database}: a {Describe(kind)} backup could not be taken, so this is a {Describe(output.Kind)} backup.");
+                kind = output.Kind;
+            }
             warned |= output.Warnings.Count > 0;
             progress.SetPercent(archiveStart);
             if (output.StagedFile is null && output.WriteEntries is null)
@@ -234,7 +241,7 @@ public sealed partial class BackupRunner(
                         FirstLsn = output.FirstLsn,
                         LastLsn = output.LastLsn,
                         // A file-set differential names the full it was taken against, so its chain cannot pick another.
-                        DifferentialBaseLsn = output.DifferentialBaseLsn ?? fileBase?.CheckpointLsn,
+                        DifferentialBaseLsn = output.DifferentialBaseLsn ?? (kind == BackupKind.Differential ? fileBase?.CheckpointLsn : null),
                         CheckpointLsn = output.CheckpointLsn,
                         BackupStartUtc = output.BackupStartUtc,
                         BackupFinishUtc = output.BackupFinishUtc,
