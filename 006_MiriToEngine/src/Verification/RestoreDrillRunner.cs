@@ -361,10 +361,15 @@ public sealed class RestoreDrillRunner
                 "to {db}_mirito_drill.";
         }
 
-        // A file database's scratch is just another path beside the original.
+        // A file database's scratch is just another path beside the original. A file already at
+        // that path (seen where the server is this machine) is refused like an existing database,
+        // since a failed drill drops what is at its scratch path.
         if (job.Connection.Engine == DbEngine.Firebird)
         {
-            return null;
+            return File.Exists(scratch)
+                ? $"A database file already exists at {scratch}. The drill restores into that path and removes it afterwards, " +
+                  "so it will not use one that is already there. Remove it yourself if it is a leftover, or change the scratch name."
+                : null;
         }
 
         // When the connection test fails, the list cannot be read and no problem is reported. The
