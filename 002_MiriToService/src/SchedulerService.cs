@@ -157,7 +157,7 @@ namespace MiriTo.Service
                         {
                             // NextRunKind is read from the job snapshot taken before the update
                             // above, so it is the kind of the slot being run now.
-                            _core.StartBackup(job, job.NextRunKind, job.Databases, waitForLock: false);
+                            _core.StartBackup(job, job.NextRunKind, job.Databases, manual: false);
                         }
                         catch (Exception ex)
                         {
