@@ -14,13 +14,18 @@ sealed class AgentProcess : IDisposable
     public string Home => Path.Combine(Root, "home");
     string Temp => Path.Combine(Root, "tmp");
     public string Socket => Path.Combine(Temp, "CoreFxPipe_" + IpcChannel.PipeName);
+    // The agent checks for updates as it starts: against a feed on this machine, never the vendor's.
+    // Nothing listens on this port unless a test points it at a feed of its own.
+    public string UpdateFeed = "http://127.0.0.1:9/v1/backup/updates";
     Process? process;
 
-    public static AgentProcess Start()
+    // prepare runs before the agent starts, to lay out its home or choose its feed.
+    public static AgentProcess Start(Action<AgentProcess>? prepare = null)
     {
         var agent = new AgentProcess();
         Directory.CreateDirectory(agent.Home);
         Directory.CreateDirectory(agent.Temp);
+        prepare?.Invoke(agent);
         agent.process = Process.Start(agent.Info("MiriTo.Agent.dll"))!;
         agent.process.BeginOutputReadLine();
         agent.process.BeginErrorReadLine();
@@ -41,6 +46,7 @@ sealed class AgentProcess : IDisposable
         foreach (var a in args) info.ArgumentList.Add(a);
         info.Environment["MIRITO_HOME"] = Home;
         info.Environment["TMPDIR"] = Temp;
+        info.Environment["MIRITO_UPDATE_FEED"] = UpdateFeed;
         return info;
     }
 

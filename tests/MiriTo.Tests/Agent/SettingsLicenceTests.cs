@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using MiriTo.Contracts;
 using MiriTo.Core.Licensing;
+using MiriTo.Core.Storage;
 using MiriTo.Tests.Engine;
 
 namespace MiriTo.Tests.Agent;
@@ -155,5 +156,47 @@ public class SettingsLicenceTests
         Assert.False(deactivate.Ok);
         Assert.Contains("No licence is held", deactivate.Message);
         Assert.All(new[] { activate, apply, deactivate }, r => Assert.Equal("Solo", r.Licence!.Edition));
+    }
+
+    [Fact]
+    public async Task Maintenance_at_start_prunes_old_runs_sweeps_old_work_folders_and_records_no_unverified_update()
+    {
+        static string Url(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var manifest = "LEOU1." + Url("""{"typ":"update","version":"99.0.0","issued":"2030-01-01T00:00:00Z"}""") + "." + Url(new string('x', 64));
+        var (port, asked) = LoopbackServers.Http($$"""{"version":"99.0.0","manifest":"{{manifest}}"}""");
+        string? oldFolder = null, freshFolder = null;
+        using var agent = AgentProcess.Start(a =>
+        {
+            a.UpdateFeed = $"http://127.0.0.1:{port}/v1/backup/updates";
+            var db = new BrarevelDatabase(Path.Combine(a.Home, "mirito.db"));
+            var settings = new SettingsStore(db, new SecretStore(db));
+            settings.SaveAsync(new SettingsDto { Retention = 10 }).Wait();   // keeps max(50, 3 × 10) runs a job
+            var runs = new RunStore(db);
+            for (var i = 0; i < 52; i++)
+                runs.CreateAsync(new RunDto
+                {
+                    Id = "r" + i, JobId = "j1", JobName = "Nightly", Status = RunStatus.Succeeded,
+                    StartedUtc = DateTime.UtcNow.AddHours(i - 60), FinishedUtc = DateTime.UtcNow.AddHours(i - 60),
+                }).Wait();
+            oldFolder = Directory.CreateDirectory(Path.Combine(a.Home, "Temp", "run-old")).FullName;
+            Directory.SetLastWriteTime(oldFolder, DateTime.Now.AddDays(-3));
+            freshFolder = Directory.CreateDirectory(Path.Combine(a.Home, "Temp", "restore-fresh")).FullName;
+        });
+
+        await asked.WaitAsync(TimeSpan.FromSeconds(60));
+        var history = new RunStore(new BrarevelDatabase(Path.Combine(agent.Home, "mirito.db")));
+        var log = Path.Combine(agent.Home, "Logs", $"mirito-{DateTime.Now:yyyyMMdd}.log");
+        bool Done() => File.Exists(log) && File.ReadAllText(log).Contains("Update check: Could not verify")
+                       && history.GetHistory("j1", 100).Count == 50 && !Directory.Exists(oldFolder);
+        for (var waited = 0; waited < 100 && !Done(); waited++) await Task.Delay(200);
+        Assert.Contains("Update check: Could not verify", File.ReadAllText(log));
+        Assert.Equal(50, history.GetHistory("j1", 100).Count);
+        Assert.Null(history.Get("r1"));
+        Assert.NotNull(history.Get("r2"));
+        Assert.False(Directory.Exists(oldFolder));
+        Assert.True(Directory.Exists(freshFolder));
+        var settingsNow = await agent.CallAsync<SettingsDto>(IpcMethod.GetSettings);
+        Assert.Null(settingsNow.LatestVersion);
+        Assert.Null(settingsNow.LastUpdateCheckUtc);
     }
 }
