@@ -32,11 +32,12 @@ public class FileSetJobTests
         return files;
     }
 
+    // Shadow copies stay on, as the console saves a set: there is no VSS here, and a run goes on without it.
     static JobDto FileJob(string source, string destination, FileBackupMethod method = FileBackupMethod.Archive) => new()
     {
         Name = "Documents",
         Connection = new ConnectionDto { Engine = DbEngine.Files },
-        Files = new FileSetDto { Name = "Documents", Sources = [source], UseShadowCopy = false, Method = method },
+        Files = new FileSetDto { Name = "Documents", Sources = [source], Method = method },
         Destinations = [new DestinationDto { Id = "folder", Kind = DestinationKind.LocalFolder, Target = destination }],
     };
 
@@ -85,7 +86,10 @@ public class FileSetJobTests
         var source = Path.Combine(agent.Root, "source");
         var files = MakeSet(source);
         var backups = Path.Combine(agent.Root, "backups");
-        var job = await agent.CallAsync<JobDto>(IpcMethod.SaveJob, FileJob(source, backups, FileBackupMethod.Mirror));
+        // Saved as typed, with quotes and spaces: the set is normalised to what it means.
+        var job = await agent.CallAsync<JobDto>(IpcMethod.SaveJob, FileJob($" \"{source}\" ", backups, FileBackupMethod.Mirror));
+        Assert.Equal([source], job.Files.Sources);
+        Assert.Equal(["Documents"], job.Databases);
 
         var first = await RunAsync(agent, IpcMethod.RunNow, new RunNowRequest { JobId = job.Id });
         Assert.True(first.Status == RunStatus.Succeeded, Log(first));
