@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.DirectoryServices;
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -300,7 +301,7 @@ public partial class FileSetDialog : ModalWindow
             {
                 Id = _job.Id,
                 Name = _job.Name,
-                Connection = new ConnectionDto { Engine = DbEngine.BrarevelFiles, Server = _job.Connection.Server },
+                Connection = new ConnectionDto { Engine = DbEngine.Files, Server = _job.Connection.Server },
                 Destinations = _job.Destinations,
                 Files = files,
             };

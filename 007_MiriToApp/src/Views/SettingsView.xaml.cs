@@ -71,9 +71,9 @@ public partial class SettingsView : UserControl
 
         var s = vm.Settings;
         StartupToggle.IsChecked = s.LaunchOnStartup;
-        CompFast.IsChecked = s.Compression == CompressionProfile.Fastest;
+        CompFast.IsChecked = s.Compression == CompressionProfile.Fast;
         CompBalanced.IsChecked = s.Compression == CompressionProfile.Balanced;
-        CompMax.IsChecked = s.Compression == CompressionProfile.Maximum;
+        CompMax.IsChecked = s.Compression == CompressionProfile.Max;
         EncryptToggle.IsChecked = s.EncryptArchives;
         // A blank stored folder shows the default path. Collect sends back whatever is displayed,
         // so the next save stores that default path explicitly.
@@ -93,7 +93,7 @@ public partial class SettingsView : UserControl
         SmtpHost.Text = s.SmtpHost;
         SmtpPort.Text = s.SmtpPort.ToString();
         // The index relies on the ComboBox items being in the same order as the SmtpSecurity
-        // values: Automatic, STARTTLS, SSL/TLS, None.
+        // values: Automatic, None, STARTTLS, SSL/TLS.
         SmtpSecurityBox.SelectedIndex = (int)s.SmtpSecurity;
         SmtpUser.Text = s.SmtpUser;
         // A stored password is never put back into the field. SmtpPasswordHint says whether one
@@ -201,11 +201,11 @@ public partial class SettingsView : UserControl
             // Any answer other than OK, including closing the box, leaves the licence in place.
             if (confirm != MessageBoxResult.OK) return;
 
-            var message = await Model.DeactivateLicenceAsync();
+            var removed = await Model.DeactivateLicenceAsync();
             // The card is redrawn from the model before the message box opens, so the new state is
             // already visible behind the message.
             ShowLicence();
-            MessageBox.Show(message, "Licence", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(removed, "Licence", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 
@@ -336,7 +336,7 @@ public partial class SettingsView : UserControl
         // this button.
         var route = _updates.PlannedRoute;
         var confirm = MessageBox.Show(
-            (route == UpdateService.UpdateRoute.Msix
+            (route == UpdateService.UpdateRoute.Installer
                 ? "MiriTo Backup will download the new version, verify it, then open the installer. " +
                   "Windows will ask you to approve it, and MiriTo will close while it runs.\n\n"
                 : "MiriTo Backup will download the new version, verify it, then restart to install. " +
@@ -786,8 +786,8 @@ public partial class SettingsView : UserControl
         return new SettingsDto
         {
             LaunchOnStartup = StartupToggle.IsChecked == true,
-            Compression = CompFast.IsChecked == true ? CompressionProfile.Fastest
-                        : CompMax.IsChecked == true ? CompressionProfile.Maximum : CompressionProfile.Balanced,
+            Compression = CompFast.IsChecked == true ? CompressionProfile.Fast
+                        : CompMax.IsChecked == true ? CompressionProfile.Max : CompressionProfile.Balanced,
             EncryptArchives = EncryptToggle.IsChecked == true,
 
             // Only sent when there is something to say. Empty in the box for a machine that
