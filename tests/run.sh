@@ -52,5 +52,30 @@ pids+=($!)
 wait_port 2121 && wait_port 2990 && wait_port 2222
 export MIRITO_TEST_FTP=ftp://127.0.0.1:2121 MIRITO_TEST_FTPS=ftp://127.0.0.1:2990 MIRITO_TEST_SFTP=sftp://127.0.0.1:2222/home/mirito-sftp
 
+# Database servers (Debian mariadb-server, postgresql, firebird3.0-server), each on loopback only (the
+# packages' defaults: bind-address 127.0.0.1, listen_addresses localhost, RemoteBindAddress localhost),
+# with a test login. Firebird's SYSDBA password is preseeded so the install asks nothing.
+missing=()
+for p in mariadb-server postgresql firebird3.0-server; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
+if [ ${#missing[@]} -gt 0 ]; then
+  echo "firebird3.0-server shared/firebird/sysdba_password/first_install password masterkey" | debconf-set-selections
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+fi
+service mariadb status >/dev/null 2>&1 || service mariadb start >/dev/null
+service postgresql status >/dev/null 2>&1 || service postgresql start >/dev/null
+pgrep -x firebird >/dev/null || service firebird3.0 start >/dev/null
+wait_port 3306 && wait_port 5432 && wait_port 3050
+mariadb -e "CREATE USER IF NOT EXISTS 'mirito'@'localhost' IDENTIFIED BY 'mirito-test';
+  CREATE USER IF NOT EXISTS 'mirito'@'127.0.0.1' IDENTIFIED BY 'mirito-test';
+  GRANT ALL PRIVILEGES ON *.* TO 'mirito'@'localhost'; GRANT ALL PRIVILEGES ON *.* TO 'mirito'@'127.0.0.1';"
+runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -d postgres -c "DO \$\$BEGIN
+  IF NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = 'mirito') THEN CREATE ROLE mirito LOGIN SUPERUSER PASSWORD 'mirito-test'; END IF;
+  END\$\$;"
+fb_password="$(. /etc/firebird/3.0/SYSDBA.password && echo "$ISC_PASSWORD")"
+export MIRITO_TEST_MARIADB=mysql://mirito:mirito-test@127.0.0.1:3306
+export MIRITO_TEST_POSTGRES=postgres://mirito:mirito-test@127.0.0.1:5432
+# Restored Firebird databases go where the server's own account may write.
+export MIRITO_TEST_FIREBIRD="firebird://SYSDBA:${fb_password}@127.0.0.1:3050/var/lib/firebird/3.0/data"
+
 dotnet build MiriTo.sln
 dotnet test MiriTo.sln --no-build

@@ -1,0 +1,123 @@
+using FirebirdSql.Data.FirebirdClient;
+using MiriTo.Contracts;
+using MiriTo.Engine.Providers;
+
+namespace MiriTo.Tests.Engine;
+
+/// <summary>
+/// The MariaDB, PostgreSQL and Firebird providers against the servers tests/run.sh installs and
+/// starts (named in MIRITO_TEST_MARIADB, MIRITO_TEST_POSTGRES, MIRITO_TEST_FIREBIRD), through
+/// ProviderFactory.Create as the engine uses them.
+/// </summary>
+public sealed class ProviderTests : IDisposable
+{
+    private readonly string _work = Directory.CreateTempSubdirectory("mirito-providers-").FullName;
+    private readonly string _tag = Guid.NewGuid().ToString("N")[..8];
+
+    public void Dispose() => Directory.Delete(_work, true);
+
+    /// <summary>The engine's server: its connection, password, and where a Firebird database file may go.</summary>
+    private static (ConnectionDto Connection, string Password, string Folder) Server(DbEngine engine)
+    {
+        var variable = engine switch
+        {
+            DbEngine.MySql => "MIRITO_TEST_MARIADB",
+            DbEngine.PostgreSql => "MIRITO_TEST_POSTGRES",
+            _ => "MIRITO_TEST_FIREBIRD",
+        };
+        var value = Environment.GetEnvironmentVariable(variable);
+        if (string.IsNullOrEmpty(value))
+            Assert.Fail($"{variable} is not set: run tests/run.sh, which starts the database servers and sets it.");
+        var uri = new Uri(value);
+        var login = Uri.UnescapeDataString(uri.UserInfo).Split(':', 2);
+        var connection = new ConnectionDto { Engine = engine, Server = uri.Host, Port = uri.Port, Auth = AuthMode.ServerLogin, User = login[0] };
+        return (connection, login[1], uri.AbsolutePath);
+    }
+
+    /// <summary>A database named for this test, holding a table of three rows.</summary>
+    private async Task<string> CreateSourceAsync(DbEngine engine, ConnectionDto connection, string password, string folder)
+    {
+        var name = Name(engine, folder, "src");
+        if (engine == DbEngine.Firebird)
+            await FbConnection.CreateDatabaseAsync(FirebirdProvider.BuildConnectionString(connection, password, connection.Server, connection.Port, name));
+        else
+            await DatabaseSql.ExecuteScriptAsync(connection, password, engine == DbEngine.PostgreSql ? "postgres" : "", $"CREATE DATABASE {name}", Log, default);
+        await DatabaseSql.ExecuteScriptAsync(connection, password, name,
+            "CREATE TABLE items (id INT NOT NULL PRIMARY KEY, label VARCHAR(20));\n" +
+            "INSERT INTO items VALUES (1, 'one');\nINSERT INTO items VALUES (2, 'two');\nINSERT INTO items VALUES (3, 'three');\n",
+            Log, default);
+        return name;
+    }
+
+    private string Name(DbEngine engine, string folder, string role) =>
+        engine == DbEngine.Firebird ? $"{folder}/mirito_{role}_{_tag}.fdb" : $"mirito_{role}_{_tag}";
+
+    private static void Log(LogLevel level, string text) { }
+
+    [Theory]
+    [InlineData(DbEngine.MySql)]
+    [InlineData(DbEngine.PostgreSql)]
+    [InlineData(DbEngine.Firebird)]
+    public async Task Backup_is_restored_as_a_new_database_with_the_same_rows(DbEngine engine)
+    {
+        var (connection, password, folder) = Server(engine);
+        var provider = ProviderFactory.Create(engine);
+        var source = await CreateSourceAsync(engine, connection, password, folder);
+        var copy = Name(engine, folder, "copy");
+        try
+        {
+            // Firebird lists the databases in use, so the source is held open while it is asked.
+            await using (var open = engine == DbEngine.Firebird
+                             ? new FbConnection(FirebirdProvider.BuildConnectionString(connection, password, connection.Server, connection.Port, source))
+                             : null)
+            {
+                if (open is not null) await open.OpenAsync();
+                var test = await provider.TestConnectionAsync(connection, password, default);
+                Assert.True(test.Success, test.Message);
+                Assert.Contains(test.Databases, d => d.Name == source);
+            }
+
+            var output = await provider.BackupAsync(new BackupContext
+            {
+                Connection = connection, Password = password, DatabaseName = source, Kind = BackupKind.Differential,
+                WorkFolder = _work, Log = Log, Job = new JobDto { Connection = connection },
+            }, default);
+            // None of these engines takes differentials: what was taken is a full, and it says so.
+            Assert.Equal(BackupKind.Full, output.Kind);
+            Assert.NotEmpty(output.Warnings);
+            Assert.True(File.Exists(output.StagedFile));
+            var (verdict, detail) = await provider.VerifyBackupFileAsync(connection, password, output.StagedFile!, Log, default);
+            Assert.True(verdict == VerificationResult.Passed, detail);
+
+            await provider.RestoreAsync(new RestoreContext
+            {
+                Connection = connection, Password = password, SourceDatabaseName = source, TargetDatabaseName = copy,
+                Mode = RestoreMode.AsNewDatabase, Steps = [new RestoreStep(output.StagedFile!, output.Kind)], Log = Log,
+            }, default);
+            Assert.True(await DatabaseSql.HasRowsAsync(connection, password, copy,
+                "SELECT COUNT(*) FROM items WHERE label IN ('one', 'two', 'three') HAVING COUNT(*) = 3", Log, default));
+
+            await provider.DropDatabaseAsync(connection, password, copy, default);
+            var after = engine == DbEngine.Firebird ? null : await provider.TestConnectionAsync(connection, password, default);
+            Assert.True(after is null ? !File.Exists(copy) : after.Databases.All(d => d.Name != copy));
+        }
+        finally
+        {
+            await provider.DropDatabaseAsync(connection, password, source, default);
+            if (engine != DbEngine.Firebird || File.Exists(copy))
+                await provider.DropDatabaseAsync(connection, password, copy, default);
+        }
+    }
+
+    [Theory]
+    [InlineData(DbEngine.MySql, "Access denied for user 'mirito'")]
+    [InlineData(DbEngine.PostgreSql, "password authentication failed for user \"mirito\"")]
+    [InlineData(DbEngine.Firebird, "Your user name and password are not defined")]
+    public async Task Wrong_password_is_refused_with_the_servers_reason(DbEngine engine, string reason)
+    {
+        var (connection, _, _) = Server(engine);
+        var refused = await Assert.ThrowsAnyAsync<Exception>(
+            () => ProviderFactory.Create(engine).TestConnectionAsync(connection, "not-the-password", default));
+        Assert.Contains(reason, refused.Message);
+    }
+}
