@@ -32,12 +32,14 @@ public class FileSetJobTests
         return files;
     }
 
+    const string SetName = "Dossiers partagés";
+
     // Shadow copies stay on, as the console saves a set: there is no VSS here, and a run goes on without it.
     static JobDto FileJob(string source, string destination, FileBackupMethod method = FileBackupMethod.Archive) => new()
     {
-        Name = "Documents",
+        Name = SetName,
         Connection = new ConnectionDto { Engine = DbEngine.Files },
-        Files = new FileSetDto { Name = "Documents", Sources = [source], Method = method },
+        Files = new FileSetDto { Name = SetName, Sources = [source], Method = method },
         Destinations = [new DestinationDto { Id = "folder", Kind = DestinationKind.LocalFolder, Target = destination }],
     };
 
@@ -70,7 +72,7 @@ public class FileSetJobTests
         Assert.Empty(estimate.Problems);
 
         using var connection = agent.Connect();
-        var inside = await connection.CallAsync(IpcMethod.SaveJob, FileJob(Path.Combine(agent.Root, "backups", "Documents", "x"), Path.Combine(agent.Root, "backups"), FileBackupMethod.Mirror));
+        var inside = await connection.CallAsync(IpcMethod.SaveJob, FileJob(Path.Combine(agent.Root, "backups", SetName, "x"), Path.Combine(agent.Root, "backups"), FileBackupMethod.Mirror));
         Assert.False(inside.Ok);
         Assert.Contains("is inside the mirror's destination", inside.Error);
         var relative = await connection.CallAsync(IpcMethod.SaveJob, FileJob("source", Path.Combine(agent.Root, "backups")));
@@ -89,11 +91,11 @@ public class FileSetJobTests
         // Saved as typed, with quotes and spaces: the set is normalised to what it means.
         var job = await agent.CallAsync<JobDto>(IpcMethod.SaveJob, FileJob($" \"{source}\" ", backups, FileBackupMethod.Mirror));
         Assert.Equal([source], job.Files.Sources);
-        Assert.Equal(["Documents"], job.Databases);
+        Assert.Equal([SetName], job.Databases);
 
         var first = await RunAsync(agent, IpcMethod.RunNow, new RunNowRequest { JobId = job.Id });
         Assert.True(first.Status == RunStatus.Succeeded, Log(first));
-        var mirror = Path.Combine(backups, "Documents", "source");
+        var mirror = Path.Combine(backups, SetName, "source");
         foreach (var (path, bytes) in files)
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(mirror, path)));
         Assert.True(Directory.Exists(Path.Combine(mirror, "empty folder")));
@@ -104,7 +106,7 @@ public class FileSetJobTests
         Assert.True(second.Status == RunStatus.Succeeded, Log(second));
         Assert.Equal("seconde version", File.ReadAllText(Path.Combine(mirror, "Année 2024", "notes café.txt")));
         Assert.False(File.Exists(Path.Combine(mirror, "deep", "a", "b", "c", "leaf.txt")));
-        var recycled = Assert.Single(Directory.GetDirectories(Path.Combine(backups, "Documents", "_mirito-recycle")));
+        var recycled = Assert.Single(Directory.GetDirectories(Path.Combine(backups, SetName, "_mirito-recycle")));
         Assert.Equal("première", File.ReadAllText(Path.Combine(recycled, "source", "Année 2024", "notes café.txt")));
         Assert.Equal("leaf", File.ReadAllText(Path.Combine(recycled, "source", "deep", "a", "b", "c", "leaf.txt")));
     }
@@ -142,7 +144,7 @@ public class FileSetJobTests
             Directory.CreateDirectory(Path.Combine(source, $"folder {i % 3}"));
             File.WriteAllText(Path.Combine(source, $"folder {i % 3}", $"file {i}.txt"), "original");
         }
-        var mirrored = Path.Combine(root, "backups", "Documents", "source", "folder 0", "file 0.txt");
+        var mirrored = Path.Combine(root, "backups", SetName, "source", "folder 0", "file 0.txt");
 
         await InProcessJobAsync(FileJob(source, Path.Combine(root, "backups"), FileBackupMethod.Mirror), async job =>
         {
@@ -187,7 +189,7 @@ public class FileSetJobTests
             Assert.True(result == VerificationResult.Passed, message);
             Assert.Contains($"{files.Count} files", message);
             var recorded = Assert.Single(core.Drills.ForJob(job.Id));
-            Assert.Equal((VerificationResult.Passed, "Documents"), (recorded.Result, recorded.DatabaseName));
+            Assert.Equal((VerificationResult.Passed, SetName), (recorded.Result, recorded.DatabaseName));
             Assert.Equal(VerificationResult.Passed, (await DispatchAsync<JobDto>(IpcMethod.GetJob, new IdRequest { Id = job.Id })).Drill.LastResult);
         });
     }
