@@ -181,7 +181,7 @@ public class FileSetJobTests
         {
             var core = InProcess.Value.Core;
             var backup = core.StartBackup(job, BackupKind.Full, [], manual: true);
-            while (backup.Run.Status == RunStatus.Running) await Task.Delay(100);
+            while (core.GetActive(backup.Run.Id) is not null) await Task.Delay(100);
             Assert.Equal(RunStatus.Succeeded, backup.Run.Status);
 
             var drill = new RunProgress(new RunDto { Id = Guid.NewGuid().ToString("N"), JobId = job.Id });
