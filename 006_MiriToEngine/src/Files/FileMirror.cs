@@ -431,7 +431,7 @@ public static class FileMirror
         log(LogLevel.Info,
             $"{copied:N0} copied, {unchanged:N0} unchanged, {removed:N0} removed"
             + (keep && (removed > 0 || result.Recycled > 0)
-                ? $" (replaced and removed files kept in {RecycleFolder}\\{stamp} for {set.MirrorKeepDays} days)"
+                ? $" (replaced and removed files kept in {Path.Combine(RecycleFolder, stamp)} for {set.MirrorKeepDays} days)"
                 : ""));
     }
 

@@ -109,6 +109,7 @@ public class FileSetJobTests
         var recycled = Assert.Single(Directory.GetDirectories(Path.Combine(backups, SetName, "_mirito-recycle")));
         Assert.Equal("première", File.ReadAllText(Path.Combine(recycled, "source", "Année 2024", "notes café.txt")));
         Assert.Equal("leaf", File.ReadAllText(Path.Combine(recycled, "source", "deep", "a", "b", "c", "leaf.txt")));
+        Assert.Contains(Path.Combine("_mirito-recycle", Path.GetFileName(recycled)), Log(second));
     }
 
     // The agent as the console runs it in-process (InProcessAgent): one AgentCore and its dispatcher for this
