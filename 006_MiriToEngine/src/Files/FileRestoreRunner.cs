@@ -672,7 +672,7 @@ public sealed class FileRestoreRunner(
         // On its own, "C:" means the current folder on that drive. The backslash turns it into the
         // drive's root.
         if (trimmed.Length == 2 && trimmed[1] == ':') trimmed += '\\';
-        try { return Path.GetFullPath(trimmed).TrimEnd('\\'); }
+        try { return OperatingSystem.IsWindows() ? Path.GetFullPath(trimmed).TrimEnd('\\') : Path.TrimEndingDirectorySeparator(Path.GetFullPath(trimmed)); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         { return null; }
     }

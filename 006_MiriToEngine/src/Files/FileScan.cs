@@ -82,7 +82,7 @@ public static class FileSetScanner
             if (src.Length == 0) continue;
 
             string full;
-            try { full = Path.GetFullPath(src).TrimEnd('\\'); }
+            try { full = OperatingSystem.IsWindows() ? Path.GetFullPath(src).TrimEnd('\\') : Path.TrimEndingDirectorySeparator(Path.GetFullPath(src)); }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
             { scan.Skipped.Add(new() { Path = src, Reason = $"not a valid path ({ex.Message})" }); continue; }
 

@@ -65,7 +65,10 @@ public class FileSetJobTests
         var source = Path.Combine(agent.Root, "source");
         var files = MakeSet(source);
 
-        var estimate = await agent.CallAsync<FileEstimateDto>(IpcMethod.EstimateFiles, FileJob(source, Path.Combine(agent.Root, "backups")));
+        // The same folder typed twice, once with the trailing separator a shell's completion adds, is one source.
+        var draft = FileJob(source, Path.Combine(agent.Root, "backups"));
+        draft.Files.Sources.Add(source + Path.DirectorySeparatorChar);
+        var estimate = await agent.CallAsync<FileEstimateDto>(IpcMethod.EstimateFiles, draft);
         Assert.Equal(files.Count, estimate.Files);
         Assert.Equal(files.Values.Sum(b => (long)b.Length), estimate.Bytes);
         Assert.Equal(8, estimate.Folders);
