@@ -61,6 +61,11 @@ if [ ${#missing[@]} -gt 0 ]; then
   echo "firebird3.0-server shared/firebird/sysdba_password/first_install password masterkey" | debconf-set-selections
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
+# MariaDB keeps binary logs, which its log backups copy.
+if [ ! -f /etc/mysql/mariadb.conf.d/60-mirito-tests.cnf ]; then
+  printf '[mariadbd]\nlog_bin = mariadb-bin\nserver_id = 1\n' > /etc/mysql/mariadb.conf.d/60-mirito-tests.cnf
+  service mariadb status >/dev/null 2>&1 && service mariadb restart >/dev/null
+fi
 service mariadb status >/dev/null 2>&1 || service mariadb start >/dev/null
 service postgresql status >/dev/null 2>&1 || service postgresql start >/dev/null
 pgrep -x firebird >/dev/null || service firebird3.0 start >/dev/null

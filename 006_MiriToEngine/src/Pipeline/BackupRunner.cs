@@ -76,6 +76,7 @@ public sealed partial class BackupRunner(
             FileSetByteLimit = FileSetByteLimit(),
             RunId = progress.Run.Id,
             FileBase = fileBase,
+            ChainCheckpoint = _artifacts.ForDatabase(job.Id, database).LastOrDefault()?.CheckpointLsn,
         };
 
         // The shape is read before the backup runs, so the row counts describe the data as it was

@@ -25,6 +25,11 @@ public sealed class BackupContext
     public string RunId { get; init; } = "";
     /// <summary>The full a file-set differential builds on; null for a full.</summary>
     public FileBaseInfo? FileBase { get; init; }
+    /// <summary>
+    /// Where this database's newest catalogued backup left off (its CheckpointLsn, such as a binlog
+    /// name and position): where a log backup starts. Null when nothing is catalogued.
+    /// </summary>
+    public string? ChainCheckpoint { get; init; }
     /// <summary>When set, the backup is written straight into this stream instead of a staged file.</summary>
     public Stream? DirectTarget { get; init; }
 }

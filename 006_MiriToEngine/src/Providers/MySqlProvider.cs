@@ -8,17 +8,21 @@ namespace MiriTo.Engine.Providers;
 /// <summary>
 /// MySQL and MariaDB, through their own command-line tools: mysqldump (mariadb-dump) writes the
 /// database as SQL into the archive as <c>&lt;name&gt;.sql</c>, and the mysql (mariadb) client plays
-/// it back. Connections for testing, listing and dropping go through MySqlConnector; every one of
-/// them, tools included, goes through the SSH tunnel when the connection has one.
+/// it back. Where the server keeps binary logs, a full records the log position it was taken at,
+/// and a transaction log backup copies the binary logs written since the last backup; they are
+/// replayed into the original database on top of the dump, up to a point in time if one is asked.
+/// Connections for testing, listing and dropping go through MySqlConnector; every one of them,
+/// tools included, goes through the SSH tunnel when the connection has one.
 /// </summary>
 public sealed class MySqlProvider : IBackupProvider
 {
     public DbEngine Engine => DbEngine.MySql;
 
     /// <summary>
-    /// A dump is always a whole database; a differential or log request is taken as a full.
+    /// A dump is always a whole database, and the binary logs are the log backups; there is no
+    /// differential, and a log backup on a server without binary logs is taken as a full.
     /// </summary>
-    public bool Supports(BackupKind kind) => kind == BackupKind.Full;
+    public bool Supports(BackupKind kind) => kind is BackupKind.Full or BackupKind.TransactionLog;
 
     // --- Connections -------------------------------------------------------
 
@@ -100,15 +104,39 @@ public sealed class MySqlProvider : IBackupProvider
     public async Task<BackupOutput> BackupAsync(BackupContext ctx, CancellationToken ct)
     {
         var output = new BackupOutput { Kind = BackupKind.Full };
-        if (ctx.Kind != BackupKind.Full)
+        using var tunnel = SshTunnel.OpenIfConfigured(ctx.Connection, ctx.Connection.SshPassword, ctx.Log);
+        bool binlog;
+        string positionOption;
+        await using (var connection = new MySqlConnection(BuildConnectionString(ctx.Connection, ctx.Password, tunnel.Host, tunnel.Port, null)))
         {
-            var note = $"MySQL and MariaDB dumps are always whole databases — taking a full backup of {ctx.DatabaseName} instead.";
-            ctx.Log(LogLevel.Warning, note);
-            output.Warnings.Add(note);
+            await connection.OpenAsync(ct).ConfigureAwait(false);
+            binlog = Convert.ToInt64(await ScalarAsync(connection, "SELECT @@log_bin", ct).ConfigureAwait(false)) == 1;
+            // MySQL 8.0.26 renamed the option that writes the log position into the dump; MariaDB kept it.
+            positionOption = !connection.ServerVersion.Contains("MariaDB", StringComparison.OrdinalIgnoreCase)
+                             && Version.TryParse(connection.ServerVersion.Split('-')[0], out var v) && v >= new Version(8, 0, 26)
+                ? "--source-data=2" : "--master-data=2";
+
+            string? note = null;
+            if (ctx.Kind == BackupKind.Differential)
+                note = $"MySQL and MariaDB have no differential backup — taking a full backup of {ctx.DatabaseName} instead.";
+            else if (ctx.Kind == BackupKind.TransactionLog && !binlog)
+                note = $"Binary logging is off on this server, so there is no log to back up — taking a full backup of {ctx.DatabaseName} instead. Turn on log_bin for log backups.";
+            else if (ctx.Kind == BackupKind.TransactionLog && !TryPosition(ctx.ChainCheckpoint, out _, out _))
+                note = $"No backup of {ctx.DatabaseName} records a binary log position to go on from — taking a full backup instead.";
+            else if (ctx.Kind == BackupKind.TransactionLog)
+            {
+                var logs = await BackupLogsAsync(ctx, connection, tunnel, ct).ConfigureAwait(false);
+                if (logs is not null) return logs;
+                note = $"The binary log the last backup of {ctx.DatabaseName} ended in ({ctx.ChainCheckpoint}) is no longer on the server — taking a full backup instead.";
+            }
+            if (note is not null)
+            {
+                ctx.Log(LogLevel.Warning, note);
+                output.Warnings.Add(note);
+            }
         }
 
         var dump = ResolveTool(ctx.Connection.BinPath, "mysqldump", "mariadb-dump");
-        using var tunnel = SshTunnel.OpenIfConfigured(ctx.Connection, ctx.Connection.SshPassword, ctx.Log);
         var fileName = $"{Paths.SafeFileName(ctx.DatabaseName)}_{DateTime.Now:yyyyMMdd_HHmmss}_full.sql";
         var staged = Path.Combine(ctx.WorkFolder, fileName);
 
@@ -120,6 +148,9 @@ public sealed class MySqlProvider : IBackupProvider
             "--single-transaction", "--quick", "--routines", "--triggers", "--events", "--hex-blob",
             "--default-character-set=utf8mb4", ctx.DatabaseName,
         };
+        // The log position the dump is consistent with, written into it as a comment: where
+        // the next log backup starts.
+        if (binlog) arguments.Insert(0, positionOption);
         using var access = ClientAccess.Open(ctx.Connection, ctx.Password, tunnel, arguments);
         ctx.Log(LogLevel.Info, $"{Path.GetFileName(dump)} {ctx.DatabaseName} → {fileName}");
 
@@ -141,19 +172,120 @@ public sealed class MySqlProvider : IBackupProvider
         output.StagedFile = staged;
         output.SuggestedEntryName = fileName;
         output.UncompressedBytes = new FileInfo(staged).Length;
+        if (binlog)
+        {
+            await using var head = new FileStream(staged, FileMode.Open, FileAccess.Read, FileShare.Read);
+            var match = DumpPosition.Match(await ReadTextAsync(head, 0, ct).ConfigureAwait(false));
+            if (match.Success)
+                output.LastLsn = output.CheckpointLsn = match.Groups[1].Value + ":" + match.Groups[2].Value;
+        }
         return output;
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex DumpPosition = new(
+        @"(?:MASTER|SOURCE)_LOG_FILE='([^']+)',\s*(?:MASTER|SOURCE)_LOG_POS=(\d+)");
+
+    /// <summary>
+    /// The binary logs written since the last backup: the server starts a new log, and every log
+    /// from the one the last backup ended in up to that new one is copied as it is, into one
+    /// file. Null when the log the last backup ended in is no longer on the server.
+    /// </summary>
+    private static async Task<BackupOutput?> BackupLogsAsync(BackupContext ctx, MySqlConnection connection, SshTunnel tunnel, CancellationToken ct)
+    {
+        TryPosition(ctx.ChainCheckpoint, out var firstFile, out var firstPosition);
+        var started = DateTime.UtcNow;
+        await using (var flush = new MySqlCommand("FLUSH BINARY LOGS", connection))
+            await flush.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        string current;
+        try { current = (string)(await ScalarAsync(connection, "SHOW MASTER STATUS", ct).ConfigureAwait(false))!; }
+        // MySQL 8.4 knows the statement only by its new name.
+        catch (MySqlException) { current = (string)(await ScalarAsync(connection, "SHOW BINARY LOG STATUS", ct).ConfigureAwait(false))!; }
+        var all = new List<string>();
+        await using (var list = new MySqlCommand("SHOW BINARY LOGS", connection))
+        await using (var reader = await list.ExecuteReaderAsync(ct).ConfigureAwait(false))
+            while (await reader.ReadAsync(ct).ConfigureAwait(false))
+                all.Add(reader.GetString(0));
+        var from = all.IndexOf(firstFile);
+        var to = all.IndexOf(current);
+        if (from < 0 || to < from) return null;
+
+        var tool = ResolveTool(ctx.Connection.BinPath, "mysqlbinlog", "mariadb-binlog");
+        var fileName = $"{Paths.SafeFileName(ctx.DatabaseName)}_{DateTime.Now:yyyyMMdd_HHmmss}_log.binlog";
+        var staged = Path.Combine(ctx.WorkFolder, fileName);
+        var fetched = Path.Combine(ctx.WorkFolder, "binlog-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(fetched);
+        try
+        {
+            await using var container = new FileStream(staged, FileMode.Create, FileAccess.Write, FileShare.None, 65536);
+            container.Write("MIRITO-BINLOG 1\n"u8);
+            for (var i = from; i < to; i++)
+            {
+                var name = all[i];
+                var arguments = new List<string> { "--read-from-remote-server", "--raw", "--result-file=" + fetched + Path.DirectorySeparatorChar, name };
+                using var access = ClientAccess.Open(ctx.Connection, ctx.Password, tunnel, arguments);
+                ctx.Log(LogLevel.Info, $"{Path.GetFileName(tool)} {name}");
+                var result = await ProcessRunner.RunAsync(tool, access.Arguments, access.Environment, ct: ct).ConfigureAwait(false);
+                var local = Path.Combine(fetched, name);
+                if (!result.Success || !File.Exists(local))
+                    throw new InvalidOperationException($"{Path.GetFileName(tool)} could not copy {name} (exit code {result.ExitCode}): {LastLines(result.StdErr)}");
+                // Each log with the position replay starts at: the checkpoint in the first, the
+                // start of every later one.
+                var length = new FileInfo(local).Length;
+                container.Write(Encoding.UTF8.GetBytes($"{name}\t{(i == from ? firstPosition : 4)}\t{length}\n"));
+                await using (var log = File.OpenRead(local))
+                    await log.CopyToAsync(container, ct).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            TryDelete(staged);
+            throw;
+        }
+        finally
+        {
+            try { Directory.Delete(fetched, true); } catch (IOException) { }
+        }
+
+        return new BackupOutput
+        {
+            Kind = BackupKind.TransactionLog,
+            StagedFile = staged,
+            SuggestedEntryName = fileName,
+            UncompressedBytes = new FileInfo(staged).Length,
+            BackupStartUtc = started,
+            BackupFinishUtc = DateTime.UtcNow,
+            FirstLsn = ctx.ChainCheckpoint,
+            LastLsn = current + ":4",
+            CheckpointLsn = current + ":4",
+        };
+    }
+
+    /// <summary>"mariadb-bin.000003:1234" → the log's name and the position in it.</summary>
+    private static bool TryPosition(string? checkpoint, out string file, out long position)
+    {
+        var colon = checkpoint?.LastIndexOf(':') ?? -1;
+        file = colon > 0 ? checkpoint![..colon] : "";
+        position = 0;
+        return colon > 0 && long.TryParse(checkpoint![(colon + 1)..], out position);
     }
 
     // --- Restore -----------------------------------------------------------
 
     /// <summary>
-    /// Plays the dump of the last step into the target with the mysql client. A new database must
-    /// not exist yet; restoring over the original drops it first, so it comes back as it was.
+    /// Plays the newest dump of the chain into the target with the mysql client, then the binary
+    /// logs after it. A new database must not exist yet; restoring over the original drops it
+    /// first, so it comes back as it was.
     /// </summary>
     public async Task RestoreAsync(RestoreContext ctx, CancellationToken ct)
     {
-        var step = ctx.Steps.LastOrDefault()
-            ?? throw new InvalidOperationException("No backup file was supplied to restore.");
+        var step = ctx.Steps.LastOrDefault(s => s.Kind != BackupKind.TransactionLog)
+            ?? throw new InvalidOperationException("No dump was supplied to restore: binary logs are replayed on top of one.");
+        var logs = ctx.Steps.SkipWhile(s => s != step).Skip(1).ToList();
+        // The logs name the database they were written in, so they replay only into that one.
+        if (logs.Count > 0 && ctx.Mode != RestoreMode.OverOriginal)
+            throw new InvalidOperationException(
+                "Binary logs can only be replayed into the original database, not into a new name. Restore over the original, " +
+                "or restore the dump alone (an earlier point) as a new database.");
         var target = ctx.Mode == RestoreMode.OverOriginal ? ctx.SourceDatabaseName : ctx.TargetDatabaseName;
         if (string.IsNullOrWhiteSpace(target))
             throw new InvalidOperationException("No target database name was supplied.");
@@ -184,7 +316,86 @@ public sealed class MySqlProvider : IBackupProvider
         if (!result.Success)
             throw new InvalidOperationException(
                 $"{Path.GetFileName(client)} could not restore {target} (exit code {result.ExitCode}): {LastLines(result.StdErr)}");
+
+        foreach (var log in logs)
+            await ReplayLogsAsync(ctx, log, client, tunnel, ct).ConfigureAwait(false);
         ctx.Log(LogLevel.Success, $"{target} is restored.");
+    }
+
+    /// <summary>
+    /// Replays one log backup: each binary log in it is turned back into statements for this
+    /// database alone (up to the point in time, when one is asked), and those are played in.
+    /// </summary>
+    private static async Task ReplayLogsAsync(RestoreContext ctx, RestoreStep step, string client, SshTunnel tunnel, CancellationToken ct)
+    {
+        var tool = ResolveTool(ctx.Connection.BinPath, "mysqlbinlog", "mariadb-binlog");
+        var folder = Path.Combine(Path.GetDirectoryName(step.LocalFile)!, "binlog-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            var logs = new List<(string File, long Start)>();
+            await using (var container = File.OpenRead(step.LocalFile))
+            {
+                if (ReadLine(container) != "MIRITO-BINLOG 1")
+                    throw new InvalidDataException(Path.GetFileName(step.LocalFile) + " is not a MiriTo binary log backup.");
+                while (ReadLine(container) is { Length: > 0 } header)
+                {
+                    var parts = header.Split('\t');
+                    var local = Path.Combine(folder, Path.GetFileName(parts[0]));
+                    await using (var output = File.Create(local))
+                        await CopyBytesAsync(container, output, long.Parse(parts[2]), ct).ConfigureAwait(false);
+                    logs.Add((local, long.Parse(parts[1])));
+                }
+            }
+
+            foreach (var (file, start) in logs)
+            {
+                var arguments = new List<string> { "--database=" + ctx.SourceDatabaseName, "--start-position=" + start };
+                // The tool reads the stop time in this machine's local time.
+                if (ctx.StopAtUtc is { } stop)
+                    arguments.Add("--stop-datetime=" + stop.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"));
+                arguments.Add(file);
+                var statements = file + ".sql";
+                ProcessResult decoded;
+                await using (var output = File.Create(statements))
+                    decoded = await ProcessRunner.RunToStreamAsync(tool, arguments, output, null, null, null, ct).ConfigureAwait(false);
+                if (!decoded.Success)
+                    throw new InvalidOperationException($"{Path.GetFileName(tool)} could not read {Path.GetFileName(file)}: {LastLines(decoded.StdErr)}");
+
+                using var access = ClientAccess.Open(ctx.Connection, ctx.Password, tunnel, ["--default-character-set=utf8mb4"]);
+                ctx.Log(LogLevel.Info, $"Replaying {Path.GetFileName(file)} from position {start}");
+                await using var input = File.OpenRead(statements);
+                var result = await ProcessRunner.RunFromStreamAsync(client, access.Arguments, input, access.Environment,
+                    line => ctx.Log(LogLevel.Trace, line), null, ct).ConfigureAwait(false);
+                if (!result.Success)
+                    throw new InvalidOperationException(
+                        $"{Path.GetFileName(client)} could not replay {Path.GetFileName(file)} (exit code {result.ExitCode}): {LastLines(result.StdErr)}");
+            }
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
+
+    private static string? ReadLine(Stream stream)
+    {
+        var bytes = new List<byte>();
+        int b;
+        while ((b = stream.ReadByte()) >= 0 && b != '\n') bytes.Add((byte)b);
+        return b < 0 && bytes.Count == 0 ? null : Encoding.UTF8.GetString(bytes.ToArray());
+    }
+
+    private static async Task CopyBytesAsync(Stream from, Stream to, long count, CancellationToken ct)
+    {
+        var buffer = new byte[65536];
+        while (count > 0)
+        {
+            var read = await from.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, count)), ct).ConfigureAwait(false);
+            if (read == 0) throw new InvalidDataException("The binary log backup ends early.");
+            await to.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
+            count -= read;
+        }
     }
 
     // --- Verification and housekeeping -------------------------------------
@@ -198,6 +409,8 @@ public sealed class MySqlProvider : IBackupProvider
     {
         await using var stream = new FileStream(localFile, FileMode.Open, FileAccess.Read, FileShare.Read);
         var head = await ReadTextAsync(stream, 0, ct).ConfigureAwait(false);
+        if (head.StartsWith("MIRITO-BINLOG 1\n", StringComparison.Ordinal))
+            return VerifyLogs(stream, log);
         if (!head.Contains("-- MySQL dump", StringComparison.Ordinal) && !head.Contains("-- MariaDB dump", StringComparison.Ordinal))
             return (VerificationResult.Failed, "The file does not begin like a mysqldump or mariadb-dump file, so it is not a usable backup.");
         var tail = await ReadTextAsync(stream, Math.Max(0, stream.Length - 4096), ct).ConfigureAwait(false);
@@ -205,6 +418,28 @@ public sealed class MySqlProvider : IBackupProvider
             return (VerificationResult.Failed, "The dump does not end with the tool's \"Dump completed\" line, so it was cut short.");
         log(LogLevel.Trace, "Dump header and completion line found.");
         return (VerificationResult.Passed, "The dump is complete: its header and its \"Dump completed\" line are both there.");
+    }
+
+    /// <summary>A log backup holds each binary log whole: the lengths add up and every one begins with the log's magic bytes.</summary>
+    private static (VerificationResult, string) VerifyLogs(Stream stream, Action<LogLevel, string> log)
+    {
+        stream.Position = 0;
+        ReadLine(stream);
+        var count = 0;
+        while (ReadLine(stream) is { Length: > 0 } header)
+        {
+            var parts = header.Split('\t');
+            if (parts.Length != 3 || !long.TryParse(parts[2], out var length) || stream.Position + length > stream.Length)
+                return (VerificationResult.Failed, "The binary log backup is cut short.");
+            var magic = new byte[4];
+            stream.ReadExactly(magic);
+            if (magic[0] != 0xFE || magic[1] != 'b' || magic[2] != 'i' || magic[3] != 'n')
+                return (VerificationResult.Failed, parts[0] + " in the backup is not a binary log.");
+            stream.Position += length - 4;
+            count++;
+        }
+        log(LogLevel.Trace, $"{count} binary log(s) found whole.");
+        return (VerificationResult.Passed, $"Every binary log in the backup is whole ({count}).");
     }
 
     public async Task DropDatabaseAsync(ConnectionDto connection, string password, string databaseName, CancellationToken ct)
@@ -225,6 +460,12 @@ public sealed class MySqlProvider : IBackupProvider
         await using var cmd = new MySqlCommand("SELECT COUNT(*) FROM information_schema.schemata WHERE schema_name = @name", connection);
         cmd.Parameters.AddWithValue("@name", database);
         return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false)) > 0;
+    }
+
+    private static async Task<object?> ScalarAsync(MySqlConnection connection, string sql, CancellationToken ct)
+    {
+        await using var cmd = new MySqlCommand(sql, connection);
+        return await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
     }
 
     private static async Task ExecAsync(MySqlConnection connection, string sql, CancellationToken ct)

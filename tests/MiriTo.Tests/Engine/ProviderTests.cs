@@ -109,6 +109,44 @@ public sealed class ProviderTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task MariaDb_binary_logs_replay_onto_the_dump_over_the_original()
+    {
+        var (connection, password, _) = Server(DbEngine.MySql);
+        var provider = ProviderFactory.Create(DbEngine.MySql);
+        var source = await CreateSourceAsync(DbEngine.MySql, connection, password, "");
+        BackupContext Context(BackupKind kind, string? checkpoint) => new()
+        {
+            Connection = connection, Password = password, DatabaseName = source, Kind = kind,
+            WorkFolder = _work, Log = Log, Job = new JobDto { Connection = connection }, ChainCheckpoint = checkpoint,
+        };
+        try
+        {
+            var full = await provider.BackupAsync(Context(BackupKind.Full, null), default);
+            await DatabaseSql.ExecuteScriptAsync(connection, password, source, "INSERT INTO items VALUES (4, 'four')", Log, default);
+            var log = await provider.BackupAsync(Context(BackupKind.TransactionLog, full.CheckpointLsn), default);
+            Assert.Equal(BackupKind.TransactionLog, log.Kind);
+            Assert.Equal(full.CheckpointLsn, log.FirstLsn);
+            var (verdict, detail) = await provider.VerifyBackupFileAsync(connection, password, log.StagedFile!, Log, default);
+            Assert.True(verdict == VerificationResult.Passed, detail);
+
+            // Damage done after the log backup is not in it, so the restore undoes it.
+            await DatabaseSql.ExecuteScriptAsync(connection, password, source, "DELETE FROM items", Log, default);
+            await provider.RestoreAsync(new RestoreContext
+            {
+                Connection = connection, Password = password, SourceDatabaseName = source, TargetDatabaseName = source,
+                Mode = RestoreMode.OverOriginal, Log = Log,
+                Steps = [new RestoreStep(full.StagedFile!, full.Kind), new RestoreStep(log.StagedFile!, log.Kind)],
+            }, default);
+            Assert.True(await DatabaseSql.HasRowsAsync(connection, password, source,
+                "SELECT COUNT(*) FROM items HAVING COUNT(*) = 4", Log, default));
+        }
+        finally
+        {
+            await provider.DropDatabaseAsync(connection, password, source, default);
+        }
+    }
+
     [Theory]
     [InlineData(DbEngine.MySql, "Access denied for user 'mirito'")]
     [InlineData(DbEngine.PostgreSql, "password authentication failed for user \"mirito\"")]
