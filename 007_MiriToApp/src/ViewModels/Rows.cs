@@ -28,7 +28,7 @@ public sealed class RunViewModel
 
     public RunDto Run { get; }
 
-    public string Title => $"{(Run.IsDrill ? "Restore drill" : "Backup run")} — {Run.JobName} · {Format.When(Run.StartedUtc)} · {Format.StatusPill(Run.Status)}";
+    public string Title => $"{(Run.IsDrill ? "Restore drill" : "Backup run")} — {Run.JobName} · {Format.When(Run.StartedUtc)} · {Run.Status}";
 
     public ObservableCollection<LogLineDto> RunLog { get; }
 }
