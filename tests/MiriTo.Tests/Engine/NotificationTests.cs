@@ -82,8 +82,11 @@ public class NotificationTests : IDisposable {
         Assert.Contains("request_id r1", error.Message);
     }
 
-    [Fact]
-    public async Task WebhookPostsTheSlackBodyToTheJobsAddress() {
+    [Theory]
+    [InlineData(WebhookFormat.Slack)]
+    [InlineData(WebhookFormat.Teams)]
+    [InlineData(WebhookFormat.Json)]
+    public async Task WebhookPostsTheFormatsBodyToTheJobsAddress(WebhookFormat format) {
         using var certificate = LoopbackServers.SelfSigned();
         var (port, received) = LoopbackServers.Http("ok", certificate);
         await secrets.SetAsync("job", "j1", "webhook-url", $"https://127.0.0.1:{port}/hook");
@@ -91,11 +94,18 @@ public class NotificationTests : IDisposable {
             ServerCertificateCustomValidationCallback = (_, presented, _, _) => presented?.Thumbprint == certificate.Thumbprint,
         });
 
-        await new WebhookNotifier(secrets, http).SendRunReportAsync(Job(), FailedRun());
+        var job = Job();
+        job.Webhook.Format = format;
+        await new WebhookNotifier(secrets, http).SendRunReportAsync(job, FailedRun());
 
         using var body = JsonDocument.Parse(await received.WaitAsync(TimeSpan.FromSeconds(30)));
-        Assert.Contains("Nightly CRM", body.RootElement.GetProperty("text").GetString());
-        Assert.Equal("section", body.RootElement.GetProperty("blocks")[0].GetProperty("type").GetString());
+        var root = body.RootElement;
+        var summary = format switch {
+            WebhookFormat.Slack => root.GetProperty("blocks")[0].GetProperty("text").GetProperty("text").GetString(),
+            WebhookFormat.Teams => root.GetProperty("attachments")[0].GetProperty("content").GetProperty("body")[0].GetProperty("text").GetString(),
+            _ => root.GetProperty("summary").GetString(),
+        };
+        Assert.Contains("\"Nightly CRM\" FAILED", summary);
     }
 
     [Fact]
