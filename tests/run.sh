@@ -9,6 +9,10 @@ standins="$(mktemp -d)"
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true; rm -rf "$standins"' EXIT
 wait_port() { for _ in $(seq 1 50); do (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0; sleep 0.2; done; echo "port $1 did not open" >&2; return 1; }
+# A stand-in's port that already answers belongs to another run, whose servers would be tested instead.
+for port in 4568 10000 5080 2121 2990 2222; do
+  if (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then echo "port $port is taken: is another tests/run.sh running?" >&2; exit 1; fi
+done
 
 # Amazon S3, S3-compatible and Backblaze B2: npm s3rver, bucket "mirito", key S3RVER / S3RVER.
 # Azure Blob: npm azurite, its well-known development account, reached by a connection string.
@@ -49,7 +53,7 @@ mkdir -p /run/sshd
 /usr/sbin/sshd -D -f /dev/null -o Port=2222 -o ListenAddress=127.0.0.1 -o HostKey="$standins/ssh_host_key" \
   -o PasswordAuthentication=yes -o UsePAM=no -o PidFile=none -o "Subsystem=sftp internal-sftp" &
 pids+=($!)
-wait_port 2121 && wait_port 2990 && wait_port 2222
+wait_port 2121; wait_port 2990; wait_port 2222
 export MIRITO_TEST_FTP=ftp://127.0.0.1:2121 MIRITO_TEST_FTPS=ftp://127.0.0.1:2990 MIRITO_TEST_SFTP=sftp://127.0.0.1:2222/home/mirito-sftp
 
 dotnet build MiriTo.sln
