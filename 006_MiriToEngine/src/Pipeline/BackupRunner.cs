@@ -82,7 +82,6 @@ public sealed partial class BackupRunner(
         // just before it was captured. A null shape later skips the data-change check.
         var shape = await ShapeReader.ReadAsync(job.Connection, connectionPassword, database, ct).ConfigureAwait(false);
         var output = await provider.BackupAsync(context, ct).ConfigureAwait(false);
-        kind = output.Kind; // the kind the provider actually took is the one catalogued
         try
         {
             // The kind the engine actually took is what the archive is named and catalogued as.

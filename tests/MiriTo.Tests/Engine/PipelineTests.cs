@@ -3,6 +3,7 @@ using MiriTo.Core.Storage;
 using MiriTo.Engine.Chain;
 using MiriTo.Engine.Files;
 using MiriTo.Engine.Pipeline;
+using MiriTo.Engine.Providers;
 
 namespace MiriTo.Tests.Engine;
 
@@ -13,17 +14,20 @@ public class PipelineTests : IDisposable
     readonly string root = Directory.CreateTempSubdirectory("mirito-pipeline-").FullName;
     readonly BrarevelDatabase database;
     readonly ArtifactStore artifacts;
+    readonly SecretStore secrets;
     readonly BackupRunner backups;
+    readonly RestoreRunner restores;
     readonly FileRestoreRunner fileRestores;
 
     public PipelineTests()
     {
         database = new BrarevelDatabase(Path.Combine(root, "mirito.db"));
-        var secrets = new SecretStore(database);
+        secrets = new SecretStore(database);
         var settings = new SettingsStore(database, secrets);
         artifacts = new ArtifactStore(database);
         backups = new BackupRunner(new JobStore(database, secrets), artifacts, secrets, settings, new ShapeStore(database), new RunStore(database), new DrillStore(database));
-        fileRestores = new FileRestoreRunner(artifacts, secrets, settings, new RestoreRunner(artifacts, secrets, settings));
+        restores = new RestoreRunner(artifacts, secrets, settings);
+        fileRestores = new FileRestoreRunner(artifacts, secrets, settings, restores);
     }
 
     public void Dispose()
@@ -119,6 +123,56 @@ public class PipelineTests : IDisposable
 
         Assert.Equal(RunStatus.Cancelled, progress.Run.Status);
         Assert.Empty(artifacts.ForJob(job.Id));
+    }
+
+    [Fact]
+    public async Task A_postgresql_database_is_restored_to_a_point_between_two_backups()
+    {
+        var value = Environment.GetEnvironmentVariable("MIRITO_TEST_POSTGRES");
+        if (string.IsNullOrEmpty(value))
+            Assert.Fail("MIRITO_TEST_POSTGRES is not set: run tests/run.sh, which starts the database servers and sets it.");
+        var uri = new Uri(value);
+        var login = Uri.UnescapeDataString(uri.UserInfo).Split(':', 2);
+        var connection = new ConnectionDto { Engine = DbEngine.PostgreSql, Server = uri.Host, Port = uri.Port, Auth = AuthMode.ServerLogin, User = login[0] };
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        string source = "mirito_chain_" + tag, copy = "mirito_chain_copy_" + tag;
+        var job = new JobDto
+        {
+            Id = Guid.NewGuid().ToString("N"), Name = "Sales", Connection = connection, Databases = [source],
+            Destinations = [new DestinationDto { Id = "folder", Kind = DestinationKind.LocalFolder, Target = Destination }],
+        };
+        await secrets.SetAsync("job", job.Id, "password", login[1]);
+        void Quiet(LogLevel level, string text) { }
+        await DatabaseSql.ExecuteScriptAsync(connection, login[1], "postgres", $"CREATE DATABASE {source}", Quiet, default);
+        try
+        {
+            await DatabaseSql.ExecuteScriptAsync(connection, login[1], source,
+                "CREATE TABLE items (id INT PRIMARY KEY);\nINSERT INTO items VALUES (1), (2), (3);", Quiet, default);
+            Assert.Equal(RunStatus.Succeeded, (await BackUpAsync(job, BackupKind.Full)).Run.Status);
+            var between = DateTime.UtcNow;
+            await Task.Delay(1100);
+            await DatabaseSql.ExecuteScriptAsync(connection, login[1], source, "INSERT INTO items VALUES (4), (5);", Quiet, default);
+
+            // PostgreSQL takes full backups only: a differential asked for is taken as a full, with a warning.
+            var second = await BackUpAsync(job, BackupKind.Differential);
+            Assert.Equal(RunStatus.Warning, second.Run.Status);
+            Assert.All(artifacts.ForJob(job.Id), a => Assert.Equal(BackupKind.Full, a.Kind));
+
+            var restore = NewRun(job, BackupKind.Full);
+            await restores.ExecuteAsync(job, new RestoreRequestDto
+            {
+                JobId = job.Id, DatabaseName = source, PointInTimeUtc = between, Mode = RestoreMode.AsNewDatabase, NewDatabaseName = copy,
+            }, restore, true, CancellationToken.None);
+
+            Assert.Equal(RunStatus.Succeeded, restore.Run.Status);
+            Assert.True(await DatabaseSql.HasRowsAsync(connection, login[1], copy, "SELECT 1 FROM items HAVING COUNT(*) = 3", Quiet, default));
+        }
+        finally
+        {
+            var provider = ProviderFactory.Create(DbEngine.PostgreSql);
+            foreach (var name in new[] { copy, source })
+                try { await provider.DropDatabaseAsync(connection, login[1], name, default); } catch (Exception) { }
+        }
     }
 
     static readonly DateTime Day = new(2026, 3, 2, 0, 0, 0, DateTimeKind.Utc);
