@@ -6,6 +6,8 @@ MiriTo's cloud destinations send every API and token call here when MIRITO_CLOUD
 server (for example http://127.0.0.1:5080). Files are kept in a folder, one subfolder per provider,
 and the calls do the real work: uploads in one piece and in sessions, downloads, deletes and
 folder creation. A refresh token of "revoked" is refused, as a provider refuses a withdrawn sign-in.
+A refresh token beginning "rotating" is exchanged for a new one on each refresh and is refused from
+then on, as Box does (Box's token call has the same path as Dropbox's, so the token says which is meant).
 
 Usage: cloud_api.py <folder> [port]
 """
@@ -26,6 +28,7 @@ from urllib.parse import parse_qs, quote, unquote, urlsplit
 ROOT = os.path.abspath(sys.argv[1] if len(sys.argv) > 1 else "cloud-data")
 PORT = int(sys.argv[2]) if len(sys.argv) > 2 else 5080
 SESSIONS = {}
+RETIRED = set()
 LOCK = threading.Lock()
 
 
@@ -137,7 +140,12 @@ class Handler(BaseHTTPRequestHandler):
     def token(self):
         form = {k: v[0] for k, v in parse_qs(self.body().decode()).items()}
         secret = form.get("refresh_token") or form.get("code") or ""
-        if not form.get("client_id") or secret in ("", "revoked"):
+        with LOCK:
+            refused = not form.get("client_id") or secret in ("", "revoked") or secret in RETIRED
+            if not refused and secret.startswith("rotating"):
+                RETIRED.add(secret)
+                secret = "rotating-" + uuid.uuid4().hex
+        if refused:
             return self.reply(400, {"error": "invalid_grant"})
         self.reply(200, {"access_token": "stub-" + uuid.uuid4().hex, "token_type": "bearer",
                          "expires_in": 3600, "refresh_token": secret})

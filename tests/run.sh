@@ -16,8 +16,9 @@ done
 
 # Amazon S3, S3-compatible and Backblaze B2: npm s3rver, bucket "mirito", key S3RVER / S3RVER.
 # Azure Blob: npm azurite, its well-known development account, reached by a connection string.
+# s3rver makes a listing's continuation token with DES, which Node's OpenSSL 3 keeps in its legacy provider.
 npm install --silent --no-save --no-audit --no-fund --prefix "$standins/npm" s3rver@3.7.1 azurite@3.35.0 >/dev/null
-node "$standins/npm/node_modules/s3rver/bin/s3rver.js" -d "$standins/s3" -a 127.0.0.1 -p 4568 \
+node --openssl-legacy-provider "$standins/npm/node_modules/s3rver/bin/s3rver.js" -d "$standins/s3" -a 127.0.0.1 -p 4568 \
   --configure-bucket mirito --no-vhost-buckets --silent &
 pids+=($!)
 wait_port 4568

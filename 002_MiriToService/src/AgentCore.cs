@@ -50,6 +50,7 @@ public sealed class AgentCore
         Database = new BrarevelDatabase();
         Secrets = new SecretStore(Database);
         KnownHosts.Current = new KnownHosts(new SecretKnownHostStore(Secrets));
+        MiriTo.Engine.Destinations.CloudRestDestination.Secrets = Secrets;
         Jobs = new JobStore(Database, Secrets);
         Runs = new RunStore(Database);
         Artifacts = new ArtifactStore(Database);

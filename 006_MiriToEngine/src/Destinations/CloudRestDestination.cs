@@ -29,6 +29,12 @@ public abstract class CloudRestDestination : IBackupDestination
             ? api.TrimEnd('/') + url[new Uri(url).GetLeftPart(UriPartial.Authority).Length..]
             : url;
 
+    /// <summary>
+    /// Where destinations' secrets are kept ("dest", id, "secret"), so a refresh token the provider
+    /// rotates replaces the stored one. Set by the agent at start-up, as <see cref="Security.KnownHosts.Current"/> is.
+    /// </summary>
+    public static MiriTo.Core.Storage.SecretStore? Secrets { get; set; }
+
     private readonly string _secret;
     private CloudCredential? _credential;
     private string? _accessToken;
@@ -89,9 +95,14 @@ public abstract class CloudRestDestination : IBackupDestination
         var reply = await OAuthBrowserFlow.RequestTokenAsync(info, _credential.ClientId, _credential.ClientSecret,
             new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = _credential.RefreshToken },
             ct).ConfigureAwait(false);
-        // Providers that rotate refresh tokens hand out a new one with each refresh; it is the one
-        // that works from now on in this connection.
-        if (!string.IsNullOrEmpty(reply.RefreshToken)) _credential.RefreshToken = reply.RefreshToken;
+        // Providers that rotate refresh tokens hand out a new one with each refresh, and Box stops
+        // taking the old one: the new one is the one that works from now on, here and in the store.
+        if (!string.IsNullOrEmpty(reply.RefreshToken) && reply.RefreshToken != _credential.RefreshToken)
+        {
+            _credential.RefreshToken = reply.RefreshToken;
+            if (Secrets is { } store && store.Has("dest", Config.Id, "secret"))
+                await store.SetAsync("dest", Config.Id, "secret", _credential.ToJson(), ct).ConfigureAwait(false);
+        }
         _accessToken = reply.AccessToken;
         _accessExpiresUtc = reply.ExpiresUtc;
         return _accessToken;
