@@ -23,6 +23,9 @@ public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFix
 
     AgentProcess Agent => solo.Agent;
 
+    // A new folder in the agent's root, which goes when the agent does.
+    string Folder(string name) => Directory.CreateDirectory(Path.Combine(Agent.Root, name + "-" + Guid.NewGuid().ToString("N"))).FullName;
+
     static string StandIn(string variable) =>
         Environment.GetEnvironmentVariable(variable) is { Length: > 0 } value
             ? value
@@ -30,7 +33,7 @@ public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFix
 
     // A new place on the kind's stand-in, and the secret the operator would enter for it. Box's sign-in
     // is one whose refresh token is replaced on every refresh, as Box replaces it.
-    static (DestinationDto Destination, string? Secret) Place(DestinationKind kind, string variable = "MIRITO_CLOUD_API")
+    (DestinationDto Destination, string? Secret) Place(DestinationKind kind, string variable = "MIRITO_CLOUD_API")
     {
         var site = StandIn(variable);
         var folder = Guid.NewGuid().ToString("N");
@@ -50,7 +53,7 @@ public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFix
                 break;
             case DestinationKind.NetworkShare:
                 // Off Windows a share is reached where it is mounted.
-                (destination.Target, secret) = (Directory.CreateTempSubdirectory("mirito-share-").FullName, null);
+                (destination.Target, secret) = (Folder("share"), null);
                 break;
             default:
                 destination.Target = $"/MiriTo/{folder}";
@@ -61,9 +64,9 @@ public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFix
         return (destination, secret);
     }
 
-    static string Source(string text)
+    string Source(string text)
     {
-        var folder = Directory.CreateTempSubdirectory("mirito-source-").FullName;
+        var folder = Folder("source");
         Directory.CreateDirectory(Path.Combine(folder, "sub"));
         File.WriteAllText(Path.Combine(folder, "sub", "notes.txt"), text);
         return folder;
@@ -117,7 +120,7 @@ public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFix
         try
         {
             await RunAsync(IpcMethod.RunNow, new RunNowRequest { JobId = job.Id });
-            var target = Directory.CreateTempSubdirectory("mirito-restored-").FullName;
+            var target = Folder("restored");
             await RunAsync(IpcMethod.RestoreFiles, new FileRestoreRequestDto { JobId = job.Id, TargetFolder = target });
             Assert.Equal("kept", File.ReadAllText(Assert.Single(Directory.GetFiles(target, "notes.txt", SearchOption.AllDirectories))));
 
@@ -145,7 +148,8 @@ public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFix
         }
     }
 
-    // The runners as AgentCore builds them, over this test process's agent database (TestHome's MIRITO_HOME).
+    // The runners as AgentCore builds them, over the database an in-process agent of this test process
+    // uses (TestHome's MIRITO_HOME): CloudRestDestination.Secrets then points there whichever set it last.
     sealed class Runners
     {
         public readonly SecretStore Secrets;
@@ -214,7 +218,7 @@ public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFix
             Assert.True(backup.Run.Status == RunStatus.Succeeded, Log(backup.Run));
         }
         Assert.All(engine.Artifacts.ForJob(job.Id), a => Assert.Equal(destination.Id, a.DestinationId));
-        var target = Directory.CreateTempSubdirectory("mirito-restored-").FullName;
+        var target = Folder("restored");
         var restore = NewRun(job);
         await engine.FileRestores.ExecuteAsync(job, new FileRestoreRequestDto { JobId = job.Id, TargetFolder = target }, restore, CancellationToken.None);
         Assert.True(restore.Run.Status == RunStatus.Succeeded, Log(restore.Run));
