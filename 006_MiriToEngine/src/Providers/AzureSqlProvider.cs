@@ -17,6 +17,31 @@ public sealed class AzureSqlProvider : SqlServerProvider
 
     public override bool Supports(BackupKind kind) => kind == BackupKind.Full;
 
+    /// <summary>
+    /// The databases of the logical server. Azure SQL has no sys.master_files and no BACKUP
+    /// permission to check: a database is exported by anyone who can read it, so each one is
+    /// offered, and its size is not known from here.
+    /// </summary>
+    protected override async Task<List<DatabaseInfoDto>> ListDatabasesAsync(Microsoft.Data.SqlClient.SqlConnection connection, CancellationToken ct)
+    {
+        var list = new List<DatabaseInfoDto>();
+        await using var cmd = new Microsoft.Data.SqlClient.SqlCommand(
+            "SELECT name, state_desc FROM sys.databases WHERE name <> 'master' ORDER BY name", connection) { CommandTimeout = 60 };
+        await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        while (await reader.ReadAsync(ct).ConfigureAwait(false))
+        {
+            list.Add(new DatabaseInfoDto
+            {
+                Name = reader.GetString(0),
+                SizeLabel = "size unknown",
+                RecoveryModel = reader.GetString(1),
+                SupportsDifferential = false,
+                SupportsLog = false,
+            });
+        }
+        return list;
+    }
+
     public override Task<BackupOutput> BackupAsync(BackupContext ctx, CancellationToken ct)
     {
         var output = new BackupOutput();
