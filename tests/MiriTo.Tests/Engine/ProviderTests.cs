@@ -159,3 +159,36 @@ public sealed class ProviderTests : IDisposable
         Assert.Contains(reason, refused.Message);
     }
 }
+
+/// <summary>A provider reaching its server through an SSH tunnel (tests/run.sh's sshd on loopback).</summary>
+[Collection(nameof(KnownHostsCollection))]
+public sealed class SshTunnelTests : IDisposable
+{
+    private readonly MiriTo.Engine.Security.KnownHosts _before = MiriTo.Engine.Security.KnownHosts.Current;
+
+    public void Dispose() => MiriTo.Engine.Security.KnownHosts.Current = _before;
+
+    [Fact]
+    public async Task Connection_through_the_tunnel_lists_the_databases_and_pins_the_host()
+    {
+        var ssh = Environment.GetEnvironmentVariable("MIRITO_TEST_SFTP");
+        var pg = Environment.GetEnvironmentVariable("MIRITO_TEST_POSTGRES");
+        if (string.IsNullOrEmpty(ssh) || string.IsNullOrEmpty(pg))
+            Assert.Fail("MIRITO_TEST_SFTP or MIRITO_TEST_POSTGRES is not set: run tests/run.sh, which starts sshd and the database servers.");
+        var hosts = new MiriTo.Engine.Security.KnownHosts(new MiriTo.Engine.Security.MemoryKnownHostStore());
+        MiriTo.Engine.Security.KnownHosts.Current = hosts;
+        var (server, login) = (new Uri(pg), new Uri(ssh));
+        var connection = new ConnectionDto
+        {
+            Engine = DbEngine.PostgreSql, Server = server.Host, Port = server.Port, User = "mirito",
+            UseSshTunnel = true, SshHost = login.Host, SshPort = login.Port, SshUser = "mirito-sftp", SshPassword = "mirito-sftp",
+        };
+
+        var result = await ProviderFactory.Create(DbEngine.PostgreSql).TestConnectionAsync(connection, "mirito-test", default);
+
+        Assert.Contains(result.Databases, d => d.Name == "postgres");
+        // The SSH host's key is remembered, so a changed one is refused next time.
+        var endpoint = SshTunnel.IdentityEndpoint(connection)!;
+        Assert.True(hosts.CheckHostKey(endpoint, "ssh-ed25519 SHA256:another").Accepted is false);
+    }
+}
