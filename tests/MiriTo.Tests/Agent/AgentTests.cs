@@ -50,7 +50,8 @@ public class AgentTests
 
         using (var connection = agent.Connect())
         {
-            await connection.SendLineAsync(new string('x', 4 * 1024 * 1024 + 1));
+            // The agent stops reading at the limit and closes, so the end of the line may not get through.
+            try { await connection.SendLineAsync(new string('x', 4 * 1024 * 1024 + 1)); } catch (IOException) { }
             var refusal = (await connection.ReadAsync())!;
             Assert.False(refusal.Ok);
             Assert.Contains("larger than 4 MB", refusal.Error);
