@@ -66,15 +66,16 @@ public sealed class ServiceWatcher : IDisposable
     }
 
     /// <summary>Registers and starts the service, with one approval prompt for both.</summary>
-    public static bool TryInstallService(out string output)
-    {
-        var agent = Path.Combine(AppContext.BaseDirectory, "MiriTo.Agent.exe");
-        return RunElevated("cmd.exe", $"/c \"\"{agent}\" install && \"{agent}\" start\"",
-            "The service was installed and started.", out output);
-    }
+    private static string AgentPath => Path.Combine(AppContext.BaseDirectory, "MiriTo.Agent.exe");
 
-    public static bool TryStartService(out string output) =>
-        RunElevated("sc.exe", $"start {IpcChannel.ServiceName}", "The service was started.", out output);
+    public static bool TryInstallService(out string output) =>
+        RunElevated("cmd.exe", $"/c \"\"{AgentPath}\" install && \"{AgentPath}\" start\"",
+            "The service was installed and started.", out output);
+
+    /// <summary>Through the agent's own verb where it ships beside the console, sc.exe otherwise.</summary>
+    public static bool TryStartService(out string output) => AgentAvailable
+        ? RunElevated(AgentPath, "start", "The service was started.", out output)
+        : RunElevated("sc.exe", $"start {IpcChannel.ServiceName}", "The service was started.", out output);
 
     private static bool RunElevated(string tool, string arguments, string success, out string output)
     {
