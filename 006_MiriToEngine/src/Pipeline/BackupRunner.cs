@@ -76,13 +76,13 @@ public sealed partial class BackupRunner(
             FileSetByteLimit = FileSetByteLimit(),
             RunId = progress.Run.Id,
             FileBase = fileBase,
+            ChainCheckpoint = _artifacts.ForDatabase(job.Id, database).LastOrDefault()?.CheckpointLsn,
         };
 
         // The shape is read before the backup runs, so the row counts describe the data as it was
         // just before it was captured. A null shape later skips the data-change check.
         var shape = await ShapeReader.ReadAsync(job.Connection, connectionPassword, database, ct).ConfigureAwait(false);
         var output = await provider.BackupAsync(context, ct).ConfigureAwait(false);
-        kind = output.Kind; // the kind the provider actually took is the one catalogued
         try
         {
             // The kind the engine actually took is what the archive is named and catalogued as.
