@@ -151,15 +151,28 @@ public sealed class MySqlProvider : IBackupProvider
         // The log position the dump is consistent with, written into it as a comment: where
         // the next log backup starts.
         if (binlog) arguments.Insert(0, positionOption);
-        using var access = ClientAccess.Open(ctx.Connection, ctx.Password, tunnel, arguments);
         ctx.Log(LogLevel.Info, $"{Path.GetFileName(dump)} {ctx.DatabaseName} → {fileName}");
+        async Task<ProcessResult> DumpAsync()
+        {
+            using var access = ClientAccess.Open(ctx.Connection, ctx.Password, tunnel, arguments);
+            await using var file = new FileStream(staged, FileMode.Create, FileAccess.Write, FileShare.None, 65536);
+            return await ProcessRunner.RunToStreamAsync(dump, access.Arguments, file, access.Environment,
+                line => ctx.Log(LogLevel.Trace, line), ctx.Progress, ct).ConfigureAwait(false);
+        }
 
         output.BackupStartUtc = DateTime.UtcNow;
-        ProcessResult result;
-        await using (var file = new FileStream(staged, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
+        var result = await DumpAsync().ConfigureAwait(false);
+        // Recording the log position briefly locks the tables, which needs the RELOAD privilege;
+        // without it the dump is still taken, only without a position for log backups to go on from.
+        if (!result.Success && binlog && (result.StdErr.Contains("privilege", StringComparison.OrdinalIgnoreCase)
+                                          || result.StdErr.Contains("Access denied", StringComparison.OrdinalIgnoreCase)))
         {
-            result = await ProcessRunner.RunToStreamAsync(dump, access.Arguments, file, access.Environment,
-                line => ctx.Log(LogLevel.Trace, line), ctx.Progress, ct).ConfigureAwait(false);
+            var note = $"The account may not record the binary log position (it needs RELOAD), so {ctx.DatabaseName} is dumped without one and log backups cannot follow it.";
+            ctx.Log(LogLevel.Warning, note);
+            output.Warnings.Add(note);
+            arguments.Remove(positionOption);
+            binlog = false;
+            result = await DumpAsync().ConfigureAwait(false);
         }
         output.BackupFinishUtc = DateTime.UtcNow;
         if (!result.Success)
