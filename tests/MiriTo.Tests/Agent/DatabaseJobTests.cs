@@ -178,7 +178,7 @@ public class DatabaseJobTests
         try
         {
             var draft = DatabaseJob(connection, password, [database], Path.Combine(agent.Root, "backups"));
-            draft.Schedule = new ScheduleDto { FirstFullStart = DateTime.Now.AddSeconds(2) };
+            draft.Schedule = new ScheduleDto { FirstFullStart = DateTime.Now.AddSeconds(5) };
             var job = await agent.CallAsync<JobDto>(IpcMethod.SaveJob, draft);
             Assert.Equal(draft.Schedule.FirstFullStart.ToUniversalTime(), job.NextRunUtc!.Value, TimeSpan.FromSeconds(1));
 
