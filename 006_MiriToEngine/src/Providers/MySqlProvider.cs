@@ -51,6 +51,7 @@ public sealed class MySqlProvider : IBackupProvider
         await connection.OpenAsync(ct).ConfigureAwait(false);
 
         var result = new TestConnectionResultDto();
+        var binlog = false;
         await using (var cmd = new MySqlCommand("SELECT VERSION(), CURRENT_USER(), @@log_bin", connection))
         await using (var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false))
         {
@@ -58,6 +59,8 @@ public sealed class MySqlProvider : IBackupProvider
             var version = reader.GetString(0);
             result.ServerVersion = (version.Contains("MariaDB", StringComparison.OrdinalIgnoreCase) ? "MariaDB " : "MySQL ") + version;
             result.Identity = reader.IsDBNull(1) ? c.User : reader.GetString(1);
+            // Log backups copy the binary logs, so they are offered only where the server keeps them.
+            binlog = Convert.ToInt64(reader.GetValue(2)) == 1;
         }
 
         // information_schema and performance_schema are views of the server, not data: the dump
@@ -88,7 +91,7 @@ public sealed class MySqlProvider : IBackupProvider
                     CanBackUp = !virtualSchema,
                     BackupBlockedReason = virtualSchema ? $"{name} is the server's own view of itself, not stored data, so it is not backed up." : "",
                     SupportsDifferential = false,
-                    SupportsLog = false,
+                    SupportsLog = binlog && !virtualSchema,
                 });
             }
         }
