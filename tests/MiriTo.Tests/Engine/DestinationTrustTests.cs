@@ -10,9 +10,8 @@ namespace MiriTo.Tests.Engine;
 public sealed class KnownHostsCollection;
 
 /// <summary>
-/// What a destination is trusted to be: a changed FTPS certificate or SSH host key and a server that
-/// stops offering TLS are refused until trusted again, and a withdrawn cloud sign-in is refused with
-/// what to do. Against the stand-ins tests/run.sh starts (README, "Stand-ins").
+/// What a destination is trusted to be: a server that stops offering TLS is refused, and a withdrawn
+/// cloud sign-in is refused with what to do (a changed certificate or host key: DestinationJobTests). Against the stand-ins tests/run.sh starts (README, "Stand-ins").
 /// </summary>
 [Collection(nameof(KnownHostsCollection))]
 public sealed class DestinationTrustTests : IDisposable
@@ -28,33 +27,6 @@ public sealed class DestinationTrustTests : IDisposable
 
     private static DestinationDto Ftp(string variable, string login) =>
         new() { Kind = DestinationKind.Ftp, Target = $"{StandIn(variable)}/{Guid.NewGuid():N}", Secondary = login };
-
-    [Theory]
-    [InlineData("MIRITO_TEST_FTPS", "backup:mirito-ftp")]
-    [InlineData("MIRITO_TEST_SFTP", "mirito-sftp:mirito-sftp")]
-    public async Task ChangedServerIdentityIsRefusedUntilTrusted(string variable, string login)
-    {
-        var dto = Ftp(variable, login);
-        var endpoint = FtpDestination.IdentityEndpoint(dto)!;
-
-        // First use: trusted and pinned, and the pinned identity passes again.
-        KnownHosts.Current = new KnownHosts(new MemoryKnownHostStore());
-        Assert.True((await DestinationProbe.RunAsync(dto, null, default)).Success);
-        Assert.True((await DestinationProbe.RunAsync(dto, null, default)).Success);
-
-        // Another identity pinned where this one is now: refused, and reported as a change.
-        var hosts = new KnownHosts(new MemoryKnownHostStore());
-        KnownHosts.Current = hosts;
-        if (variable == "MIRITO_TEST_FTPS") await hosts.RememberCertificateAsync(endpoint, "00112233");
-        else await hosts.RememberHostKeyAsync(endpoint, "ssh-ed25519 SHA256:someone-else");
-        var refused = await DestinationProbe.RunAsync(dto, null, default);
-        Assert.False(refused.Success);
-        Assert.True(refused.IdentityChanged);
-
-        // What saving with TrustNewIdentity does: the pin is forgotten, and the next test pins anew.
-        await hosts.ForgetAsync(endpoint);
-        Assert.True((await DestinationProbe.RunAsync(dto, null, default)).Success);
-    }
 
     [Fact]
     public async Task ServerThatStopsOfferingTlsIsRefused()
