@@ -88,4 +88,6 @@ export MIRITO_TEST_POSTGRES=postgres://mirito:mirito-test@127.0.0.1:5432
 export MIRITO_TEST_FIREBIRD="firebird://SYSDBA:${fb_password}@127.0.0.1:3050/var/lib/firebird/3.0/data"
 
 dotnet build MiriTo.sln
-dotnet test MiriTo.sln --no-build
+dotnet test MiriTo.sln --no-build | tee "$standins/test.log"
+# The closing line, in the plain form "N passed, N failed".
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+),.*/tests: \2 passed, \1 failed/p' "$standins/test.log" | tail -1
