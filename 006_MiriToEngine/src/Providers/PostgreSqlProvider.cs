@@ -61,12 +61,12 @@ public sealed class PostgreSqlProvider(DbEngine engine = DbEngine.PostgreSql) : 
         }
 
         // Templates cannot be connected to and are not data; a database the account may not
-        // connect to is listed but cannot be dumped.
+        // connect to is listed but cannot be dumped. One dropped while this runs has no size.
         const string sql =
             """
             SELECT datname,
                    has_database_privilege(datname, 'CONNECT') AS can_connect,
-                   CASE WHEN has_database_privilege(datname, 'CONNECT') THEN pg_database_size(datname) ELSE 0 END
+                   CASE WHEN has_database_privilege(datname, 'CONNECT') THEN COALESCE(pg_database_size(datname), 0) ELSE 0 END
             FROM pg_database
             WHERE datallowconn AND NOT datistemplate
             ORDER BY datname
