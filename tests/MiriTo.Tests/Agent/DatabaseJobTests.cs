@@ -10,21 +10,7 @@ public class DatabaseJobTests
 {
     readonly string tag = Guid.NewGuid().ToString("N")[..8];
 
-    static (ConnectionDto Connection, string Password, string Folder) Server(DbEngine engine)
-    {
-        var variable = engine switch
-        {
-            DbEngine.MySql => "MIRITO_TEST_MARIADB",
-            DbEngine.PostgreSql => "MIRITO_TEST_POSTGRES",
-            _ => "MIRITO_TEST_FIREBIRD",
-        };
-        var value = Environment.GetEnvironmentVariable(variable);
-        if (string.IsNullOrEmpty(value))
-            Assert.Fail($"{variable} is not set: run tests/run.sh, which starts the database servers and sets it.");
-        var uri = new Uri(value);
-        var login = Uri.UnescapeDataString(uri.UserInfo).Split(':', 2);
-        return (new ConnectionDto { Engine = engine, Server = uri.Host, Port = uri.Port, Auth = AuthMode.ServerLogin, User = login[0] }, login[1], uri.AbsolutePath);
-    }
+    static (ConnectionDto Connection, string Password, string Folder) Server(DbEngine engine) => Engine.ProviderTests.Server(engine);
 
     static void Ignore(LogLevel level, string text) { }
 

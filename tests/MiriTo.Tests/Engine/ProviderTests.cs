@@ -17,7 +17,7 @@ public sealed class ProviderTests : IDisposable
     public void Dispose() => Directory.Delete(_work, true);
 
     /// <summary>The engine's server: its connection, password, and where a Firebird database file may go.</summary>
-    private static (ConnectionDto Connection, string Password, string Folder) Server(DbEngine engine)
+    internal static (ConnectionDto Connection, string Password, string Folder) Server(DbEngine engine)
     {
         var variable = engine switch
         {
