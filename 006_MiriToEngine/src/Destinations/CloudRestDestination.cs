@@ -122,15 +122,7 @@ public abstract class CloudRestDestination : IBackupDestination
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(localFile))!);
         await using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         await using var output = new FileStream(localFile, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16);
-        var buffer = new byte[1 << 20];
-        long total = 0;
-        int read;
-        while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
-        {
-            await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
-            total += read;
-            progress?.Report(total);
-        }
+        await FolderDestination.CopyAsync(input, output, progress, ct).ConfigureAwait(false);
     }
 
     public abstract Task<UploadResult> UploadAsync(string localFile, string remoteRelativePath, UploadOptions options, CancellationToken ct);

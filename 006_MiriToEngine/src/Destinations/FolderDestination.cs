@@ -204,7 +204,8 @@ public sealed class FolderDestination : IBackupDestination, IListableDestination
         }
     }
 
-    private static async Task CopyAsync(Stream source, Stream target, IProgress<long>? progress, CancellationToken ct)
+    /// <summary>Copies a stream to another, reporting the bytes copied so far.</summary>
+    internal static async Task CopyAsync(Stream source, Stream target, IProgress<long>? progress, CancellationToken ct)
     {
         var buffer = new byte[1 << 20];
         long total = 0;

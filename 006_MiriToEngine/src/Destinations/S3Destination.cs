@@ -201,15 +201,7 @@ public sealed class S3Destination : IBackupDestination, IListableDestination, IR
         using var response = await _client!.GetObjectAsync(_bucket, Key(remotePath), ct).ConfigureAwait(false);
         await using var input = response.ResponseStream;
         await using var output = new FileStream(localFile, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16);
-        var buffer = new byte[1 << 20];
-        long total = 0;
-        int read;
-        while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
-        {
-            await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
-            total += read;
-            progress?.Report(total);
-        }
+        await FolderDestination.CopyAsync(input, output, progress, ct).ConfigureAwait(false);
     }
 
     public async Task<Stream> OpenReadAsync(string remotePath, CancellationToken ct)
