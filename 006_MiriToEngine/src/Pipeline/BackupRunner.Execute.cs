@@ -131,7 +131,6 @@ public sealed partial class BackupRunner
                 }
             }
             progress.SetPercent(95);
-            await PublishFleetStatusAsync(live, settings, progress, ct).ConfigureAwait(false);
 
             if (JobCommands.HasAfter(job.Commands))
             {
@@ -143,6 +142,7 @@ public sealed partial class BackupRunner
                 : failed > 0 || warned ? RunStatus.Warning
                 : RunStatus.Succeeded;
             progress.Complete(status);
+            await PublishFleetStatusAsync(live, settings, progress, ct).ConfigureAwait(false);
             progress.Log(status switch
             {
                 RunStatus.Succeeded => LogLevel.Success,

@@ -671,7 +671,8 @@ public sealed partial class BackupRunner(
                 Environment.MachineName,
                 settings.Version,
                 allJobs,
-                _runStore.GetHistory(null, 500),
+                // This run as it stands, not its stored row, which is written without being awaited.
+                [.. _runStore.GetHistory(null, 500).Where(r => r.Id != progress.Run.Id), progress.Run],
                 [.. allJobs.SelectMany(j => _artifacts.ForJob(j.Id))],
                 _drillStore.All(),
                 allJobs.ToDictionary(j => j.Id, DateTime? (JobDto j) =>
