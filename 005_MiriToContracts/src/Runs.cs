@@ -25,7 +25,7 @@ public sealed class RunDto
     /// <summary>Run types that share the backup records but are not backups. Older records
     /// omit the drill flag, so their recorded summaries are checked as well.</summary>
     static readonly HashSet<string> NotBackupSummaries = new(StringComparer.OrdinalIgnoreCase)
-        { "restore", "restore drill", "table recovery" };
+        { "restore", "restore files", "restore drill", "table recovery" };
     /// <summary>
     /// A run counts as a backup only when it is not a drill and its summary is not one of those
     /// names; the match ignores case.
