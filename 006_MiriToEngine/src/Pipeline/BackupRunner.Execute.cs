@@ -20,7 +20,7 @@ public sealed partial class BackupRunner
         // A temp folder that is not a full path on this machine (the Windows default, elsewhere)
         // would land wherever the service was started; the app's own temp folder is used instead.
         var workRoot = Path.IsPathFullyQualified(settings.TempFolder) ? settings.TempFolder : Paths.TempFolder;
-        var workFolder = Path.Combine(workRoot, "backup-" + progress.Run.Id);
+        var workFolder = Path.Combine(workRoot, "run-" + progress.Run.Id);
         var live = new List<(DestinationDto Config, IBackupDestination Client)>();
         var warned = false;
         try
