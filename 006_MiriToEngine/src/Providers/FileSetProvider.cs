@@ -75,7 +75,11 @@ public sealed class FileSetProvider : IBackupProvider
                     + $"file sets of up to {ByteSize.Format(ctx.FileSetByteLimit)}. Exclude what does not need "
                     + "protecting, or move to Server for no size limit.");
             foreach (var skip in scan.Skipped)
-                output.Warnings.Add($"Skipped {skip.Path}: {skip.Reason}");
+            {
+                var note = $"Skipped {skip.Path}: {skip.Reason}";
+                ctx.Log(LogLevel.Warning, note);
+                output.Warnings.Add(note);
+            }
 
             var differential = output.Kind == BackupKind.Differential;
             var token = string.IsNullOrEmpty(ctx.RunId) ? Guid.NewGuid().ToString("N") : ctx.RunId;
