@@ -264,7 +264,19 @@ public class FileSetJobTests
         using var agent = AgentProcess.Start();
         var source = Path.Combine(agent.Root, "source");
         var files = MakeSet(source);
-        var (job, _) = await BackedUpAsync(agent, source);
+        // A second source that does not exist: the run warns and its log names it.
+        var draft = FileJob(source, Path.Combine(agent.Root, "backups"));
+        var missing = Path.Combine(agent.Root, "gone");
+        draft.Files.Sources.Add(missing);
+        var job = await agent.CallAsync<JobDto>(IpcMethod.SaveJob, draft);
+        var backup = await RunAsync(agent, IpcMethod.RunNow, new RunNowRequest { JobId = job.Id });
+        Assert.True(backup.Status == RunStatus.Warning, Log(backup));
+        Assert.Contains($"Skipped {missing}: not found", Log(backup));
+        // The fleet status written at the end of the run, once the agent lets it go, names that run's own result.
+        while ((await agent.CallAsync<List<RunDto>>(IpcMethod.ListActiveRuns)).Any(r => r.Id == backup.Id)) await Task.Delay(100);
+        var fleet = IpcJson.Deserialize<FleetStatusDto>(File.ReadAllText(Path.Combine(agent.Root, "backups",
+            MiriTo.Core.Analytics.FleetStatus.PathFor(Environment.MachineName))))!;
+        Assert.Equal(RunStatus.Warning, Assert.Single(fleet.Jobs).LastResult);
         async Task<RunDto> Restore(FileRestoreRequestDto request)
         {
             request.JobId = job.Id;
@@ -274,7 +286,9 @@ public class FileSetJobTests
         }
 
         var target = Path.Combine(agent.Root, "restored");
-        await Restore(new FileRestoreRequestDto { TargetFolder = target, Include = ["source/Année 2024", "source/readme.txt"] });
+        var first = await Restore(new FileRestoreRequestDto { TargetFolder = target, Include = ["source/Année 2024", "source/readme.txt"] });
+        var history = await agent.CallAsync<List<RunDto>>(IpcMethod.GetHistory, new HistoryQuery { JobId = job.Id, Limit = 10 });
+        Assert.False(Assert.Single(history, r => r.Id == first.Id).IsBackupRun);
         var restored = Directory.GetFiles(target, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(target, f)).Order();
         Assert.Equal(files.Keys.Where(f => !f.StartsWith("deep")).Select(f => Path.Combine("source", f)).Order(), restored);
         Assert.Equal(files["Année 2024/Q1 report/data set.bin"], File.ReadAllBytes(Path.Combine(target, "source", "Année 2024", "Q1 report", "data set.bin")));
