@@ -10,7 +10,7 @@ public sealed partial class BackupRunner
     /// <summary>
     /// Runs one backup of a job: the before-command, every enabled destination, each database in
     /// turn (an empty list means every one the job covers) or the mirror of a file set, then
-    /// retention, the recovery kit, the fleet status and the after-command. The run ends
+    /// retention, the recovery kit, the after-command and, once its result is set, the fleet status. The run ends
     /// Succeeded, Warning (something needs a look, or some databases failed), Failed (nothing was
     /// stored) or Cancelled; a failure before any database was tried is rethrown after it is recorded.
     /// </summary>
