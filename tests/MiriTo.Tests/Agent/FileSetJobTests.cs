@@ -273,7 +273,8 @@ public class FileSetJobTests
         Assert.True(backup.Status == RunStatus.Warning, Log(backup));
         Assert.Contains($"Skipped {missing}: not found", Log(backup));
         // The fleet status written at the end of the run, once the agent lets it go, names that run's own result.
-        while ((await agent.CallAsync<List<RunDto>>(IpcMethod.ListActiveRuns)).Any(r => r.Id == backup.Id)) await Task.Delay(100);
+        for (var deadline = DateTime.UtcNow.AddMinutes(1); (await agent.CallAsync<List<RunDto>>(IpcMethod.ListActiveRuns)).Any(r => r.Id == backup.Id); await Task.Delay(100))
+            Assert.True(DateTime.UtcNow < deadline, "the backup was not let go");
         var fleet = IpcJson.Deserialize<FleetStatusDto>(File.ReadAllText(Path.Combine(agent.Root, "backups",
             MiriTo.Core.Analytics.FleetStatus.PathFor(Environment.MachineName))))!;
         Assert.Equal(RunStatus.Warning, Assert.Single(fleet.Jobs).LastResult);
