@@ -191,7 +191,7 @@ void WaitForExit(int pid) {
 
 // --- Service control ------------------------------------------------------------------------
 
-bool ServiceIsRunning() {
+bool ServiceIsRunning(bool orStopping = false) {
     try {
         var info = new ProcessStartInfo("sc.exe", "query MiriToAgent") {
             RedirectStandardOutput = true,
@@ -204,8 +204,10 @@ bool ServiceIsRunning() {
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         // Any failure to query counts as "not running". The service is then neither stopped before
-        // the update nor started after it.
-        return output.Contains("RUNNING", StringComparison.OrdinalIgnoreCase);
+        // the update nor started after it. A service that is still stopping keeps its files open,
+        // so a pending state counts as running where orStopping is set.
+        return output.Contains("RUNNING", StringComparison.OrdinalIgnoreCase) ||
+               orStopping && output.Contains("_PENDING", StringComparison.OrdinalIgnoreCase);
     } catch (Exception) {
         return false;
     }
@@ -214,7 +216,7 @@ bool ServiceIsRunning() {
 void WaitForServiceStopped() {
     // This polls at most 30 times, one second apart, so it waits about 30 s before giving up.
     for (var i = 0; i < 30; i++) {
-        if (!ServiceIsRunning()) return;
+        if (!ServiceIsRunning(orStopping: true)) return;
         Thread.Sleep(1000);
     }
     throw new IOException("The backup service did not stop. The update was not applied.");
