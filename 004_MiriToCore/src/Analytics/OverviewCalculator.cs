@@ -93,7 +93,7 @@ public static class OverviewCalculator
                                 .ToList();
 
         // Disabled jobs never supply the next run, even when they have a scheduled time.
-        var nextRun = jobs.Where(j => j.Enabled).OrderBy(j => j.NextRunUtc).FirstOrDefault();
+        var nextRun = jobs.Where(j => j.Enabled && j.NextRunUtc.HasValue).OrderBy(j => j.NextRunUtc).FirstOrDefault();
         var lastSuccess = runs.Where(r => r.Status is RunStatus.Succeeded or RunStatus.Warning)
                               .OrderByDescending(r => r.FinishedUtc ?? r.StartedUtc).FirstOrDefault();
 
