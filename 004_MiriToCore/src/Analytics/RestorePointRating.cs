@@ -157,7 +157,7 @@ public static class RestorePointRating
             Pinned = artifact.Pinned,
             PinReason = artifact.PinReason,
             ProvenExactly = provenExactly,
-            DrillProvenUtc = drillProof.WhenUtc,
+            DrillProvenUtc = drillProof.Failed ? null : drillProof.WhenUtc,
         };
 
         // A run missing from the map leaves result at the enum's default. That default is neither
@@ -199,8 +199,12 @@ public static class RestorePointRating
         {
             point.Trust = RestorePointTrust.KnownGood;
             point.Headline = "Known good";
-            point.Why = $"This exact copy has been restored into a scratch database and came back " +
-                        $"working, on {drillProof.WhenUtc?.ToLocalTime():d MMM yyyy}.";
+            point.Why = drillProof.Failed
+                ? "This exact copy has been restored into a scratch database and came back working, " +
+                  $"though the most recent attempt to restore this database failed, on " +
+                  $"{drillProof.WhenUtc?.ToLocalTime():d MMM yyyy}."
+                : $"This exact copy has been restored into a scratch database and came back " +
+                  $"working, on {drillProof.WhenUtc?.ToLocalTime():d MMM yyyy}.";
             return point;
         }
 
