@@ -62,8 +62,9 @@ public static class ShapeComparer
         if (current is null) return changes;
 
         // Table names are matched ignoring case. If two earlier tables differ only by case,
-        // ToDictionary throws.
-        var before = previous.Tables.ToDictionary(t => t.Name, t => t.Rows, StringComparer.OrdinalIgnoreCase);
+        // they share one entry holding the smaller of their row counts.
+        var before = previous.Tables.GroupBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Min(t => t.Rows), StringComparer.OrdinalIgnoreCase);
         var now = current.Tables.Select(t => t.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // A table present last time and absent now is reported rather than merely counted, because
