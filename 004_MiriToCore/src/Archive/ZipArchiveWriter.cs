@@ -115,6 +115,7 @@ public sealed class ZipArchiveWriter : IAsyncDisposable
 
         WinZipAesCounter? counter = null;
         HMACSHA1? mac = null;
+        EncryptingSink? sink = null;
         try
         {
             if (_password is not null)
@@ -129,7 +130,7 @@ public sealed class ZipArchiveWriter : IAsyncDisposable
                 await WriteAsync(keys.Verifier, ct).ConfigureAwait(false);
             }
 
-            var sink = new EncryptingSink(_out, counter, mac);
+            sink = new EncryptingSink(_out, counter, mac);
 
             if (store)
             {
@@ -149,9 +150,6 @@ public sealed class ZipArchiveWriter : IAsyncDisposable
             }
 
             await sink.FlushAsync(ct).ConfigureAwait(false);
-            // Sink writes bypass WriteAsync, so the position is advanced here. Every later offset
-            // depends on this count being exact.
-            _position += sink.BytesWritten;
 
             if (mac is not null)
             {
@@ -168,6 +166,9 @@ public sealed class ZipArchiveWriter : IAsyncDisposable
             // case no descriptor or central entry is recorded.
             counter?.Dispose();
             mac?.Dispose();
+            // Sink writes bypass WriteAsync, so the position is advanced here. Every later offset
+            // depends on this count being exact.
+            _position += sink?.BytesWritten ?? 0;
         }
 
         // This span runs from payloadStart, so for encrypted entries the compressed size counts

@@ -74,4 +74,28 @@ public class ArchiveTests {
         Assert.Contains("db/big.bak", ex.Message);
         Assert.Contains(check, ex.Message);
     }
+
+    // A file-set backup leaves out a file whose read fails part way and goes on with the next.
+    [Fact]
+    public async Task An_entry_that_fails_part_way_leaves_the_other_entries_readable() {
+        var output = new MemoryStream();
+        await using (var writer = new ZipArchiveWriter(output, CompressionProfile.Balanced, null, leaveOpen: true)) {
+            await writer.AddEntryAsync("before.bin", new MemoryStream(Content[0].Data), DateTime.Now);
+            await Assert.ThrowsAsync<IOException>(() => writer.AddEntryAsync("failed.bin", new FailingStream(MakeData(600_000)), DateTime.Now));
+            await writer.AddEntryAsync("after.bin", new MemoryStream(Content[0].Data), DateTime.Now);
+        }
+        using var reader = new ZipArchiveReader(new MemoryStream(output.ToArray()), false);
+        Assert.Equal(["before.bin", "after.bin"], reader.Entries.Select(e => e.Name));
+        foreach (var entry in reader.Entries) {
+            var copy = new MemoryStream();
+            await reader.ExtractAsync(entry, null, copy, null, default);
+            Assert.Equal(Content[0].Data, copy.ToArray());
+        }
+    }
+
+    // Gives its data, then fails the read after it as a file that goes away does.
+    sealed class FailingStream(byte[] data) : MemoryStream(data) {
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) =>
+            Position < Length ? base.ReadAsync(buffer, ct) : throw new IOException("the file went away");
+    }
 }
