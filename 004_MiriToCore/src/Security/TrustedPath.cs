@@ -41,9 +41,9 @@ public static class TrustedPath
     public static string FolderProblem(string folder, string what)
     {
         // Trimming first keeps leading spaces from hiding the two-backslash share prefix from the
-        // check below.
+        // check below; on Windows, forward slashes are read as backslashes, as the system reads them.
         string path = folder.Trim();
-        if (path.StartsWith("\\\\", StringComparison.Ordinal))
+        if (path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).StartsWith("\\\\", StringComparison.Ordinal))
         {
             return what + " is on a network share (" + path + "). The service runs these tools as LocalSystem, so "
                 + "whoever controls that share could run anything on this computer. Use a folder on a local disk.";
@@ -105,7 +105,7 @@ public static class TrustedPath
     public static string FileProblem(string file, string what)
     {
         string path = file.Trim();
-        if (path.StartsWith("\\\\", StringComparison.Ordinal))
+        if (path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).StartsWith("\\\\", StringComparison.Ordinal))
         {
             return what + " is on a network share (" + path + "). Copy it to a folder on a local disk that only "
                 + "administrators can change.";
