@@ -185,9 +185,12 @@ public sealed class GoogleDriveDestination : CloudRestDestination
             HttpMethod.Get, $"{ApiRoot}/files?q={query}&fields=files(id,name)&pageSize=10" +
                               "&supportsAllDrives=true&includeItemsFromAllDrives=true", ct).ConfigureAwait(false);
         using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
-        // A failed lookup reads as "not found", so ExistsAsync returns false and UploadAsync skips
-        // the delete instead of throwing.
-        if (!response.IsSuccessStatusCode) return null;
+        // A failed lookup throws rather than reading as "not found".
+        if (!response.IsSuccessStatusCode)
+        {
+            string detail = await ReadErrorAsync(response, ct).ConfigureAwait(false);
+            throw new IOException($"Google Drive lookup failed: {detail}");
+        }
 
         using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
         var files = json.RootElement.GetProperty("files");
@@ -231,7 +234,7 @@ public sealed class GoogleDriveDestination : CloudRestDestination
                     .ConfigureAwait(false))
             using (var response = await Http.SendAsync(find, ct).ConfigureAwait(false))
             {
-                // Unlike FindIdAsync, a failed folder lookup throws, because creating a folder
+                // Like FindIdAsync, a failed folder lookup throws, because creating a folder
                 // after a failed lookup could make a duplicate.
                 response.EnsureSuccessStatusCode();
                 using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
