@@ -40,7 +40,14 @@ public sealed partial class ShadowCopySet : IDisposable
     {
         // Snapshots recorded by a process that is no longer running are removed before new ones
         // are taken, so an aborted backup does not keep its shadow storage for good.
-        CleanUpLeftovers(log);
+        try
+        {
+            CleanUpLeftovers(log);
+        }
+        catch (IOException)
+        {
+            // The ledger is held by another process for now; a later backup cleans up instead.
+        }
         var set = new ShadowCopySet(log);
 
         // UNC paths are dropped first because they have no local volume to snapshot. Each source
@@ -132,7 +139,14 @@ public sealed partial class ShadowCopySet : IDisposable
         }
 
         string id = (string)output["ShadowID"];
-        Remember(id); // before anything else can go wrong: Dispose cannot delete what it does not know about
+        try
+        {
+            Remember(id); // before anything else can go wrong: Dispose cannot delete what it does not know about
+        }
+        catch (IOException)
+        {
+            // The ledger is held by another process for now; this set still deletes the snapshot on Dispose.
+        }
 
         using var searcher = new ManagementObjectSearcher(
             @"\\.\root\cimv2", "SELECT DeviceObject FROM Win32_ShadowCopy WHERE ID='" + WqlQuoted(id) + "'");
@@ -183,7 +197,8 @@ public sealed partial class ShadowCopySet : IDisposable
                 Delete(id);
                 Forget(id);
             }
-            catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or COMException)
+            catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or COMException
+                                           or IOException)
             {
                 // Left behind for the next backup's cleanup; never allowed to fail the job.
                 _log(LogLevel.Warning, $"The snapshot {id} could not be deleted ({e.Message.Trim()}); the next backup will try again.");
