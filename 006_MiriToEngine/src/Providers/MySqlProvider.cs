@@ -501,7 +501,7 @@ public sealed class MySqlProvider : IBackupProvider
             foreach (var name in names)
             {
                 var inFolder = Path.Combine(binFolder, OperatingSystem.IsWindows() ? name + ".exe" : name);
-                if (File.Exists(inFolder)) return inFolder;
+                if (File.Exists(inFolder)) return ToolDiscovery.ResolveTool(DbEngine.MySql, binFolder, name);
             }
         FileNotFoundException? first = null;
         foreach (var name in names)

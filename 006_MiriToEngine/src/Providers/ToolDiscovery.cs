@@ -56,15 +56,16 @@ public static class ToolDiscovery
 
     /// <summary>The full path to <paramref name="tool"/>: taken from the job's tools folder when it is there,
     /// otherwise from the install <see cref="Locate"/> finds for the engine. A folder that is present but
-    /// flagged by the trusted-path check is still used; the problem is logged as a warning. Rethrows the
+    /// flagged by the trusted-path check is refused; the problem is logged as a warning and an
+    /// <see cref="InvalidOperationException"/> is thrown. Rethrows the
     /// <see cref="FileNotFoundException"/> when the tool is found in neither place.</summary>
     public static string ResolveTool(DbEngine engine, string? binFolder, string toolName)
     {
         if (!string.IsNullOrWhiteSpace(binFolder) && Directory.Exists(binFolder))
         {
-            // A flagged folder is only logged; it is still passed on and used below.
+            // A flagged folder is logged and refused; no tool is resolved from it.
             var problem = TrustedPath.FolderProblem(binFolder, "The job's tools folder");
-            if (problem.Length > 0) AppLog.Warn(problem);
+            if (problem.Length > 0) { AppLog.Warn(problem); throw new InvalidOperationException(problem); }
         }
         // A FileNotFoundException from the job's folder is the only case that falls back to the
         // discovered install; any other exception propagates.

@@ -100,6 +100,20 @@ public sealed class ProviderTests : IDisposable
             await provider.DropDatabaseAsync(connection, password, copy, default);
             var after = engine == DbEngine.Firebird ? null : await provider.TestConnectionAsync(connection, password, default);
             Assert.True(after is null ? !File.Exists(copy) : after.Databases.All(d => d.Name != copy));
+
+            // A tools folder that others can change is refused, and no tool in it is run.
+            if (engine != DbEngine.Firebird && !OperatingSystem.IsWindows())
+            {
+                var tool = engine == DbEngine.MySql ? "mariadb-dump" : "pg_dump";
+                connection.BinPath = Directory.CreateDirectory(Path.Combine(_work, "tools")).FullName;
+                File.CreateSymbolicLink(Path.Combine(connection.BinPath, tool), MiriTo.Core.Util.ProcessRunner.ResolveTool(null, tool));
+                File.SetUnixFileMode(connection.BinPath, File.GetUnixFileMode(connection.BinPath) | UnixFileMode.OtherWrite);
+                await Assert.ThrowsAsync<InvalidOperationException>(() => provider.BackupAsync(new BackupContext
+                {
+                    Connection = connection, Password = password, DatabaseName = source, Kind = BackupKind.Full,
+                    WorkFolder = _work, Log = Log, Job = new JobDto { Connection = connection },
+                }, default));
+            }
         }
         finally
         {
