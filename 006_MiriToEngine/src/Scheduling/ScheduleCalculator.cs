@@ -211,6 +211,9 @@ public static class ScheduleCalculator
         // Text that cannot be parsed falls back to hour 0.
         if (!int.TryParse(colon > 0 ? text[..colon] : text, out int hour)) return 0;
 
+        // A bare number with no AM/PM marker is already a 24-hour hour.
+        if (!text.Contains("AM", StringComparison.OrdinalIgnoreCase) && !text.Contains("PM", StringComparison.OrdinalIgnoreCase)) return hour;
+
         // The hour is folded into 12-hour form first, so "12 AM" gives 0 and "12 PM" gives 12.
         hour %= 12;
         return text.Contains("PM", StringComparison.OrdinalIgnoreCase) ? hour + 12 : hour;
