@@ -250,6 +250,15 @@ public sealed class UpdateService
         if (manifest is null)
             return (false, "No verified update information is available.");
 
+        // The version rules of the check are applied again, since a recorded manifest may be
+        // one the check reported as up to date or not installable here.
+        var current = InstallContext.CurrentVersion;
+        if (!IsNewer(manifest.Version, current))
+            return (false, $"MiriTo Backup {current} is up to date.");
+        if (IsNewer(manifest.MinVersion, current))
+            return (false, $"Version {manifest.Version} cannot be installed over {current}. "
+                + "Download and install it manually — your jobs and history will be kept.");
+
         // Checked again at the point of installing, against the end date the last check
         // was given.
         var notCovered = NotCoveredMessage(manifest, _updatesUntil);
