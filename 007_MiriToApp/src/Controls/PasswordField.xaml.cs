@@ -16,6 +16,7 @@ namespace MiriTo.App.Controls;
 public partial class PasswordField : UserControl
 {
     private bool _syncing;
+    private Window? _window;
 
     public PasswordField()
     {
@@ -28,14 +29,16 @@ public partial class PasswordField : UserControl
             {
                 // Looked up on Loaded because the field has no window before then; Unloaded
                 // removes the same handler.
+                _window = window;
                 window.Deactivated += OnWindowDeactivated;
             }
         };
         Unloaded += (_, _) =>
         {
-            if (Window.GetWindow(this) is { } window)
+            if (_window is { } window)
             {
                 window.Deactivated -= OnWindowDeactivated;
+                _window = null;
             }
         };
     }
