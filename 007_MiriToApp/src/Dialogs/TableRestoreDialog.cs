@@ -20,6 +20,7 @@ public partial class TableRestoreDialog : ModalWindow
    private string? _runId;
    private bool _busy;
    private bool _loading;
+   private bool _refreshPending;
 
    public TableRestoreDialog(MainViewModel model, JobDto job)
    {
@@ -95,9 +96,10 @@ public partial class TableRestoreDialog : ModalWindow
    {
       // Guard against overlapping refreshes. Setting PointBox.SelectedIndex in RebuildPoints
       // raises OnPointChanged, and RebuildPoints then calls this method again, so one of those two
-      // calls returns here. A refresh asked for while one is still awaiting is dropped rather than
-      // queued.
-      if (_loading || DatabaseBox.SelectedItem is not string database) return;
+      // calls is queued here. A refresh asked for while one is still awaiting is queued, and the
+      // reply of the one in flight is then discarded.
+      if (_loading) { _refreshPending = true; return; }
+      if (DatabaseBox.SelectedItem is not string database) return;
       _loading = true;
 
       try
@@ -110,6 +112,9 @@ public partial class TableRestoreDialog : ModalWindow
 
          var list = await _model.Client.CallAsync<TableListDto>("restore.tables",
             new TableListQuery { JobId = _job.Id, DatabaseName = database, PointInTimeUtc = (PointBox.SelectedItem as PointChoice)?.When });
+
+         // A reply for a database or point that has since changed is not shown.
+         if (_refreshPending) return;
 
          // A null reply leaves the previous rows, count and problem text as they were.
          if (list is null) return;
@@ -147,7 +152,11 @@ public partial class TableRestoreDialog : ModalWindow
          UpdateSuffixPreview();
       }
       catch (Exception ex) { TableCount.Text = ""; ListProblem.Text = ex.Message; ListProblem.Visibility = Visibility.Visible; }
-      finally { _loading = false; }
+      finally
+      {
+         _loading = false;
+         if (_refreshPending) { _refreshPending = false; _ = RefreshTablesAsync(); }
+      }
    }
 
    /// <summary>
