@@ -3,7 +3,7 @@ using MiriTo.Contracts;
 
 namespace MiriTo.Tests.Agent;
 
-// The agent as it starts: its host, the scheduler and the pipe server (issue 11).
+// The agent as it starts: its host, the scheduler and the pipe server.
 public class AgentTests
 {
     static IpcRequest LongPoll() => AgentProcess.Connection.Request(IpcMethod.WaitForChange,

@@ -3,7 +3,7 @@ using MiriTo.Contracts;
 
 namespace MiriTo.Tests.Agent;
 
-// The mirito CLI against a running agent, as an operator uses it (issue 12).
+// The mirito CLI against a running agent, as an operator uses it.
 public class CliTests
 {
     static async Task<JobDto> SaveFileJobAsync(AgentProcess agent, string name, string source, string destination)

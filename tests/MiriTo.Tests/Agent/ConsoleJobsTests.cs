@@ -6,7 +6,7 @@ using MiriTo.Core.Updates;
 
 namespace MiriTo.Tests.Agent;
 
-// The console's two jobs that compute in Core (issue 14), from the calls its view model makes
+// The console's two jobs that compute in Core, from the calls its view model makes
 // (MainViewModel.ReloadAsync and RefreshOverview, ExportEvidenceAsync) to an agent with one
 // catalogued backup of a file set.
 public class ConsoleJobsTests

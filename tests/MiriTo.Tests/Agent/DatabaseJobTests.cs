@@ -5,7 +5,7 @@ using MiriTo.Engine.Providers;
 namespace MiriTo.Tests.Agent;
 
 // Database jobs through the agent's pipe, on the MariaDB, PostgreSQL and Firebird servers tests/run.sh
-// starts (MIRITO_TEST_MARIADB, MIRITO_TEST_POSTGRES, MIRITO_TEST_FIREBIRD), with a local folder destination (issue 15).
+// starts (MIRITO_TEST_MARIADB, MIRITO_TEST_POSTGRES, MIRITO_TEST_FIREBIRD), with a local folder destination.
 public class DatabaseJobTests
 {
     readonly string tag = Guid.NewGuid().ToString("N")[..8];

@@ -9,8 +9,8 @@ using MiriTo.Engine.Security;
 
 namespace MiriTo.Tests.Agent;
 
-// Each destination kind with a job, through the agent's pipe, against the stand-ins tests/run.sh starts
-// (issue 17). The agent has no licence, so it is Solo: a job saves to a folder, a share or OneDrive only.
+// Each destination kind with a job, through the agent's pipe, against the stand-ins tests/run.sh starts.
+// The agent has no licence, so it is Solo: a job saves to a folder, a share or OneDrive only.
 // For the other kinds the save is refused, and the backup and restore run behind the gate, in the
 // runners as AgentCore builds them.
 public class DestinationJobTests(DestinationJobTests.SoloAgent solo) : IClassFixture<DestinationJobTests.SoloAgent>

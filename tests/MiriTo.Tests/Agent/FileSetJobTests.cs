@@ -3,7 +3,7 @@ using MiriTo.Engine.Pipeline;
 
 namespace MiriTo.Tests.Agent;
 
-// File-set jobs through the agent's pipe, on a set the test makes, with a local folder destination (issue 16).
+// File-set jobs through the agent's pipe, on a set the test makes, with a local folder destination.
 public class FileSetJobTests
 {
     // Nested folders, a file of a few MB, names with spaces and non-ASCII; the relative paths and contents.

@@ -9,7 +9,7 @@ using MiriTo.Tests.Engine;
 
 namespace MiriTo.Tests.Agent;
 
-// Settings, test mail, reports and the licence through the agent's pipe (issue 18).
+// Settings, test mail, reports and the licence through the agent's pipe.
 public class SettingsLicenceTests
 {
     static async Task<IpcResponse> RawAsync(AgentProcess agent, string method, object? payload = null)
