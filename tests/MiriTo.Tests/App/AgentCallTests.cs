@@ -13,7 +13,7 @@ public class AgentCallTests {
             .Select(f => (string)f.GetRawConstantValue()!).ToHashSet();
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "MiriTo.sln"))) root = root.Parent!;
-        var calls = Directory.EnumerateFiles(Path.Combine(root.FullName, "007_MiriToApp", "src"), "*.cs", SearchOption.AllDirectories)
+        var calls = Directory.EnumerateFiles(Path.Combine(root.FullName, "MiriTo.App"), "*.cs", SearchOption.AllDirectories)
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"Call(?:Void)?Async(?:<[^(]*>)?\(\s*""([^""]+)""")
                 .Select(m => (File: Path.GetFileName(f), Method: m.Groups[1].Value)))
             .ToList();
