@@ -213,7 +213,17 @@ public static partial class DatabaseSql
                 parts = GoLine().Split(text);
                 break;
             case DbEngine.Firebird:
-                parts = FirebirdStatementEnd().Split(text);
+                // The body of a procedure, trigger, function or EXECUTE BLOCK keeps its own
+                // line-ending semicolons: a fragment joins the one before while that block is open.
+                List<string> statements = new();
+                foreach (string fragment in FirebirdStatementEnd().Split(text))
+                {
+                    if (statements.Count > 0 && PsqlBlockOpen(statements[^1]))
+                        statements[^1] += ";" + fragment;
+                    else
+                        statements.Add(fragment);
+                }
+                parts = statements;
                 break;
             // All other engines send the whole normalized script as a single batch.
             default:
@@ -238,4 +248,34 @@ public static partial class DatabaseSql
     /// </summary>
     [GeneratedRegex(@";[ \t]*$", RegexOptions.Multiline)]
     private static partial Regex FirebirdStatementEnd();
+
+    /// <summary>
+    /// True while a statement that gives a procedure, trigger or function a body, or an EXECUTE
+    /// BLOCK, has not closed that body: before its first BEGIN, or while BEGIN and CASE outnumber
+    /// END. Words in quotes and comments are not counted.
+    /// </summary>
+    private static bool PsqlBlockOpen(string statement)
+    {
+        if (!PsqlBlockStart().IsMatch(statement))
+            return false;
+        int depth = 0;
+        bool begun = false;
+        foreach (Match word in BlockWord().Matches(statement))
+        {
+            string keyword = word.Groups[1].Value.ToUpperInvariant();
+            if (keyword.Length == 0)
+                continue;
+            begun |= keyword == "BEGIN";
+            depth += keyword == "END" ? -1 : 1;
+        }
+        return !begun || depth > 0;
+    }
+
+    /// <summary>CREATE, ALTER or RECREATE of a procedure, trigger or function up to its AS, or EXECUTE BLOCK, after any -- comment lines.</summary>
+    [GeneratedRegex(@"^(?:\s*--[^\n]*)*\s*(?:(?:CREATE(?:\s+OR\s+ALTER)?|ALTER|RECREATE)\s+(?:PROCEDURE|TRIGGER|FUNCTION)|EXECUTE\s+BLOCK)\b[^;]*?\bAS\b", RegexOptions.IgnoreCase)]
+    private static partial Regex PsqlBlockStart();
+
+    /// <summary>A quoted text or a comment, which is skipped, or BEGIN, CASE or END as a word.</summary>
+    [GeneratedRegex(@"'[^']*'|""[^""]*""|--[^\n]*|/\*[\s\S]*?\*/|\b(BEGIN|CASE|END)\b", RegexOptions.IgnoreCase)]
+    private static partial Regex BlockWord();
 }
