@@ -47,7 +47,7 @@ public sealed class RestoreDrillRunner
     public async Task<(VerificationResult Result, string Message)> RunAsync(
         JobDto job, RunProgress progress, CancellationToken ct)
     {
-        if (job.Databases.Count == 0)
+        if (!job.IsFileJob && job.Databases.Count == 0)
         {
             return (VerificationResult.Inconclusive, "The job has no databases selected.");
         }
@@ -151,7 +151,8 @@ public sealed class RestoreDrillRunner
         string message;
         try
         {
-            await _restoreRunner.ExecuteAsync(drillJob, request, progress, ct).ConfigureAwait(false);
+            // The scratch copy is thrown away, so the job's restore commands and SQL do not run on it.
+            await _restoreRunner.ExecuteAsync(drillJob, request, progress, startIfReady: false, ct: ct, leaveLive: false).ConfigureAwait(false);
             message = "Restore drill passed — the newest backup restored cleanly.";
 
             if (!string.IsNullOrWhiteSpace(job.Drill.ValidationQuery))
