@@ -212,6 +212,8 @@ public class DatabaseJobTests
         var draft = DatabaseJob(connection, password, [database], Directory.CreateTempSubdirectory("mirito-drill-").FullName);
         draft.Drill.ValidationQuery = "SELECT COUNT(*) FROM items HAVING COUNT(*) = 3";
         var job = await DispatchAsync<JobDto>(IpcMethod.SaveJob, draft);
+        // The job's SQL for a restored database (a Server feature, set behind the gate) is not run on the drill's scratch copy.
+        job.RestoreCommands = new RestoreCommandsDto { Enabled = true, AfterSql = "DELETE FROM items" };
         var core = InProcess.Value.Core;
         try
         {
@@ -267,6 +269,11 @@ public class DatabaseJobTests
 
             var core = InProcess.Value.Core;
             draft.Id = Guid.NewGuid().ToString("N");
+            // The SQL for the restored database may create a procedure, whose body keeps its semicolons.
+            draft.RestoreCommands = new RestoreCommandsDto { Enabled = true, AfterSql =
+                "CREATE PROCEDURE add_item (label VARCHAR(20)) AS\nDECLARE VARIABLE next_id INT;\nBEGIN\n" +
+                "  SELECT MAX(id) + 1 FROM items INTO :next_id;\n  INSERT INTO items VALUES (:next_id, :label);\nEND;\n" +
+                "EXECUTE PROCEDURE add_item('four');\n" };
             await core.Secrets.SetAsync("job", draft.Id, "password", password, default);
             var backup = new MiriTo.Engine.Pipeline.RunProgress(new RunDto { Id = Guid.NewGuid().ToString("N"), JobId = draft.Id, Status = RunStatus.Running });
             await core.BackupRunner.ExecuteAsync(draft, BackupKind.Full, [], backup, default);
@@ -280,7 +287,7 @@ public class DatabaseJobTests
                 Assert.True(run.Run.Status == RunStatus.Succeeded, Log(run.Run));
             }
             await Restore(new RestoreRequestDto { JobId = draft.Id, DatabaseName = source, Mode = RestoreMode.AsNewDatabase, NewDatabaseName = copy });
-            Assert.True(await HasRows(connection, password, copy, "'one', 'two', 'three'"));
+            Assert.True(await HasRows(connection, password, copy, "'one', 'two', 'three', 'four'"));
             await Sql(connection, password, source, "DELETE FROM items WHERE id = 1;\nUPDATE items SET label = 'changed' WHERE id = 2;\n");
             await Restore(new RestoreRequestDto { JobId = draft.Id, DatabaseName = source, Mode = RestoreMode.OverOriginal });
             Assert.True(await HasRows(connection, password, source, "'one', 'two', 'three'"));
